@@ -1,0 +1,8 @@
+using System.Net.Http.Json;
+using static System.Text.Json.JsonSerializer;
+namespace PRIDENEX.Gemma;
+/// <summary>
+/// Positional record struct: equality compares all eight fields, so two samples differing only in
+/// Uniform are unequal.
+/// </summary>
+public readonly record struct Sample(int Token,float LogProbability,float DraftProbability,int Residual,float Uniform,float Entropy,float Certainty,float Confidence);
