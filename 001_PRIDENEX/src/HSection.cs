@@ -1,6 +1,6 @@
 namespace PRIDENEX;
 
-using SafeTensors;
+using static PRIDENEX.SafeTensors;
 
 /// <summary>
 /// One part of a built HModel. A file section cannot interpret its own bytes and keeps empty

@@ -1,7 +1,6 @@
 namespace PRIDENEX;
 
 using System.IO;
-using SafeTensors;
 
 /// <summary>
 /// One tensor staged for serialization into an HModel. <see cref="Write"/> streams the tensor's bytes into

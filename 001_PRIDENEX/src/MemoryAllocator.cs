@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Silk.NET.Vulkan;
 using A = Silk.NET.Vulkan.Vk;
+using Buffer = Silk.NET.Vulkan.Buffer;
 
 /// <summary>A physical GPU memory segment which backs multiple buffer blocks.</summary>
 internal sealed class MemorySegment

@@ -13,6 +13,9 @@ namespace PRIDENEX;
 /// </summary>
 public sealed class SafeTensors : IDisposable
 {
+    /// <summary>The file extension; an unpacked model names each tensors section by it.</summary>
+    public const string Extension = ".safetensors";
+
     public string Path { get; }
 
     /// <summary>Opens the whole file; the header supplies the start of the
