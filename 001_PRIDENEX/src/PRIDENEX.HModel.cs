@@ -4,7 +4,7 @@ using System.Text;
 
 namespace PRIDENEX;
 /// <summary>
-/// Builds an <c>.pridenex</c> or <c>.rap</c> model. Every section carries a SHA-256 computed while its bytes stream to disk;
+/// Builds an <c>.hmodel</c> or <c>.hamodel</c> model. Every section carries a SHA-256 computed while its bytes stream to disk;
 /// the index itself is protected by a SHA-256 stored in the header. The file is written to a sibling part file and renamed
 /// only on success, so a crash or a disk-full error never replaces a good model.
 /// </summary>
@@ -62,7 +62,7 @@ public sealed class HModelWriter {
     /// replaces a good model, then renamed onto the destination only on success. The path's extension must match the
     /// writer's <see cref="HModelKind"/>.
     /// </summary>
-    /// <param name="path">Destination path, conventionally with a .pridenex or .rap extension matching the model's kind.</param>
+    /// <param name="path">Destination path, conventionally with a .hmodel or .hamodel extension matching the model's kind.</param>
     /// <param name="progress">Optional callback receiving completion as a fraction in [0, 1].</param>
     /// <exception cref="PRIDENEXException">Thrown when the path extension does not match the model's kind, or when a section's
     /// or tensor's actual written length does not match its declared length.</exception>
