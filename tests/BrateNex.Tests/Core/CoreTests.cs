@@ -240,8 +240,8 @@ public class SamplingTests
         for (int i = 0; i < 20; i++) policy.Observe(4, 4, 1.0);
         Assert.Equal(4, policy.Choose(8));
         Assert.Equal(3, policy.Choose(3));
-        // Drafts that are never taken make drafting stop.
-        for (int i = 0; i < 40; i++) policy.Observe(4, 0, 1.0);
+        // Drafts that are never taken, and make a pass slower, make drafting stop.
+        for (int i = 0; i < 40; i++) { policy.Observe(0, 0, 1.0); policy.Observe(2, 0, 2.0); policy.Observe(4, 0, 3.0); }
         Assert.Equal(0, policy.Choose(8));
     }
 }
