@@ -17,7 +17,7 @@ public sealed class TempFolder : IDisposable
     public void Dispose() { try { Directory.Delete(Path, true); } catch (IOException) { } }
 }
 
-public class DeviceTests(DeviceFixture fixture) : IClassFixture<DeviceFixture>
+public class DeviceTests(DeviceFixture fixture, Xunit.Abstractions.ITestOutputHelper output) : IClassFixture<DeviceFixture>
 {
     private NeuralContext Device => fixture.Device;
 
@@ -28,6 +28,8 @@ public class DeviceTests(DeviceFixture fixture) : IClassFixture<DeviceFixture>
         Assert.NotEmpty(devices);
         using var context = new NeuralContext(new PRIDENEXSetup { DeviceIndex = devices[0].Index, KernelCache = false });
         Assert.Equal(devices[0].Name, context.Info.Name);
+        // The run's log names the device the kernels ran on (llvmpipe, Mesa's lavapipe, on a machine with no GPU).
+        output.WriteLine($"Vulkan device: {context.Info}, subgroup {context.Capabilities.SubgroupSize}");
         Assert.True(context.Capabilities.SubgroupSize > 0);
         Assert.Throws<PRIDENEXException>(() => new NeuralContext(new PRIDENEXSetup { DeviceIndex = 99 }));
     }
