@@ -306,4 +306,4 @@ internal sealed class GemmaPlan
         "Ověřit správnost provedené práce";
 }
 
-internal sealed record GemmaPlanStep(string Text, string? Proof);
+public sealed record GemmaPlanStep(string Text, string? Proof);

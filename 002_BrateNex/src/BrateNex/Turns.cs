@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Text.Json;
 using Avalonia.Threading;
-using BrateNex.Tools;
 
 namespace BrateNex;
 
