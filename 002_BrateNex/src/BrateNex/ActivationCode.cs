@@ -17,6 +17,16 @@ public static class ActivationCode {
 		return format(body);
 	}
 
+	/// Kód, jak ho uživatel napsal, v jednotném tvaru `HELI-XXXX-XXXX-XXXX`, nebo null, když to kód být nemůže.
+	public static string? Normalize(string text) {
+		// Spaces, dashes and case are how people copy a code, so they carry no meaning; the prefix may be left out.
+		var body = new string(text.Where(c => c != ' ' && c != '-').ToArray()).ToUpperInvariant();
+		if (body.StartsWith(prefix)) body = body[prefix.Length..];
+		if (body.Length != length || body.Any(c => !alphabet.Contains(c)) || check(body.AsSpan(0, length - 1)) != body[^1])
+			return null;
+		return format(body);
+	}
+
 	/// Skryje kód až na poslední čtyři znaky.
 	public static string Mask(string code) => code.Length != prefix.Length + 3 + length ? code : prefix + "-••••-••••-" + code[^4..];
 

@@ -7,10 +7,10 @@ public sealed record HardwareInfo(string Gpu, DeviceType GpuType, double GpuMemo
 	public bool HasGpu => Gpu.Length > 0;
 
 	/// <summary>
-	/// CUDA devices count their own memory; other GPU types are capped by system RAM, and no GPU
+	/// Discrete GPUs count their own memory; other GPU types are capped by system RAM, and no GPU
 	/// gives 0.
 	/// </summary>
-	public double ModelMemoryGb => !HasGpu ? 0 : GpuType == DeviceType.CUDA ? GpuMemoryGb : Math.Min(GpuMemoryGb, RamGb);
+	public double ModelMemoryGb => !HasGpu ? 0 : GpuType == DeviceType.DiscreteGPU ? GpuMemoryGb : Math.Min(GpuMemoryGb, RamGb);
 }
 
 public static class Hardware
@@ -26,18 +26,19 @@ public static class Hardware
 
 		try
 		{
-			// Prefers CUDA, then OpenCL, then Vulkan, then the largest memory within a type; CPU
-			// devices are never picked.
+			// Prefers a discrete GPU, then an integrated one, then a virtual one, then the largest
+			// memory within a type. Every device the core lists is a Vulkan device the engine runs
+			// on, a CPU one (such as lavapipe) included, so that one comes last rather than never.
 			var Device = PRIDENEX.NeuralContext.Devices()
 				.OrderBy(Value => Value.Type switch
 				{
-					DeviceType.CUDA => 0,
-					DeviceType.OpenCL => 1,
-					DeviceType.Vulkan => 2,
+					DeviceType.DiscreteGPU => 0,
+					DeviceType.IntegratedGPU => 1,
+					DeviceType.VirtualGPU => 2,
 					_ => 3
 				})
 				.ThenByDescending(Value => Value.MemoryBytes)
-				.FirstOrDefault(Value => Value.Type != DeviceType.CPU);
+				.FirstOrDefault();
 
 			if (Device is not null)
 			{

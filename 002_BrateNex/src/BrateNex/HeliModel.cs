@@ -69,7 +69,7 @@ public sealed class HeliModel : Observable
           RamGb = metadata.RamGb,
           Order = metadata.Order,
           Slack = metadata.Slack,
-          Accelerated = hmodel.Kind == HModelKind.Optimized
+          Accelerated = hmodel.Kind == HModelKind.Accelerator
         });
       }
       catch (Exception error) when (error is PRIDENEXException or IOException or UnauthorizedAccessException) { }

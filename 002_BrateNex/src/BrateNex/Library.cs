@@ -446,9 +446,9 @@ public sealed class ModelLibrary : Observable
     {
         try
         {
-            // Only files ending in ".heli" count as present, compared without regard to case.
+            // Only model files the engine opens (.hmodel, .hamodel) count as present, compared without regard to case.
             return Directory.Exists(Folder)
-                ? Directory.EnumerateFiles(Folder).Select(Path.GetFileName).OfType<string>().Where(name => name.EndsWith(".heli", StringComparison.OrdinalIgnoreCase)).ToList()
+                ? Directory.EnumerateFiles(Folder).Select(Path.GetFileName).OfType<string>().Where(name => PRIDENEX.HModel.KindOf(name) is not null).ToList()
                 : [];
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException) { return []; }
