@@ -286,7 +286,7 @@ public partial class SetupPanel : UserControl
       state.AcceleratorText = info.Accelerator ? "Připojený" : "Nepřipojený";
       state.HardwareSummary = info.HasGpu
          ? "HELIBOT může pro model využít asi " + gigabytes( info.ModelMemoryGb ) + " " +
-           (info.GpuType == DeviceType.GPU ? "paměti grafické karty" : "sdílené paměti") + "."
+           (info.GpuType == DeviceType.DiscreteGPU ? "paměti grafické karty" : "sdílené paměti") + "."
          : "Nenašli jsme grafiku s podporou Vulkan. Aktualizujte prosím ovladač grafiky.";
    }
 
@@ -532,11 +532,10 @@ public partial class SetupPanel : UserControl
    {
       try
       {
-         // Only .pridenex files count as installed, compared case-insensitively by name.
+         // Only model files the engine opens (.hmodel, .hamodel) count as installed, compared case-insensitively by name.
          return System.IO.Directory.Exists( models )
             ? System.IO.Directory.EnumerateFiles( models ).Select( System.IO.Path.GetFileName )
-                                  .OfType<string>().Where( f => f.EndsWith( ".pridenex",
-                                     System.StringComparison.OrdinalIgnoreCase ) ).ToList()
+                                  .OfType<string>().Where( f => HModel.KindOf( f ) != null ).ToList()
             : new System.Collections.Generic.List<string>();
       }
       catch (System.Exception e) when (e is System.IO.IOException || e is System.UnauthorizedAccessException)
