@@ -9,14 +9,11 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using HeliBot.Setup;
 
 namespace BrateNex;
 
 public partial class SetupPanel: UserControl
 {
-	public SetupPanel() => InitializeComponent();
-
 	/// <summary>
 	/// The row the step dots of the wizard header are laid out in.
 	/// </summary>
@@ -41,6 +38,11 @@ public partial class SetupPanel: UserControl
 		return dot;
 	});
 }
+
+/// <summary>
+/// The wizard's pages in the order it goes through them; the step dots compare them by that order.
+/// </summary>
+public enum SetupPage { Activation, Hardware, Model, Download, Done }
 
 /// <summary>
 /// One numbered step of the wizard header. The step the app is currently

@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
@@ -12,8 +13,6 @@ namespace BrateNex;
 /// that may offer an optional accelerator switch.
 /// </summary>
 public partial class SetupPanel : UserControl {
-public SetupPanel() => AvaloniaXamlLoader.Load(this);
-
 /// <summary>
 /// Builds one card whose content is all bound by name against the DataContext it inherits, so the
 /// same tree serves any option item that exposes these properties.
@@ -29,19 +28,19 @@ private Control BuildChoiceCard() {
     var body = new StackPanel { Spacing = 3 };
     card.Child = body;
 
-    // Column 2 is star-sized, so the mark fills the leftover width and pushes Detail to the right
+    // Column 2 is star-sized, so the mark fills the leftover width and pushes Size to the right
     // edge while title and caption keep their natural widths.
     var header = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,Auto,*,Auto") };
     body.Children.Add(header);
 
     var title = new TextBlock();
     title.Classes.Add("name");
-    title.Bind(TextBlock.TextProperty, new Binding("Title"));
+    title.Bind(TextBlock.TextProperty, new Binding("Name"));
     header.Children.Add(title);
 
     var caption = new TextBlock { Margin = new Thickness(7, 1.6, 0, 0), VerticalAlignment = VerticalAlignment.Center };
     caption.Classes.Add("caption");
-    caption.Bind(TextBlock.TextProperty, new Binding("Caption"));
+    caption.Bind(TextBlock.TextProperty, new Binding("Quantization"));
     Grid.SetColumn(caption, 1);
     header.Children.Add(caption);
 
@@ -53,25 +52,25 @@ private Control BuildChoiceCard() {
 
     var detail = new TextBlock { Margin = new Thickness(0, 1.6, 0, 0), VerticalAlignment = VerticalAlignment.Center };
     detail.Classes.Add("caption");
-    detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+    detail.Bind(TextBlock.TextProperty, new Binding("Size"));
     Grid.SetColumn(detail, 3);
     header.Children.Add(detail);
 
     var hint = new TextBlock();
     hint.Classes.Add("hint");
-    hint.Bind(TextBlock.TextProperty, new Binding("Hint"));
+    hint.Bind(TextBlock.TextProperty, new Binding("Detail"));
     body.Children.Add(hint);
 
     var boost = new Border();
     boost.Classes.Add("boost");
-    // The whole accelerator row, switch included, is hidden unless the option reports HasBoost.
-    boost.Bind(Visual.IsVisibleProperty, new Binding("HasBoost"));
+    // The whole accelerator row, switch included, is hidden unless the option reports HasCompanion.
+    boost.Bind(Visual.IsVisibleProperty, new Binding("HasCompanion"));
     body.Children.Add(boost);
 
     var boostRow = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
     boost.Child = boostRow;
 
-    var bolt = new Path {
+    var bolt = new Avalonia.Controls.Shapes.Path {
         Height = 11,
         Width = 11,
         Stretch = Stretch.Uniform,
@@ -103,13 +102,13 @@ private Control BuildChoiceCard() {
 
     var boostHint = new TextBlock();
     boostHint.Classes.Add("hint");
-    boostHint.Bind(TextBlock.TextProperty, new Binding("BoostHint"));
+    boostHint.Bind(TextBlock.TextProperty, new Binding("CompanionText"));
     boostText.Children.Add(boostHint);
 
     var boostSwitch = new PillSwitch { VerticalAlignment = VerticalAlignment.Center };
     Grid.SetColumn(boostSwitch, 2);
-    boostSwitch.Bind(PillSwitch.IsCheckedProperty, new Binding("BoostEnabled"));
-    // The switch follows IsAvailable, so an unavailable option still shows its BoostEnabled state
+    boostSwitch.Bind(PillSwitch.IsCheckedProperty, new Binding("Accelerated"));
+    // The switch follows IsAvailable, so an unavailable option still shows its Accelerated state
     // but cannot be toggled.
     boostSwitch.Bind(InputElement.IsEnabledProperty, new Binding("IsAvailable"));
     boostRow.Children.Add(boostSwitch);

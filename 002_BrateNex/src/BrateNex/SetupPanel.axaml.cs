@@ -95,19 +95,34 @@ public partial class SetupPanel : UserControl
    // ---------------------------------------------------------------------- stranky
 
 
+   /// <summary>
+   /// Shows the page, clears the status and failure left by the previous page, then sets the button
+   /// text, whether Back shows, and starts the work that page does. Awaiting it waits for detection,
+   /// the catalogue or the download to end.
+   /// </summary>
    async System.Threading.Tasks.Task enter( SetupPage page )
    {
+      // Set before any await so that state reads the new page while detection, loading or download
+      // run.
       state.Page = page;
+      state.Status = "";
+      state.ActivationFailed = false;
       switch (page)
       {
          case SetupPage.Activation:
-            state.Status = "";
+            state.ActivationMessage = "Kód má tvar HELI-XXXX-XXXX-XXXX.";
+            state.PrimaryText = "Aktivovat";
+            state.PrimaryEnabled = true;
+            state.CanGoBack = false;
             reveal( ActivationStage );
-            CodeBox.Focus();
+            // Posted at Loaded priority so focus is given once the revealed panel has laid out.
+            Dispatcher.UIThread.Post( () => CodeBox.Focus(), DispatcherPriority.Loaded );
             break;
 
          case SetupPage.Hardware:
             state.Status = "Prohlížím HELIBOT a váš počítač…";
+            state.CanGoBack = false;
+            state.PrimaryEnabled = false;
             reveal( HardwareStage );
             await detect();
             await load_catalog();
@@ -121,23 +136,29 @@ public partial class SetupPanel : UserControl
             break;
 
          case SetupPage.Model:
-            state.Status = "";
+            state.PrimaryText = "Stáhnout";
+            state.PrimaryEnabled = false;
+            state.CanGoBack = true;
             reveal( ModelStage );
+            // The catalogue was loaded on the hardware page; the chosen model sets the button again.
+            if (state.Choices.FirstOrDefault( choice => choice.IsSelected ) is { } chosen)
+               select( chosen );
             break;
 
          case SetupPage.Download:
             state.Busy = true;
             state.PrimaryEnabled = false;
             state.PrimaryText = "Stahuji…";
+            state.CanGoBack = true;
             state.DownloadError = "";
             reveal( DownloadStage );
             await download();
             break;
 
          case SetupPage.Done:
-            state.Status = "";
             state.PrimaryText = "Otevřít HELIBOT";
             state.PrimaryEnabled = true;
+            state.CanGoBack = false;
             reveal( DoneStage );
             break;
       }
@@ -314,7 +335,7 @@ public partial class SetupPanel : UserControl
       // regular model.
       System.Collections.Generic.List<CatalogModel> offered = catalog.Where( m => !m.Accelerator ).ToList();
       // Modely, ktere uz jsou ve slozce s modely, se nabizeji i kdyz v katalogu nejsou.
-      foreach (HeliModel m in HeliModel.Discover( models ).Where( m => m.Role == ModelRole.Chat ))
+      foreach (HeliModel m in HeliModel.Discover( models ).Where( m => offered.All( o => o.Id != m.Id ) ))
          offered.Add( new CatalogModel( Path.GetFileName( m.Path ), m.Id, false, m.Name,
             m.Quantization, m.Description, "", m.RamGb, m.Order, "", new FileInfo( m.Path ).Length, "" ) );
 

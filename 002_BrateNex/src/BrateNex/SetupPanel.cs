@@ -5,6 +5,7 @@ using Avalonia.Animation;
 using Avalonia.Animation.Easings;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Data.Core;
@@ -13,7 +14,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings;
 using Avalonia.Markup.Xaml.Templates;
-using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Media.Transformation;
@@ -23,12 +23,33 @@ namespace BrateNex;
 
 public partial class SetupPanel : UserControl
 {
+    // The named parts of the view BuildLayout builds, looked up once it has registered them.
+    private TextBox CodeBox;
+    private Border PrimaryButton, BackButton;
+    private ItemsControl ChoiceList;
+    private Panel ActivationStage, HardwareStage, ModelStage, DownloadStage, DoneStage;
+
+    private void InitializeComponent()
+    {
+        BuildLayout(this);
+        INameScope names = NameScope.GetNameScope(this)!;
+        CodeBox = names.Get<TextBox>(nameof(CodeBox));
+        PrimaryButton = names.Get<Border>(nameof(PrimaryButton));
+        BackButton = names.Get<Border>(nameof(BackButton));
+        ChoiceList = names.Get<ItemsControl>(nameof(ChoiceList));
+        ActivationStage = names.Get<Panel>(nameof(ActivationStage));
+        HardwareStage = names.Get<Panel>(nameof(HardwareStage));
+        ModelStage = names.Get<Panel>(nameof(ModelStage));
+        DownloadStage = names.Get<Panel>(nameof(DownloadStage));
+        DoneStage = names.Get<Panel>(nameof(DoneStage));
+    }
+
     /// <summary>
     /// Builds the whole setup screen in code: styles first, then the five stages, the buttons and
     /// the step indicators, and finally the named elements are published. Every stage is created up
     /// front and stays in the tree; which one shows is decided only by the bindings.
     /// </summary>
-    private static unsafe void BuildLayout(IServiceProvider serviceProvider, SetupPanel panel)
+    private static void BuildLayout(SetupPanel panel)
     {
         // Each named element is registered here as it is created. The scope is attached to the
         // panel and sealed only at the very end.
@@ -375,15 +396,15 @@ public partial class SetupPanel : UserControl
             PlaceholderText = "HELI-XXXX-XXXX-XXXX"
         };
         // This is the only two-way binding on the screen. Typing in the box writes straight back
-        // into CodeText; every other binding is read-only because no setter is passed.
-        codeBox.Bind(TextBox.TextProperty, PanelBinding(nameof(CodeText), p => p.CodeText, (p, v) => p.CodeText = v));
+        // into Code; every other binding is read-only because no setter is passed.
+        codeBox.Bind(TextBox.TextProperty, PanelBinding(nameof(SetupState.Code), p => p.Code, (p, v) => p.Code = v));
         nameScope.Register("CodeBox", codeBox);
 
         var message = new TextBlock { Classes = { "note" }, Margin = new Thickness(0, 10, 0, 0) };
-        // The message always uses note styling and only gains the red "alert" colour while IsError
+        // The message always uses note styling and only gains the red "alert" colour while ActivationFailed
         // is true.
-        message.BindClass("alert", PanelBinding(nameof(IsError), p => p.IsError), null);
-        message.Bind(TextBlock.TextProperty, PanelBinding(nameof(Message), p => p.Message));
+        message.BindClass("alert", PanelBinding(nameof(SetupState.ActivationFailed), p => p.ActivationFailed), null);
+        message.Bind(TextBlock.TextProperty, PanelBinding(nameof(SetupState.ActivationMessage), p => p.ActivationMessage));
 
         var activationStage = new StackPanel
         {
@@ -401,37 +422,37 @@ public partial class SetupPanel : UserControl
                 message
             }
         };
-        // Visibility follows the Show flag; the "shown" class for the fade-in is not set here.
-        activationStage.Bind(Visual.IsVisibleProperty, PanelBinding(nameof(Show), p => p.Show));
+        // Visibility follows the IsActivation flag; the "shown" class for the fade-in is not set here.
+        activationStage.Bind(Visual.IsVisibleProperty, PanelBinding(nameof(SetupState.IsActivation), p => p.IsActivation));
         nameScope.Register("ActivationStage", activationStage);
 
         // Hardware
         var hardwareRows = new StackPanel();
 
         var gpuInfo = AddInfoRow(hardwareRows, "Grafika");
-        gpuInfo.BindClass("warn", PanelBinding(nameof(GpuWarn), p => p.GpuWarn), null);
-        gpuInfo.Bind(TextBlock.TextProperty, PanelBinding(nameof(GpuText), p => p.GpuText));
+        gpuInfo.BindClass("warn", PanelBinding(nameof(SetupState.GpuWarn), p => p.GpuWarn), null);
+        gpuInfo.Bind(TextBlock.TextProperty, PanelBinding(nameof(SetupState.GpuText), p => p.GpuText));
         // The tooltip repeats the same text so a GPU name cut off in the narrow value column can
         // still be read in full.
-        gpuInfo.Bind(ToolTip.TipProperty, PanelBinding(nameof(GpuText), p => p.GpuText));
+        gpuInfo.Bind(ToolTip.TipProperty, PanelBinding(nameof(SetupState.GpuText), p => p.GpuText));
 
         var ramInfo = AddInfoRow(hardwareRows, "Paměť");
-        ramInfo.BindClass("warn", PanelBinding(nameof(RamWarn), p => p.RamWarn), null);
-        ramInfo.Bind(TextBlock.TextProperty, PanelBinding(nameof(RamText), p => p.RamText));
+        ramInfo.BindClass("warn", PanelBinding(nameof(SetupState.RamWarn), p => p.RamWarn), null);
+        ramInfo.Bind(TextBlock.TextProperty, PanelBinding(nameof(SetupState.RamText), p => p.RamText));
 
         var procInfo = AddInfoRow(hardwareRows, "Procesor");
-        procInfo.Bind(TextBlock.TextProperty, PanelBinding(nameof(ProcText), p => p.ProcText));
-        procInfo.Bind(ToolTip.TipProperty, PanelBinding(nameof(ProcText), p => p.ProcText));
+        procInfo.Bind(TextBlock.TextProperty, PanelBinding(nameof(SetupState.CpuText), p => p.CpuText));
+        procInfo.Bind(ToolTip.TipProperty, PanelBinding(nameof(SetupState.CpuText), p => p.CpuText));
 
         var diskInfo = AddInfoRow(hardwareRows, "Místo pro modely");
-        diskInfo.BindClass("warn", PanelBinding(nameof(DiskWarn), p => p.DiskWarn), null);
-        diskInfo.Bind(TextBlock.TextProperty, PanelBinding(nameof(DiskText), p => p.DiskText));
+        diskInfo.BindClass("warn", PanelBinding(nameof(SetupState.DiskWarn), p => p.DiskWarn), null);
+        diskInfo.Bind(TextBlock.TextProperty, PanelBinding(nameof(SetupState.DiskText), p => p.DiskText));
 
         var accelInfo = AddInfoRow(hardwareRows, "Akcelerátor");
-        accelInfo.Bind(TextBlock.TextProperty, PanelBinding(nameof(AccelText), p => p.AccelText));
+        accelInfo.Bind(TextBlock.TextProperty, PanelBinding(nameof(SetupState.AcceleratorText), p => p.AcceleratorText));
 
         var setupStatus = new TextBlock { Classes = { "note" }, Margin = new Thickness(0, 14, 0, 0) };
-        setupStatus.Bind(TextBlock.TextProperty, PanelBinding(nameof(SetupStatus), p => p.SetupStatus));
+        setupStatus.Bind(TextBlock.TextProperty, PanelBinding(nameof(SetupState.HardwareSummary), p => p.HardwareSummary));
 
         // The stage's scroll viewer uses a -16px margin with a +16px inner margin. This widens the
         // scroll area by 16px on each side while keeping the content aligned with the headline
@@ -470,7 +491,7 @@ public partial class SetupPanel : UserControl
         };
         // Each stage has its own visibility flag. Nothing here stops two flags being true at once,
         // and all stages share one overlapping Panel.
-        hardwareStage.Bind(Visual.IsVisibleProperty, PanelBinding(nameof(Hardware), p => p.Hardware));
+        hardwareStage.Bind(Visual.IsVisibleProperty, PanelBinding(nameof(SetupState.IsHardware), p => p.IsHardware));
         nameScope.Register("HardwareStage", hardwareStage);
 
         // Model choice
@@ -480,25 +501,20 @@ public partial class SetupPanel : UserControl
             Classes = { "note", "alert" },
             Margin = new Thickness(0, 14, 0, 0)
         };
-        catalogStatus.Bind(TextBlock.TextProperty, PanelBinding(nameof(CatalogStatus), p => p.CatalogStatus));
+        catalogStatus.Bind(TextBlock.TextProperty, PanelBinding(nameof(SetupState.CatalogMessage), p => p.CatalogMessage));
         // The catalog message always has the alert colour. Whether it is shown depends only on
-        // CatalogError, not on whether the text is empty.
-        catalogStatus.Bind(Visual.IsVisibleProperty, PanelBinding(nameof(CatalogError), p => p.CatalogError));
+        // HasCatalogMessage, not on whether the text is empty.
+        catalogStatus.Bind(Visual.IsVisibleProperty, PanelBinding(nameof(SetupState.HasCatalogMessage), p => p.HasCatalogMessage));
 
         var choiceList = new ItemsControl
         {
             Name = "ChoiceList",
             Margin = new Thickness(16, 10, 16, 8),
-            ItemTemplate = new DataTemplate
-            {
-                DataType = typeof(ModelChoice),
-                Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<Control>(
-                    (nint)(delegate*<IServiceProvider, object>)&XamlClosure_4.Build_1, serviceProvider)
-            }
+            ItemTemplate = new FuncDataTemplate<ModelChoice>((_, _) => panel.BuildChoiceCard())
         };
         // The item template is typed for ModelChoice. Choices should contain ModelChoice items for
         // the template to apply.
-        choiceList.Bind(ItemsControl.ItemsSourceProperty, PanelBinding(nameof(Choices), p => p.Choices));
+        choiceList.Bind(ItemsControl.ItemsSourceProperty, PanelBinding(nameof(SetupState.Choices), p => p.Choices));
         nameScope.Register("ChoiceList", choiceList);
 
         var modelStage = new Grid
@@ -528,34 +544,34 @@ public partial class SetupPanel : UserControl
         };
         // Row 3 is star-sized, so only the choice list scrolls. The headline, lead text and
         // catalog status stay fixed above it.
-        modelStage.Bind(Visual.IsVisibleProperty, PanelBinding(nameof(Models), p => p.Models));
+        modelStage.Bind(Visual.IsVisibleProperty, PanelBinding(nameof(SetupState.IsModel), p => p.IsModel));
         nameScope.Register("ModelStage", modelStage);
 
         // Download
         var downloadHeadline = new TextBlock { Classes = { "headline" } };
-        downloadHeadline.Bind(TextBlock.TextProperty, PanelBinding(nameof(Headline), p => p.Headline));
+        downloadHeadline.Bind(TextBlock.TextProperty, PanelBinding(nameof(SetupState.DownloadHeading), p => p.DownloadHeading));
 
         // Long status text is cut with an ellipsis so it never pushes the Auto-sized detail column
         // off the row.
         var status = new TextBlock { Classes = { "setting" }, TextTrimming = TextTrimming.CharacterEllipsis };
-        status.Bind(TextBlock.TextProperty, PanelBinding(nameof(Status), p => p.Status));
+        status.Bind(TextBlock.TextProperty, PanelBinding(nameof(SetupState.DownloadFile), p => p.DownloadFile));
 
         var detail = new TextBlock { [Grid.ColumnProperty] = 1, Classes = { "setting", "value" } };
-        detail.Bind(TextBlock.TextProperty, PanelBinding(nameof(Detail), p => p.Detail));
+        detail.Bind(TextBlock.TextProperty, PanelBinding(nameof(SetupState.DownloadPercent), p => p.DownloadPercent));
 
         // The range is 0 to 1, so Progress is a fraction. For example, 0.25 fills a quarter of the
         // bar, and values outside this range are clamped by the bar.
         var progress = new ProgressBar { Classes = { "gauge" }, Minimum = 0, Maximum = 1 };
-        progress.Bind(RangeBase.ValueProperty, PanelBinding(nameof(Progress), p => p.Progress));
+        progress.Bind(RangeBase.ValueProperty, PanelBinding(nameof(SetupState.DownloadProgress), p => p.DownloadProgress));
 
         var hint = new TextBlock { Classes = { "hint" }, Margin = new Thickness(0, 8, 0, 0) };
-        hint.Bind(TextBlock.TextProperty, PanelBinding(nameof(Hint), p => p.Hint));
+        hint.Bind(TextBlock.TextProperty, PanelBinding(nameof(SetupState.DownloadDetail), p => p.DownloadDetail));
 
         var downloadError = new TextBlock { Classes = { "note", "alert" }, Margin = new Thickness(0, 12, 0, 0) };
-        downloadError.Bind(TextBlock.TextProperty, PanelBinding(nameof(DownloadError), p => p.DownloadError));
+        downloadError.Bind(TextBlock.TextProperty, PanelBinding(nameof(SetupState.DownloadError), p => p.DownloadError));
         // Visibility comes from HasDownloadError rather than from the text, so the flag and
         // DownloadError must be kept consistent.
-        downloadError.Bind(Visual.IsVisibleProperty, PanelBinding(nameof(HasDownloadError), p => p.HasDownloadError));
+        downloadError.Bind(Visual.IsVisibleProperty, PanelBinding(nameof(SetupState.HasDownloadError), p => p.HasDownloadError));
 
         var downloadStage = new StackPanel
         {
@@ -593,13 +609,13 @@ public partial class SetupPanel : UserControl
                 downloadError
             }
         };
-        // This stage uses DownloadShown for its visibility.
-        downloadStage.Bind(Visual.IsVisibleProperty, PanelBinding(nameof(DownloadShown), p => p.DownloadShown));
+        // This stage uses IsDownload for its visibility.
+        downloadStage.Bind(Visual.IsVisibleProperty, PanelBinding(nameof(SetupState.IsDownload), p => p.IsDownload));
         nameScope.Register("DownloadStage", downloadStage);
 
         // Done
         var doneTitle = new TextBlock { Classes = { "lead" } };
-        doneTitle.Bind(TextBlock.TextProperty, PanelBinding(nameof(DoneTitle), p => p.DoneTitle));
+        doneTitle.Bind(TextBlock.TextProperty, PanelBinding(nameof(SetupState.DoneText), p => p.DoneText));
 
         var doneStage = new StackPanel
         {
@@ -611,7 +627,7 @@ public partial class SetupPanel : UserControl
                 doneTitle
             }
         };
-        doneStage.Bind(Visual.IsVisibleProperty, PanelBinding(nameof(DoneShown), p => p.DoneShown));
+        doneStage.Bind(Visual.IsVisibleProperty, PanelBinding(nameof(SetupState.IsDone), p => p.IsDone));
         nameScope.Register("DoneStage", doneStage);
 
         // Buttons
@@ -628,13 +644,13 @@ public partial class SetupPanel : UserControl
                 Foreground = new ImmutableSolidColorBrush(0xFF252525)
             }
         };
-        // The back button is hidden rather than disabled when CanBack is false, so the primary
+        // The back button is hidden rather than disabled when CanGoBack is false, so the primary
         // button re-centres itself in the row.
-        backButton.Bind(Visual.IsVisibleProperty, PanelBinding(nameof(CanBack), p => p.CanBack));
+        backButton.Bind(Visual.IsVisibleProperty, PanelBinding(nameof(SetupState.CanGoBack), p => p.CanGoBack));
         nameScope.Register("BackButton", backButton);
 
         var goText = new TextBlock();
-        goText.Bind(TextBlock.TextProperty, PanelBinding(nameof(GoText), p => p.GoText));
+        goText.Bind(TextBlock.TextProperty, PanelBinding(nameof(SetupState.PrimaryText), p => p.PrimaryText));
 
         var primaryButton = new Border
         {
@@ -642,8 +658,8 @@ public partial class SetupPanel : UserControl
             Classes = { "go", "tap" },
             Child = goText
         };
-        // The primary button stays visible but is disabled when CanGo is false.
-        primaryButton.Bind(InputElement.IsEnabledProperty, PanelBinding(nameof(CanGo), p => p.CanGo));
+        // The primary button stays visible but is disabled when PrimaryEnabled is false.
+        primaryButton.Bind(InputElement.IsEnabledProperty, PanelBinding(nameof(SetupState.PrimaryEnabled), p => p.PrimaryEnabled));
         nameScope.Register("PrimaryButton", primaryButton);
 
         var error = new TextBlock
@@ -652,10 +668,10 @@ public partial class SetupPanel : UserControl
             Classes = { "note" },
             Margin = new Thickness(0, 12, 0, 0)
         };
-        error.Bind(TextBlock.TextProperty, PanelBinding(nameof(Error), p => p.Error));
+        error.Bind(TextBlock.TextProperty, PanelBinding(nameof(SetupState.Status), p => p.Status));
         // A second binding is made on the same property because a converter is attached to it. The
         // text binding above must not get this converter.
-        var errorShown = PanelBinding(nameof(Error), p => p.Error);
+        var errorShown = PanelBinding(nameof(SetupState.Status), p => p.Status);
         // The error line takes space only when Error is non-empty. An empty string hides it just
         // like null.
         errorShown.Converter = StringConverters.IsNotNullOrEmpty;
@@ -665,23 +681,14 @@ public partial class SetupPanel : UserControl
         var steps = new ItemsControl
         {
             HorizontalAlignment = HorizontalAlignment.Center,
-            ItemsPanel = new ItemsPanelTemplate
-            {
-                Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<Control>(
-                    (nint)(delegate*<IServiceProvider, object>)&XamlClosure_4.Build_2, serviceProvider)
-            },
-            ItemTemplate = new DataTemplate
-            {
-                DataType = typeof(SetupStep),
-                Content = XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<Control>(
-                    (nint)(delegate*<IServiceProvider, object>)&XamlClosure_4.Build_3, serviceProvider)
-            }
+            ItemsPanel = StepsPanel,
+            ItemTemplate = StepTemplate
         };
         // The step template is typed for SetupStep.
-        steps.Bind(ItemsControl.ItemsSourceProperty, PanelBinding(nameof(Steps), p => p.Steps));
+        steps.Bind(ItemsControl.ItemsSourceProperty, PanelBinding(nameof(SetupState.Steps), p => p.Steps));
 
         var comment = new TextBlock { Classes = { "caption" }, HorizontalAlignment = HorizontalAlignment.Center };
-        comment.Bind(TextBlock.TextProperty, PanelBinding(nameof(Comment), p => p.Comment));
+        comment.Bind(TextBlock.TextProperty, PanelBinding(nameof(SetupState.StepText), p => p.StepText));
 
         // The outer border's brush and the logo brush are resolved when the screen is built, like
         // all Resource lookups. A missing key makes construction fail.
@@ -767,10 +774,10 @@ public partial class SetupPanel : UserControl
     /// <summary>
     /// Creates a compiled binding path over one property, using property-changed notification under
     /// the given name. That name must match the property whose change events are raised, or the
-    /// target never updates. The bound source must be a SetupPanel, otherwise the getter cast
-    /// throws InvalidCastException.
+    /// target never updates. The bound source must be the panel's SetupState, otherwise the getter
+    /// cast throws InvalidCastException.
     /// </summary>
-    private static CompiledBindingExtension PanelBinding<T>(string name, Func<SetupPanel, T> get, Action<SetupPanel, T>? set = null)
+    private static CompiledBindingExtension PanelBinding<T>(string name, Func<SetupState, T> get, Action<SetupState, T>? set = null)
     {
         Action<object, object?>? setter = null;
         // The binding is writable only when a setter is given. Without one, edits from the target
@@ -779,12 +786,12 @@ public partial class SetupPanel : UserControl
         {
             // For a value-type T, a null coming from the target would fail this cast when
             // unboxing.
-            setter = (source, value) => set((SetupPanel)source, (T)value!);
+            setter = (source, value) => set((SetupState)source, (T)value!);
         }
 
         // The declared type typeof(T) is what the binding converts values to before they reach the
         // setter.
-        var property = new ClrPropertyInfo(name, source => get((SetupPanel)source), setter, typeof(T));
+        var property = new ClrPropertyInfo(name, source => get((SetupState)source), setter, typeof(T));
         var path = new CompiledBindingPathBuilder()
             .Property(property, PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
             .Build();

@@ -5,7 +5,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
 using System;
 using Microsoft.Win32;
-using HeliBot;
 
 namespace BrateNex;
 
