@@ -17,7 +17,6 @@ using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using BrateNex.Property;
 using PRIDENEX;
 using PRIDENEX.Evdabex;
 
@@ -105,14 +104,14 @@ namespace BrateNex
 
 			var kind = device.Type switch
 			{
-				DeviceType.Discrete => "Dedikovaná grafika",
-				DeviceType.Integrated => "Integrovaná grafika",
-				DeviceType.Virtual => "Virtuální grafika",
-				DeviceType.Cpu => "Procesor",
+				DeviceType.DiscreteGPU => "Dedikovaná grafika",
+				DeviceType.IntegratedGPU => "Integrovaná grafika",
+				DeviceType.VirtualGPU => "Virtuální grafika",
+				DeviceType.CPU => "Procesor",
 				_ => "Akcelerátor"
 			};
 
-			var memory = (device.MemoryBytes / 1024.0 / 1024 / 1024).ToString("0.#", cs) + " GB" + (device.Type == DeviceType.Integrated ? " sdílené" : "");
+			var memory = (device.MemoryBytes / 1024.0 / 1024 / 1024).ToString("0.#", cs) + " GB" + (device.Type == DeviceType.IntegratedGPU ? " sdílené" : "");
 
 			var features = new List<string>();
 			if (capabilities.IntegerDotProduct) features.Add("dp4a");
@@ -510,6 +509,13 @@ namespace BrateNex
 				if (reload_pending && !busy) reload(); // Načtení čekalo na pojmenování
 			}
 		}
+
+		// The view's send, stop and menu buttons.
+		private void Send_Click(object? sender, RoutedEventArgs e) => send();
+
+		private void Stop_Click(object? sender, RoutedEventArgs e) => cancel?.Cancel();
+
+		private void MenuToggle_Click(object? sender, RoutedEventArgs e) => set_menu(!MenuPanel.Classes.Contains("open"));
 
 		private void set_busy(bool value)
 		{

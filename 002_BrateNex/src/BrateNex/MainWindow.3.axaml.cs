@@ -5,6 +5,7 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
+using Avalonia.Markup.Xaml.XamlIl.Runtime;
 
 namespace BrateNex;
 
@@ -23,6 +24,29 @@ public partial class MainWindow : Window
     private static ITemplate<Panel?> MessagePanelTemplate => new FuncTemplate<Panel?>(() => new StackPanel { Spacing = 14 });
 
     private IDataTemplate MessageTemplate => new FuncDataTemplate<object>((_, _) => BuildMessage());
+
+    /// <summary>
+    /// Joins the code-built templates to the view. The chat's turns and steps find theirs by type on
+    /// the message list, so the tool, writing, plan and answer cards inside a reply (Build_6) find them
+    /// there too. The closure builders read static resources through Avalonia's root provider, which
+    /// reaches the application's resources as a compiled view's provider does.
+    /// </summary>
+    private void join_templates()
+    {
+        IServiceProvider provider = XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null);
+        HistoryList.ItemsPanel = EntryPanelTemplate;
+        HistoryList.ItemTemplate = EntryTemplate;
+        ModelList.ItemTemplate = ModelTemplate;
+        Messages.ItemsPanel = MessagePanelTemplate;
+        Messages.DataTemplates.Add(new FuncDataTemplate<BotTurn>((_, _) => (Control)XamlClosure_2.Build_6(provider)));
+        Messages.DataTemplates.Add(new FuncDataTemplate<UserTurn>((turn, _) => MessageTemplate.Build(turn)));
+        Messages.DataTemplates.Add(new FuncDataTemplate<GemmaToolCall>((_, _) => BuildToolCard()));
+        Messages.DataTemplates.Add(new FuncDataTemplate<WritingStep>((_, _) => BuildToolRunningCard()));
+        Messages.DataTemplates.Add(new FuncDataTemplate<ChecklistStep>((_, _) => BuildPlanCard()));
+        Messages.DataTemplates.Add(new FuncDataTemplate<AnswerStep>((_, _) => MarkdownBlock()));
+        DataTemplates.Add(new FuncDataTemplate<McpServer>((_, _) => build_settings()));
+        DataTemplates.Add(new FuncDataTemplate<ServerItem>((item, _) => Server(item)));
+    }
 
     /// <summary>
     /// Falls back to the default family when the "Lora" resource is absent or not a FontFamily, so
@@ -88,7 +112,7 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(size, 1);
-        size.Bind(TextBlock.TextProperty, new Binding("Size"));
+        size.Bind(TextBlock.TextProperty, new Binding("Quantization"));
 
         var bolt = new Avalonia.Controls.Shapes.Path
         {
@@ -96,9 +120,9 @@ public partial class MainWindow : Window
             HorizontalAlignment = HorizontalAlignment.Left
         };
         Grid.SetColumn(bolt, 2);
-        // The bolt shape is shown only while IsAccelerated is true; the "bolt" style class has to
+        // The bolt shape is shown only while IsBoosted is true; the "bolt" style class has to
         // supply its geometry.
-        bolt.Bind(Visual.IsVisibleProperty, new Binding("IsAccelerated"));
+        bolt.Bind(Visual.IsVisibleProperty, new Binding("IsBoosted"));
         ToolTip.SetTip(bolt, "Poběží na akcelerátoru");
 
         var status = new TextBlock
@@ -110,8 +134,8 @@ public partial class MainWindow : Window
         Grid.SetColumn(status, 3);
         // The null converter argument is asserted away with null!, so the binding value must
         // already be a boolean for the "warn" class to toggle.
-        status.BindClass("warn", new Binding("IsWarning"), null!);
-        status.Bind(TextBlock.TextProperty, new Binding("Status"));
+        status.BindClass("warn", new Binding("IsTooLarge"), null!);
+        status.Bind(TextBlock.TextProperty, new Binding("Requirements"));
 
         var model = new Border
         {

@@ -10,8 +10,8 @@ namespace BrateNex
     {
         /// <summary>
         /// Builds one card for a single tool-server entry. Every binding is relative, so the card
-        /// shows nothing until its DataContext is set to an entry that exposes Online, Title,
-        /// Description, Enabled, Name, Address, User and Password.
+        /// shows nothing until its DataContext is set to an entry that exposes Connected, Title,
+        /// Status, Enabled, Name, Url, User and Password.
         /// </summary>
         private Border build_settings()
         {
@@ -24,10 +24,10 @@ namespace BrateNex
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 10, 0),
             };
-            // Toggles the "online" style class on the indicator from the bound Online value, so
+            // Toggles the "online" style class on the indicator from the bound Connected value, so
             // its look comes from the style sheet and not from code here; null! passes no anchor
             // to the binding.
-            status.BindClass("online", new Binding("Online"), null!);
+            status.BindClass("online", new Binding("Connected"), null!);
 
             // Column 2 sits between the star-sized title column and the switch, so a long title or
             // description gets trimmed instead of pushing the link and switch off the card.
@@ -62,7 +62,7 @@ namespace BrateNex
             {
                 [Grid.ColumnProperty] = 1,
                 Classes = { "field" },
-                [!TextBox.TextProperty] = new Binding("Address"),
+                [!TextBox.TextProperty] = new Binding("Url"),
                 PlaceholderText = "https://server/mcp",
             };
             address.AddHandler(LostFocusEvent, mcp_field_lost);
@@ -132,7 +132,7 @@ namespace BrateNex
                                         new TextBlock
                                         {
                                             Classes = { "hint" },
-                                            [!TextBlock.TextProperty] = new Binding("Description"),
+                                            [!TextBlock.TextProperty] = new Binding("Status"),
                                             VerticalAlignment = VerticalAlignment.Center,
                                             TextWrapping = TextWrapping.NoWrap,
                                             TextTrimming = TextTrimming.CharacterEllipsis,

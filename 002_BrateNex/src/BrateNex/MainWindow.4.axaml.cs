@@ -15,7 +15,6 @@ using Avalonia.Media.Immutable;
 using Avalonia.Platform.Storage;
 using Avalonia.Rendering.Composition;
 using Avalonia.Styling;
-using BrateNex.Export;
 
 namespace BrateNex;
 
@@ -39,10 +38,10 @@ public partial class MainWindow : Window
 
             StackPanel readingPanel = new StackPanel();
             panel.Children.Add(readingPanel);
-            readingPanel.Bind(Visual.IsVisibleProperty, new Binding("IsThinking"));
-            // The "reading" class follows IsThinking together with visibility, so styles that
+            readingPanel.Bind(Visual.IsVisibleProperty, new Binding("IsReading"));
+            // The "reading" class follows IsReading together with visibility, so styles that
             // target it apply only while the indicator is shown.
-            readingPanel.BindClass("reading", new Binding("IsThinking"), null);
+            readingPanel.BindClass("reading", new Binding("IsReading"), null);
             readingPanel.Orientation = Orientation.Horizontal;
             readingPanel.Spacing = 9;
             readingPanel.Margin = new Thickness(2.0, 4.0, 0.0, 4.0);
@@ -51,9 +50,9 @@ public partial class MainWindow : Window
             readingPanel.Children.Add(ring);
             ring.Width = 16;
             ring.Height = 16;
-            // ProgressPercent feeds the ring's value directly, so it has to use the same scale as
-            // the ring's range.
-            ring.Bind(ProgressRing.ValueProperty, new Binding("ProgressPercent"));
+            // ReadFraction feeds the ring's value directly, so the ring's range is 0 to 1 like it.
+            ring.Maximum = 1;
+            ring.Bind(ProgressRing.ValueProperty, new Binding("ReadFraction"));
             ring.VerticalAlignment = VerticalAlignment.Center;
 
             TextBlock text = new TextBlock();
@@ -70,12 +69,12 @@ public partial class MainWindow : Window
 
             TextBlock preview = new TextBlock();
             readingPanel.Children.Add(preview);
-            preview.Bind(TextBlock.TextProperty, new Binding("WritingPreview"));
+            preview.Bind(TextBlock.TextProperty, new Binding("ReadText"));
             preview.VerticalAlignment = VerticalAlignment.Center;
             preview.Margin = new Thickness(0.0, 4.0, 0.0, 0.0);
-            // Collapses the preview while WritingPreview is null or empty, so that an empty block
+            // Collapses the preview while ReadText is null or empty, so that an empty block
             // adds no extra spacing to the reading row.
-            preview.Bind(Visual.IsVisibleProperty, new Binding("WritingPreview")
+            preview.Bind(Visual.IsVisibleProperty, new Binding("ReadText")
             {
                 Converter = StringConverters.IsNotNullOrEmpty
             });
@@ -85,23 +84,20 @@ public partial class MainWindow : Window
 
             ItemsControl itemsControl = new ItemsControl();
             panel.Children.Add(itemsControl);
-            itemsControl.Bind(ItemsControl.ItemsSourceProperty, new Binding("ThoughtSteps"));
+            itemsControl.Bind(ItemsControl.ItemsSourceProperty, new Binding("Steps"));
             itemsControl.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)Build_7(provider));
-            // Each step type gets its own template, matched by the item's runtime type. An item
-            // whose type matches none of these falls back to the default item presentation.
+            // Each step type gets its own template, matched by the item's runtime type. The tool,
+            // writing, plan and answer cards are the window's own builders, found by type on the
+            // message list (join_templates).
             itemsControl.DataTemplates.Add(new FuncDataTemplate<ThoughtStep>((_, _) => (Control)Build_8(provider)));
-            itemsControl.DataTemplates.Add(new FuncDataTemplate<GemmaToolCall>((_, _) => (Control)Build_9(provider)));
-            itemsControl.DataTemplates.Add(new FuncDataTemplate<WritingStep>((_, _) => (Control)Build_10(provider)));
-            itemsControl.DataTemplates.Add(new FuncDataTemplate<ChecklistStep>((_, _) => (Control)Build_11(provider)));
-            itemsControl.DataTemplates.Add(new FuncDataTemplate<AnswerStep>((_, _) => (Control)Build_14(provider)));
 
             TextBlock summary = new TextBlock();
             panel.Children.Add(summary);
-            summary.Bind(TextBlock.TextProperty, new Binding("OtherSummary"));
+            summary.Bind(TextBlock.TextProperty, new Binding("Speed"));
             summary.Margin = new Thickness(4.0, 2.0, 0.0, 0.0);
-            // Hides the summary while OtherSummary is null or empty, so the panel's 6-unit spacing
+            // Hides the summary while Speed is null or empty, so the panel's 6-unit spacing
             // adds no gap below the step list.
-            summary.Bind(Visual.IsVisibleProperty, new Binding("OtherSummary")
+            summary.Bind(Visual.IsVisibleProperty, new Binding("Speed")
             {
                 Converter = StringConverters.IsNotNullOrEmpty
             });

@@ -6,7 +6,6 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using HeliBot;
 
 namespace BrateNex;
 
@@ -29,14 +28,14 @@ public partial class MainWindow : Window
         var grid = new Grid();
         card.Child = grid;
 
-        // ContextUsage is read as a fraction, so 0.25 fills a quarter of the bar.
+        // Progress is read as a fraction, so 0.25 fills a quarter of the bar.
         var context = new ProgressBar
         {
             Minimum = 0,
             Maximum = 1,
         };
         context.Classes.Add("context");
-        context.Bind(RangeBase.ValueProperty, new Binding("ContextUsage"));
+        context.Bind(RangeBase.ValueProperty, new Binding("Progress"));
         context.VerticalAlignment = VerticalAlignment.Bottom;
         // Negative margins stretch the bar past the grid into the card's padding, so it sits flush
         // with the bottom and sides.
@@ -75,7 +74,7 @@ public partial class MainWindow : Window
         row.Children.Add(label);
 
         var preview = new TextBlock();
-        preview.Bind(TextBlock.TextProperty, new Binding("ToolPreview"));
+        preview.Bind(TextBlock.TextProperty, new Binding("Text"));
         preview.VerticalAlignment = VerticalAlignment.Center;
         preview.Margin = new Thickness(0, 2, 0, 0);
         // The first installed family in this comma-separated list is used.
@@ -132,12 +131,12 @@ public partial class MainWindow : Window
         var count = new Border();
         Grid.SetColumn(count, 2);
         count.Classes.Add("count");
-        // Toggles the "finished" class while AllDone is true.
-        count.BindClass("finished", new Binding("AllDone"), null!);
+        // Toggles the "finished" class while IsFinished is true.
+        count.BindClass("finished", new Binding("IsFinished"), null!);
         header.Children.Add(count);
 
         var countText = new TextBlock();
-        countText.Bind(TextBlock.TextProperty, new Binding("CountText"));
+        countText.Bind(TextBlock.TextProperty, new Binding("Progress"));
         countText.VerticalAlignment = VerticalAlignment.Center;
         countText.FontFamily = PoppinsFont;
         countText.FontSize = 10.5;
@@ -147,7 +146,7 @@ public partial class MainWindow : Window
         progress.Classes.Add("plan");
         // The maximum follows the item count, so 3 done out of 4 items fills 75%.
         progress.Bind(RangeBase.MaximumProperty, new Binding("Items.Count"));
-        progress.Bind(RangeBase.ValueProperty, new Binding("DoneCount"));
+        progress.Bind(RangeBase.ValueProperty, new Binding("Done"));
         stack.Children.Add(progress);
 
         var items = new ItemsControl();
@@ -155,7 +154,7 @@ public partial class MainWindow : Window
         items.ItemsPanel = new FuncTemplate<Panel?>(BuildPlanItemsPanel);
         // Both template arguments are ignored. Each generated control takes its ChecklistItem as
         // DataContext from the ItemsControl.
-        items.ItemTemplate = new FuncDataTemplate<ChecklistItem>((_, _) => BuildPlanItem());
+        items.ItemTemplate = new FuncDataTemplate<ChecklistItem>((_, _) => StepRow());
         stack.Children.Add(items);
 
         return card;

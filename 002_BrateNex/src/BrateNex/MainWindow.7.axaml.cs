@@ -19,7 +19,7 @@ public partial class MainWindow : Window
 {
 
     /// <summary>
-    /// Bindings resolve against the row's DataContext, which needs done, current, text and body
+    /// Bindings resolve against the row's DataContext, which needs IsDone, IsCurrent, Text and Proof
     /// members.
     /// </summary>
     private Control StepRow()
@@ -32,8 +32,8 @@ public partial class MainWindow : Window
 
         var bullet = new Border { Classes = { "bullet" } };
         // These classes let styles target .bullet.done and .bullet.current.
-        bullet.BindClass("done", new Avalonia.Data.Binding { Path = "done" }, null);
-        bullet.BindClass("current", new Avalonia.Data.Binding { Path = "current" }, null);
+        bullet.BindClass("done", new Avalonia.Data.Binding { Path = "IsDone" }, null);
+        bullet.BindClass("current", new Avalonia.Data.Binding { Path = "IsCurrent" }, null);
 
         var bulletPanel = new Panel();
         var check = new Avalonia.Controls.Shapes.Path
@@ -45,7 +45,7 @@ public partial class MainWindow : Window
             StrokeJoin = PenLineJoin.Round,
             Width = 12, Height = 12,
         };
-        check.Bind(Visual.IsVisibleProperty, new Avalonia.Data.Binding { Path = "done" });
+        check.Bind(Visual.IsVisibleProperty, new Avalonia.Data.Binding { Path = "IsDone" });
 
         var dot = new Border
         {
@@ -55,7 +55,7 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
             Background = new SolidColorBrush(Color.FromRgb(167, 0, 34)),
         };
-        dot.Bind(Visual.IsVisibleProperty, new Avalonia.Data.Binding { Path = "current" });
+        dot.Bind(Visual.IsVisibleProperty, new Avalonia.Data.Binding { Path = "IsCurrent" });
 
         bulletPanel.Children.Add(check);
         // Check and dot share one Panel and overlap; each is visible only while its own flag is
@@ -78,8 +78,8 @@ public partial class MainWindow : Window
             FontSize = 12.5,
             TextWrapping = TextWrapping.Wrap,
         };
-        title.BindClass("done", new Avalonia.Data.Binding { Path = "done" }, null);
-        title.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding { Path = "text" });
+        title.BindClass("done", new Avalonia.Data.Binding { Path = "IsDone" }, null);
+        title.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding { Path = "Text" });
 
         var body = new TextBlock
         {
@@ -90,8 +90,8 @@ public partial class MainWindow : Window
             Foreground = new SolidColorBrush(Color.FromArgb(102, 37, 37, 37)),
         };
         // The note shows only once the step is done.
-        body.Bind(Visual.IsVisibleProperty, new Avalonia.Data.Binding { Path = "done" });
-        body.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding { Path = "body" });
+        body.Bind(Visual.IsVisibleProperty, new Avalonia.Data.Binding { Path = "IsDone" });
+        body.Bind(TextBlock.TextProperty, new Avalonia.Data.Binding { Path = "Proof" });
 
         stack.Children.Add(title);
         stack.Children.Add(body);
@@ -103,15 +103,15 @@ public partial class MainWindow : Window
     private Control MarkdownBlock()
     {
         var markdown = new MarkdownView();
-        // Hidden whenever "markdown" is null or empty, so an answer-less item adds no blank block.
-        markdown.Bind(Visual.IsVisibleProperty, new Avalonia.Data.Binding { Path = "markdown", Converter = StringConverters.IsNotNullOrEmpty });
+        // Hidden whenever "Shown" is null or empty, so an answer-less item adds no blank block.
+        markdown.Bind(Visual.IsVisibleProperty, new Avalonia.Data.Binding { Path = "Shown", Converter = StringConverters.IsNotNullOrEmpty });
         markdown.SetValue(MarkdownView.HeadingFontFamilyProperty, this.FindResource("Poppins"));
         // Set as inherited text properties on the view, so the text it renders takes Lora, size
         // 14.
         TextElement.SetFontFamily(markdown, (FontFamily)this.FindResource("Lora")!);
         TextElement.SetFontSize(markdown, 14);
         TextElement.SetForeground(markdown, new SolidColorBrush(Color.FromRgb(37, 37, 37)));
-        markdown.Bind(MarkdownView.TextProperty, new Avalonia.Data.Binding { Path = "markdown" });
+        markdown.Bind(MarkdownView.TextProperty, new Avalonia.Data.Binding { Path = "Shown" });
         return markdown;
     }
 

@@ -11,20 +11,19 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using HeliBot.Shared;
 
 namespace BrateNex;
 
 public partial class MainWindow
 {
     // ---------- factories ----------
-    Border Server(ServerProperties s)
+    Border Server(ServerItem s)
     {
         // Without a column index it sits in the Auto column 0.
         var status = new Border { Classes = { "status" }, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0) };
         // Bindings resolve against the inherited DataContext, not the parameter; the "online"
-        // class is set while "online" is true.
-        status.BindClass("online", new Binding("online"), null);
+        // class is set while "IsActive" is true.
+        status.BindClass("online", new Binding("IsActive"), null);
 
         var border = new Border
         {
@@ -39,18 +38,18 @@ public partial class MainWindow
                     ,
                     new StackPanel { [Grid.ColumnProperty] = 1, Spacing = 1, Children =
                     {
-                        new TextBlock { Classes = { "name" }, [!TextBlock.TextProperty] = new Binding("Smod.Name") }
+                        new TextBlock { Classes = { "name" }, [!TextBlock.TextProperty] = new Binding("Name") }
                         ,
-                        new TextBlock { Classes = { "hint" },   [!TextBlock.TextProperty] = new Binding("Hint") }
+                        new TextBlock { Classes = { "hint" },   [!TextBlock.TextProperty] = new Binding("Caption") }
                     } }
                     ,
-                    new TextBlock { [Grid.ColumnProperty] = 2, Classes = { "caption" }, [!TextBlock.TextProperty] = new Binding("Caption"), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) }
+                    new TextBlock { [Grid.ColumnProperty] = 2, Classes = { "caption" }, [!TextBlock.TextProperty] = new Binding("State"), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) }
                 }
             }
             ,
         };
-        // The same "online" value also marks the whole row "active".
-        border.BindClass("active", new Binding("online"), null);
+        // The same "IsActive" value also marks the whole row "active".
+        border.BindClass("active", new Binding("IsActive"), null);
         // Bubble lets presses on the name, hint or caption text reach the row's handler as well as
         // presses on the border itself; presses already marked handled by a child are not
         // delivered.

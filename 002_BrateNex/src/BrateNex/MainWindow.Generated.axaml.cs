@@ -17,7 +17,7 @@ namespace BrateNex
         {
             /// <summary>
             /// Builds the reasoning section for one reply; every binding resolves against the
-            /// inherited DataContext, which must expose IsExpanded, IsThinking and Text.
+            /// inherited DataContext, which must expose IsOpen, IsThinking and Text.
             /// </summary>
             public static object Build_8(IServiceProvider serviceProvider)
             {
@@ -29,9 +29,9 @@ namespace BrateNex
                 toggle.Classes.Add("think");
                 toggle.Classes.Add("tap");
                 // Two-way toggle state is the single source for expansion: the chevron's "open"
-                // class and the body's visibility bind to the same IsExpanded path, so they stay
+                // class and the body's visibility bind to the same IsOpen path, so they stay
                 // in step.
-                toggle.Bind(ToggleButton.IsCheckedProperty, new Binding("IsExpanded"));
+                toggle.Bind(ToggleButton.IsCheckedProperty, new Binding("IsOpen"));
 
                 var header = new StackPanel();
                 toggle.Content = header;
@@ -41,9 +41,9 @@ namespace BrateNex
                 var chevron = new PathIcon();
                 header.Children.Add(chevron);
                 chevron.Classes.Add("chev");
-                // Adds the "open" class while IsExpanded is true and removes it otherwise; styles
+                // Adds the "open" class while IsOpen is true and removes it otherwise; styles
                 // keyed on "chev.open" handle the turn.
-                chevron.BindClass("open", new Binding("IsExpanded"), null);
+                chevron.BindClass("open", new Binding("IsOpen"), null);
                 chevron.Width = 7;
                 chevron.Height = 7;
                 chevron.Foreground = new ImmutableSolidColorBrush(4289134626u);
@@ -72,7 +72,7 @@ namespace BrateNex
                 root.Children.Add(body);
                 // The body is hidden rather than removed when collapsed, so the markdown keeps its
                 // bound Text.
-                body.Bind(Visual.IsVisibleProperty, new Binding("IsExpanded"));
+                body.Bind(Visual.IsVisibleProperty, new Binding("IsOpen"));
                 body.Margin = new Thickness(3, 0, 0, 0);
                 body.Padding = new Thickness(10, 2, 0, 2);
                 body.BorderThickness = new Thickness(2, 0, 0, 0);

@@ -651,7 +651,7 @@ public partial class MainWindow : Window
         // failure keeps the current one.
         ActivationReply reply = await api.ActivateAsync(info.Code, Licensing.MachineId, Environment.MachineName);
 
-        if (reply.Status == ActivationStatus.Ok && reply.Token is { } refreshed)
+        if (reply.Status == ActivationStatus.Granted && reply.Token is { } refreshed)
         {
             Licensing.Accept(refreshed);
         }
@@ -723,7 +723,6 @@ public partial class MainWindow : Window
         DispatcherTimer creep = new() { Interval = TimeSpan.FromMilliseconds(100) };
         creep.Tick += (_, _) =>
         {
-            real = load_real(Session.Card.IsPresent);
             shown = Math.Min(real, Math.Min(1.0, shown + 0.02));
             Session.LoadProgress = shown;
         };
@@ -774,7 +773,7 @@ public partial class MainWindow : Window
                 try
                 {
                 gemma = await Gemma.LoadAsync(on_card ? model.Card!.Path : model.Path, options,
-                    p => Dispatcher.UIThread.Post(() => real = load_real(Session.Card.IsPresent)),
+                    p => Dispatcher.UIThread.Post(() => real = p),
                     stop.Token);
                 }
                 catch (Exception error) when (on_card && error is not OperationCanceledException)
@@ -783,7 +782,7 @@ public partial class MainWindow : Window
                     card_failure = LoadErrors.Describe(error, "");
                     real = shown = 0;
                     gemma = await Gemma.LoadAsync(model.Path, options,
-                    p => Dispatcher.UIThread.Post(() => real = load_real(Session.Card.IsPresent)),
+                    p => Dispatcher.UIThread.Post(() => real = p),
                     stop.Token);
                 }
             }
@@ -796,7 +795,7 @@ public partial class MainWindow : Window
                 ? remote.Quantization
                 : gemma.Card != null
                     ? (model.Card ?? model).Quantization
-                    : $"{model.Quantization} · KV{(Session.PreciseMemory ? agent_tool_rounds : 16)}".TrimStart(' ', '·');
+                    : $"{model.Quantization} · KV{(Session.PreciseMemory ? 32 : 16)}".TrimStart(' ', '·');
 
             Session.IsConnected = true;
             Session.ContextLength = gemma.ContextLength;

@@ -22,7 +22,7 @@ public partial class MainWindow : Window
     [DllImport("dwmapi.dll")]
     static extern int DwmSetWindowAttribute(nint window, int attribute, ref int value, int size);
 
-    readonly HeliBotApi api;
+    readonly HeliBotApi api = new(api_endpoint);
 
     public static string Endpoint => api_endpoint;
 
@@ -38,24 +38,27 @@ public partial class MainWindow : Window
     bool card_blocked, ejecting, ejected;
     RKPresence shown;
     readonly RKWatch watch;
-    readonly DispatcherTimer pulse;
-    readonly DispatcherTimer updates;
+    // The card and server figures are measured every second; updates are looked for every six hours.
+    readonly DispatcherTimer pulse = new() { Interval = TimeSpan.FromSeconds(1) };
+    readonly DispatcherTimer updates = new() { Interval = TimeSpan.FromHours(6) };
     LoadError card_failure;
     IDisposable notice;
     const string server_backend = "server";
     string local_model, server_pick;
     bool server_seen;
     int server_round, server_tick;
-    List<(GemmaTool tool, Func<Session, bool> on)> builtin_tools;
+    List<(GemmaTool tool, Func<Session, bool> enabled)> builtin_tools;
     const double glide_step = 0.16;
     double content_extent;
-    readonly DispatcherTimer glide;
-    CancellationTokenSource warm_cancel;
-    Task warming;
+    // One glide step a frame.
+    readonly DispatcherTimer glide = new() { Interval = TimeSpan.FromMilliseconds(16) };
+    CancellationTokenSource warm_cancel = new();
+    Task warming = Task.CompletedTask;
 
     public MainWindow()
     {
         InitializeComponent();
+        join_templates();
         DataContext = Session;
         show(Chat);
         Session.History.CollectionChanged += (_, __) => NoHistory.IsVisible = Session.History.Count == 0;
