@@ -59,9 +59,8 @@ public static partial class Vault
         reader.ReadBytes(sealed_magic.Length);
         var nonce = reader.ReadBytes(nonce_size);
         var tag = reader.ReadBytes(tag_size);
-        // On short input this count is negative, which BinaryReader.ReadBytes rejects with an
-        // exception.
-        var cipher = reader.ReadBytes(data.Length - sealed_magic.Length - nonce_size - tag_size);
+        // Short input leaves nothing for the cipher and a short tag, which the check below refuses.
+        var cipher = reader.ReadBytes(Math.Max(0, data.Length - sealed_magic.Length - nonce_size - tag_size));
         if (tag.Length != tag_size)
             throw new CryptographicException("The sealed data is truncated");
         var plain = new byte[cipher.Length];
@@ -228,4 +227,18 @@ public static partial class Vault
     private static extern IntPtr LocalFree(IntPtr memory);
 
     static string key_path => Path.Combine(Storage.Folder, "vault.key");
+
+    // The key is made once per user, at the first seal, and kept hidden beside the data it
+    // protects. A key that can no longer be revealed is not replaced: that would leave every
+    // sealed file unreadable for good.
+    static byte[] load()
+    {
+        if (File.Exists(key_path))
+            return reveal(File.ReadAllBytes(key_path)) is { Length: key_size } stored ? stored
+                : throw new CryptographicException("The vault key cannot be read");
+        var fresh = RandomNumberGenerator.GetBytes(key_size);
+        Directory.CreateDirectory(Storage.Folder);
+        File.WriteAllBytes(key_path, hide(fresh));
+        return fresh;
+    }
 }
