@@ -161,8 +161,8 @@ public static class Converter
 
     /// <summary>
     /// The weights the engine reads, under the short names <see cref="Gemma.HuggingFaceName"/> maps. Shared layers
-    /// read an earlier layer's keys and values, and a full layer with k_eq_v reads its keys as values, so those
-    /// are taken only when the checkpoint has them.
+    /// read an earlier layer's keys and values, a full layer with k_eq_v reads its keys as values, and a layer
+    /// without a scalar scales by 1, so those are taken only when the checkpoint has them.
     /// </summary>
     static IEnumerable<(string Name, bool Required)> weights(GemmaConfig config)
     {
@@ -188,7 +188,7 @@ public static class Converter
             if (ple)
                 foreach (var name in new[] { "ple.gate", "ple.projection", "ple_norm" })
                     yield return (at + name + ".weight", true);
-            yield return (at + "scalar.weight", true);
+            yield return (at + "scalar.weight", false);
         }
     }
 
