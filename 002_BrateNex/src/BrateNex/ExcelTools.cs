@@ -412,8 +412,9 @@ namespace BrateNex
             Excel.Application? application = null;
             try
             {
-                Type excel_type = Marshal.GetTypeFromCLSID(new Guid("00024500-0000-0000-C000-000000000046"))!;
-                application = (Excel.Application)Activator.CreateInstance(excel_type)!;
+                // Excel's application class (CLSID 00024500-0000-0000-C000-000000000046) is created over COM on
+                // Windows; elsewhere the Office stand-in makes it.
+                application = new Excel.Application();
                 // When the instance has no workbooks it is taken to be one started just for this
                 // call, so only then are its prompts turned off; a user's running Excel keeps its
                 // settings.

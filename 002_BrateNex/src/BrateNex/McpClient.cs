@@ -28,7 +28,7 @@ public sealed class McpClient(Uri endpoint,string user,string password) : IDispo
     public string Name{get;private set;}="";
     public string Instructions{get;private set;}="";
 
-    public static async Task<McpClient> ConnectAsync(string url,string user,string password,CancellationToken cancel)
+    public static async Task<McpClient> ConnectAsync(string url,string user,string password,CancellationToken cancel=default)
     {
         // Only absolute http and https addresses are accepted.
         if(!Uri.TryCreate(url.Trim(),UriKind.Absolute,out Uri? endpoint)||(endpoint.Scheme!="http"&&endpoint.Scheme!="https")) throw new InvalidOperationException("Neplatná adresa serveru");
@@ -49,7 +49,7 @@ public sealed class McpClient(Uri endpoint,string user,string password) : IDispo
         }
     }
 
-    public async Task<List<McpTool>> ListToolsAsync(CancellationToken cancel)
+    public async Task<List<McpTool>> ListToolsAsync(CancellationToken cancel=default)
     {
         List<McpTool> tools=new();
         string? cursor=null;

@@ -39,6 +39,15 @@ public static class OfficeApps
     /// </summary>
     public static object? Running(string program)
     {
+#if OFFICE_STANDIN
+        // Without COM the Office stand-in plays the applications: its visible instance is the one the user has open.
+        return program switch
+        {
+            "Excel.Application" => Microsoft.Office.Interop.Excel.Application.Running,
+            "Word.Application" => Microsoft.Office.Interop.Word.Application.Running,
+            _ => null
+        };
+#else
         Guid id;
         if (clsid(program) is { } guid) id = guid;
         else
@@ -55,6 +64,7 @@ public static class OfficeApps
         {
             return null;
         }
+#endif
     }
 
     // A trimmed build would remove the running object table interfaces, nothing reads
@@ -66,6 +76,16 @@ public static class OfficeApps
     [UnconditionalSuppressMessage("Trimming", "IL2050", Justification = trim_reason)]
     public static object? Opened(string path)
     {
+#if OFFICE_STANDIN
+        // The stand-in's running object table: the workbooks and documents its visible instances hold.
+        if (Microsoft.Office.Interop.Excel.Application.Running is { } excel)
+            for (var index = 1; index <= excel.Workbooks.Count; index++)
+                if (SamePath(excel.Workbooks[index].FullName, path)) return excel.Workbooks[index];
+        if (Microsoft.Office.Interop.Word.Application.Running is { } word)
+            for (var index = 1; index <= word.Documents.Count; index++)
+                if (SamePath(word.Documents[index].FullName, path)) return word.Documents[index];
+        return null;
+#else
         if (!OperatingSystem.IsWindows()) return null;
         try
         {
@@ -98,6 +118,7 @@ public static class OfficeApps
         }
 
         return null;
+#endif
     }
 
     /// <summary>
@@ -200,6 +221,10 @@ public static class OfficeApps
     // A 32 bit Office install registers its CLSID under WOW6432Node only.
     private static bool installed(string program)
     {
+#if OFFICE_STANDIN
+        // The Office stand-in is part of the build, so each application is there.
+        return true;
+#else
         // A ProgID without a CLSID cannot be installed, so the registry views are not searched.
         if (!OperatingSystem.IsWindows() || clsid(program) is not { } guid) return false;
         try
@@ -217,5 +242,6 @@ public static class OfficeApps
         {
             return false;
         }
+#endif
     }
 }

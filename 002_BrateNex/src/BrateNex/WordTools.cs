@@ -275,9 +275,10 @@ public static partial class WordTools
         Application? application = null;
         try
         {
-            // The GUID is Word's registered application class; CreateInstance may attach to a Word
-            // that is already running, so documents the user has open can be in this instance.
-            application = (Application)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("000209FF-0000-0000-C000-000000000046"))!)!;
+            // Word's registered application class (CLSID 000209FF-0000-0000-C000-000000000046) is created over COM
+            // on Windows, the Office stand-in's elsewhere; COM may attach to a Word that is already running, so
+            // documents the user has open can be in this instance.
+            application = new Application();
             // Alerts are only silenced when Word had no documents, so a Word the user is working
             // in keeps its own alert setting.
             if (application.Documents.Count == 0) application.DisplayAlerts = WdAlertLevel.wdAlertsNone;
