@@ -245,6 +245,51 @@ public static partial class WordTools
 
     private static Application? running() => OfficeApps.Running("Word.Application") as Application;
 
+    private static string list()
+    {
+        var application = running();
+        if (application == null || application.Documents.Count == 0) return "Word is not running or has no document open.";
+
+        var active = application.ActiveDocument;
+        var result = new System.Text.StringBuilder("Documents open in Word:");
+        for (var index = 1; index <= application.Documents.Count; index++)
+        {
+            var document = application.Documents[index];
+            // A document never saved to a file has an empty Path.
+            var saved = document.Path.Length > 0;
+            result.AppendLine().Append($"- {document.Name}").Append(saved ? $" ({document.FullName}{(document.Saved ? "" : ", unsaved changes")})" : " (new document, not saved to a file yet)");
+            if (document.FullName != active.FullName) continue;
+            result.Append(", the active window");
+            // An insertion point selects nothing, only a stretch of text is shown.
+            var selection = application.Selection;
+            var selected = selection != null && selection.End > selection.Start ? clean(selection.Text ?? "") : "";
+            if (selected.Length > 0) result.Append($", selected text: {(selected.Length > 500 ? selected[..500] + "…" : selected)}");
+        }
+        return result.AppendLine().Append("Pass the document name as path to read_word, write_word or replace_in_word.").ToString();
+    }
+
+    /// <summary>A document the user has open in Word, or null. The name active means the active one.</summary>
+    private static Document? open_document(string name)
+    {
+        if (name.Length == 0) return null;
+        var application = running();
+        if (application == null || application.Documents.Count == 0) return null;
+        if (name.Equals("active", StringComparison.OrdinalIgnoreCase)) return application.ActiveDocument;
+
+        var absolute = FileTools.Resolve(name);
+        for (var index = 1; index <= application.Documents.Count; index++)
+        {
+            var document = application.Documents[index];
+            // A document matches by its name, its name without the extension or its resolved full path, so
+            // "Dokument1", "contract" and "documents/contract.docx" can all find it.
+            if (string.Equals(document.Name, name, StringComparison.OrdinalIgnoreCase) ||
+                string.Equals(Path.GetFileNameWithoutExtension(document.Name), name, StringComparison.OrdinalIgnoreCase) ||
+                OfficeApps.SamePath(document.FullName, absolute))
+                return document;
+        }
+        return null;
+    }
+
     /// <summary>The document at this path if it is open right now.</summary>
     private static Document? live_document(string path) => OfficeApps.Opened(path) as Document;
 
