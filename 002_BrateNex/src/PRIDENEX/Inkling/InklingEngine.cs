@@ -295,14 +295,14 @@ public sealed partial class InklingEngine : IDisposable
         // Rows are spread over y and z, at most 1024 in y, so a large matrix stays within dispatch
         // limits.
         var per = Min(rows, 1024);
-        if (source.DType != DType.BF16 || columns % 16 != 0)
+        if (source.DType != DType.BFloat16 || columns % 16 != 0)
         {
             throw new PRIDENEXException($"Inkling engine: a {source.DType} matrix with {columns} columns cannot be packed to INT8");
         }
 
         // Each packed row holds the int8 codes followed by 16 extra bytes, whose first four store
         // the float scale. For example, 4096 columns give rows of 4112 bytes.
-        var target = Tensor.Empty([rows, columns + 16], DType.INT8, context);
+        var target = Tensor.Empty([rows, columns + 16], DType.Int8, context);
         var kernel = Compile("inkling|squeeze", "inkling_squeeze", () => $$"""
             layout(local_size_x = {{wide}}) in;
             layout(push_constant) uniform Args { Uints source; Uints target; uint rows; uint columns; uint span; } p;
@@ -375,8 +375,8 @@ public sealed partial class InklingEngine : IDisposable
 
         // INT8 matrices carry one scale word after each row, which changes the row stride, so
         // fused parts must all be INT8 or all BF16.
-        var compact = list[0].Weight.DType == DType.INT8;
-        if (list.Any(part => (part.Weight.DType == DType.INT8) != compact))
+        var compact = list[0].Weight.DType == DType.Int8;
+        if (list.Any(part => (part.Weight.DType == DType.Int8) != compact))
         {
             throw new PRIDENEXException("Inkling engine: fused matrices must share their format");
         }
@@ -1073,7 +1073,7 @@ public sealed partial class InklingEngine : IDisposable
         var width = Config.HiddenSize;
         Span<byte> bytes = stackalloc byte[width * DTypes.Size(table.DType)];
         table.ReadRows([token], bytes);
-        if (table.DType == DType.BF16)
+        if (table.DType == DType.BFloat16)
         {
             var numbers = MemoryMarshal.Cast<byte, ushort>(bytes);
             for (var i = 0; i < width; i++)
@@ -1081,7 +1081,7 @@ public sealed partial class InklingEngine : IDisposable
                 target[i] = Int32BitsToSingle(numbers[i] << 16);
             }
         }
-        else if (table.DType == DType.F32)
+        else if (table.DType == DType.Float32)
         {
             MemoryMarshal.Cast<byte, float>(bytes).CopyTo(target);
         }
@@ -1230,7 +1230,7 @@ public sealed partial class InklingEngine : IDisposable
         // per head for each of the eight rows. Each full cache is also reallocated whole, which is
         // why target times kv times 8 is counted again below.
         var per_step = (long)config.Slots * kv * 8 + 8L * config.Heads * 4;
-        var room = context.MemoryLimit - context.UsedBytes - grow_reserve;
+        var room = (long)context.MemoryLimit - (long)context.UsedBytes - grow_reserve;
         var target = Math.Max(length, max_context * 2L);
         // Halves the overshoot toward the current size until the growth fits the room left below
         // the reserve, and never goes below the requested length.
@@ -1260,7 +1260,7 @@ public sealed partial class InklingEngine : IDisposable
         // Copies only the first Position rows, because those are the only cached keys and values.
         Tensor Widen(Tensor cache)
         {
-            var grown = Tensor.Empty([(int)target, kv], DType.F32, context);
+            var grown = Tensor.Empty([(int)target, kv], DType.Float32, context);
             if (Position > 0)
             {
                 cache.Narrow(0, 0, Position).CopyTo(grown.Narrow(0, 0, Position));
@@ -1285,8 +1285,8 @@ public sealed partial class InklingEngine : IDisposable
         partial.Dispose();
         // Scores and partial sums are sized by the context and split count, so they are
         // reallocated for the new length. The zeros they held are not carried over.
-        scores = Own(Tensor.Zeros([MaxRows * config.Heads, (int)target], DType.F32, context));
-        partial = Own(Tensor.Zeros([MaxRows * config.Heads * Splits((int)target), config.HeadDim], DType.F32, context));
+        scores = Own(Tensor.Zeros([MaxRows * config.Heads, (int)target], DType.Float32, context));
+        partial = Own(Tensor.Zeros([MaxRows * config.Heads * Splits((int)target), config.HeadDim], DType.Float32, context));
         Console.WriteLine($"Inkling engine: context grown from {max_context} to {target} tokens, {context.UsedBytes / 1048576.0:F0} MB used");
         // max_context changes only after every allocation has succeeded; kernels read the limit
         // when the plans are rebuilt.
