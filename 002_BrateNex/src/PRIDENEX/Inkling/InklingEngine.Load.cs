@@ -31,10 +31,11 @@ public sealed partial class InklingEngine
         max_context = options.MaxContext;
 
         // A matrix is read by Project as BF16 words or, packed by Squeeze, as INT8 rows with their scale.
-        Tensor Matrix(string name)
+        // The gates stay BF16, because Blend takes their rank from the shape, which packing widens.
+        Tensor Matrix(string name, bool packable = true)
         {
             var loaded = file.Load(root + name, context);
-            if (options.Weights != InklingWeights.INT8)
+            if (options.Weights != InklingWeights.INT8 || !packable)
             {
                 return Own(loaded);
             }
@@ -194,7 +195,7 @@ public sealed partial class InklingEngine
                 RouterBias = Vector(at + "router_bias"),
                 // Three gates blend the message into the query, key and value inputs, the fourth into
                 // the MLP input.
-                Gates = loop ? [.. Enumerable.Range(0, 4).Select(k => new Gate(Matrix($"{at}gates.{k}.down"), Matrix($"{at}gates.{k}.forget"), Matrix($"{at}gates.{k}.gain")))] : null,
+                Gates = loop ? [.. Enumerable.Range(0, 4).Select(k => new Gate(Matrix($"{at}gates.{k}.down", false), Matrix($"{at}gates.{k}.forget", false), Matrix($"{at}gates.{k}.gain", false)))] : null,
                 // Up holds the gate and up rows of each expert interleaved, which the paired kernel reads two at a time.
                 Up = Experts($"{root}{at}up", config.ExpertSize * 2, width),
                 Down = Experts($"{root}{at}down", width, config.ExpertSize),
