@@ -132,8 +132,7 @@ public sealed partial class InklingEngine
 
         // The dense weights still to load are counted as the file holds them; the reserve keeps room
         // for context growth and the driver, and the expert slots take what is left.
-        string[] pages = [.. Enumerable.Range(0, config.Layers).SelectMany(l => (string[])[$"{root}layers.{l}.up", $"{root}layers.{l}.down"]).SelectMany(name => (string[])[name + ".codes", name + ".scales"])];
-        var paged = pages.Sum(name => file[name].Bytes);
+        var paged = file.Names.Where(name => name.EndsWith(".codes") || name.EndsWith(".scales")).Sum(name => file[name].Bytes);
         var dense = file.Names.Sum(name => file[name].Bytes) - paged - file[table.Name + ".weight"].Bytes;
         var free = (long)context.MemoryLimit - (long)context.UsedBytes - dense - resident_reserve;
         var slots = options.ExpertSlots > 0 ? options.ExpertSlots : free / Max(paged / config.Experts, 1);
@@ -143,8 +142,9 @@ public sealed partial class InklingEngine
         Rows = Resident ? MaxRows : Min(MaxRows, 1 << BitOperations.Log2((uint)(ExpertSlots / config.ExpertsPerToken)));
 
         // Packed pages hold FP4 nibbles, the others FP8 bytes; the page size tells which.
-        Pack Experts(string name, int rows, int columns)
+        Pack Experts(string at, int rows, int columns)
         {
+            var name = root + at;
             var code_bytes = file[name + ".codes"].Bytes / config.Experts;
             var scale_bytes = file[name + ".scales"].Bytes / config.Experts;
             return new Pack
@@ -153,7 +153,7 @@ public sealed partial class InklingEngine
                 Rows = rows,
                 Columns = columns,
                 Packed = code_bytes * 2 == (long)rows * columns,
-                Factors = Vector(name[root.Length..] + ".factors"),
+                Factors = Vector(at + ".factors"),
                 Codes = Own(Resident ? file.Load(name + ".codes", context) : Tensor.Empty([ExpertSlots, (int)code_bytes], DType.UInt8, context)),
                 Scales = Own(Resident ? file.Load(name + ".scales", context) : Tensor.Empty([ExpertSlots, (int)scale_bytes], DType.UInt8, context)),
             };
@@ -197,8 +197,8 @@ public sealed partial class InklingEngine
                 // the MLP input.
                 Gates = loop ? [.. Enumerable.Range(0, 4).Select(k => new Gate(Matrix($"{at}gates.{k}.down", false), Matrix($"{at}gates.{k}.forget", false), Matrix($"{at}gates.{k}.gain", false)))] : null,
                 // Up holds the gate and up rows of each expert interleaved, which the paired kernel reads two at a time.
-                Up = Experts($"{root}{at}up", config.ExpertSize * 2, width),
-                Down = Experts($"{root}{at}down", width, config.ExpertSize),
+                Up = Experts(at + "up", config.ExpertSize * 2, width),
+                Down = Experts(at + "down", width, config.ExpertSize),
                 Owners = Enumerable.Repeat(-1, ExpertSlots).ToArray(),
                 Stamps = new long[ExpertSlots],
             });
