@@ -1,0 +1,483 @@
+using System.Runtime.InteropServices;
+using static System.Math;
+
+namespace PRIDENEX.Gemma;
+
+/// <summary>The GLSL kernels of the engine and the calls that record them into a plan.</summary>
+public sealed partial class GemmaEngine
+{
+    private const int tile = 64;
+    private const int wide = 256;
+    private const int accumulators = 16;
+    private const int max_sources = 8;
+
+    private const string reduce = """
+        shared float reduction[64];
+
+        float block_sum(float value)
+        {
+            value = subgroupAdd(value);
+            barrier();
+            if (gl_SubgroupInvocationID == 0u) reduction[gl_SubgroupID] = value;
+            barrier();
+            float total = 0.0;
+            for (uint i = 0u; i < gl_NumSubgroups; i++) total += reduction[i];
+            return total;
+        }
+
+        float block_max(float value)
+        {
+            value = subgroupMax(value);
+            barrier();
+            if (gl_SubgroupInvocationID == 0u) reduction[gl_SubgroupID] = value;
+            barrier();
+            float peak = reduction[0];
+            for (uint i = 1u; i < gl_NumSubgroups; i++) peak = max(peak, reduction[i]);
+            return peak;
+        }
+
+        """;
+
+    private static int Groups(int count, int size = 64) => (count + size - 1) / size;
+    private static int Splits(int limit) => Clamp(limit / 128, 1, 32);
+
+    private static string PartialSum(int index) => index == 0 ? "0u" : string.Join(" + ", Enumerable.Range(0, index).Select(i => $"p.n{i}"));
+
+    private Kernel Compile(string key, string name, Func<string> source) => context.Kernel(key, name, source, (uint)subgroup);
+
+    private void Launch(Kernel kernel, int x, int y, int z, params ReadOnlySpan<KernelArg> args) => building.Launch(kernel, (uint)x, (uint)y, (uint)z, args);
+
+    /// <summary>The row position of a kernel: race rows are beams at one position, other rows follow each other.</summary>
+    private string Here => racing ? "uint(p.control.v[0])" : "uint(p.control.v[0]) + m";
+
+    /// <summary>Bfloat16 rows to int8 rows of columns + 16 bytes, the first four of the extra bytes holding the row's scale.</summary>
+    private Tensor Squeeze(Tensor source)
+    {
+        var rows = source.Shape[0];
+        var columns = source.Shape[1];
+        var per = Min(rows, 1024);
+        if (source.DType != DType.BFloat16 || columns % 16 != 0)
+        {
+            throw new PRIDENEXException($"Gemma engine: a {source.DType} matrix with {columns} columns cannot be packed to INT8");
+        }
+
+        var target = Tensor.Empty([rows, columns + 16], DType.Int8, context);
+        var kernel = Compile("gemma|squeeze", "gemma_squeeze", () => $$"""
+            layout(local_size_x = {{wide}}) in;
+            layout(push_constant) uniform Args { Uints source; Uints target; uint rows; uint columns; uint span; } p;
+            {{reduce}}
+            void main()
+            {
+                uint row = gl_WorkGroupID.z * p.span + gl_WorkGroupID.y, pairs = p.columns / 2u, words = p.columns / 4u;
+                bool live = row < p.rows;
+                float peak = 0.0;
+                if (live)
+                    for (uint i = gl_LocalInvocationID.x; i < pairs; i += {{wide}}u)
+                    {
+                        uint pair = p.source.v[row * pairs + i];
+                        peak = max(peak, max(abs(uintBitsToFloat(pair << 16)), abs(uintBitsToFloat(pair & 0xffff0000u))));
+                    }
+                peak = block_max(peak);
+                float scale = peak > 0.0 ? peak / 127.0 : 1.0;
+                if (live)
+                {
+                    for (uint i = gl_LocalInvocationID.x; i < words; i += {{wide}}u)
+                    {
+                        uint low = p.source.v[row * pairs + i * 2u], high = p.source.v[row * pairs + i * 2u + 1u];
+                        ivec4 q = ivec4(clamp(round(uintBitsToFloat(uvec4(low << 16, low & 0xffff0000u, high << 16, high & 0xffff0000u)) / scale), -127.0, 127.0));
+                        p.target.v[row * (words + 4u) + i] = uint(q.x & 255) | (uint(q.y & 255) << 8) | (uint(q.z & 255) << 16) | (uint(q.w & 255) << 24);
+                    }
+                    if (gl_LocalInvocationID.x == 0u) p.target.v[row * (words + 4u) + words] = floatBitsToUint(scale);
+                }
+            }
+            """);
+        kernel.Launch(1, (uint)per, (uint)((rows + per - 1) / per), KernelArg.Read(source), target, (KernelArg)rows, (KernelArg)columns, (KernelArg)per);
+        return target;
+    }
+
+    /// <summary>Up to four matrices over the same input rows in one launch; each subgroup sums whole output rows.</summary>
+    private void Project(int rows, int columns, float cap, params ReadOnlySpan<Part> parts)
+    {
+        var list = parts.ToArray();
+        var count = list.Length;
+        var summed = list.Sum(part => part.Rows);
+        // Larger fused outputs give each subgroup more rows, but only when every part divides
+        // evenly; otherwise a row group would straddle two parts.
+        var per = summed >= 8192 ? 4 : summed >= 2048 ? 2 : 1;
+        if (list.Any(part => part.Rows % per != 0))
+        {
+            per = 1;
+        }
+
+        // Tokens are accumulated in chunks so the accumulators stay within 16 per lane.
+        var chunk = Min(rows, accumulators / per);
+        while (rows % chunk != 0)
+        {
+            chunk--;
+        }
+
+        // INT8 matrices carry one scale word after each row, which changes the row stride, so
+        // fused parts must all be INT8 or all BF16.
+        var compact = list[0].Weight.DType == DType.Int8;
+        if (list.Any(part => (part.Weight.DType == DType.Int8) != compact))
+        {
+            throw new PRIDENEXException("Gemma engine: fused matrices must share their format");
+        }
+
+        string GlobalAt(Func<int, string> value) => string.Concat(Enumerable.Range(0, count - 1).Select(i => $"segment == {i}u ? {value(i)} : ")) + value(count - 1);
+
+        var inner = compact
+        ? """
+                for (uint c = lane; c < K / 16u; c += S)
+                    [[unroll]] for (uint r = 0u; r < R; r++)
+                    {
+                        uvec4 word = base + r < limit ? W.v[(base + r) * (K / 16u + 1u) + c] : uvec4(0u);
+                        [[unroll]] for (uint q = 0u; q < 4u; q++)
+                        {
+                            vec4 w = vec4((ivec4(word[q]) << ivec4(24, 16, 8, 0)) >> 24);
+                            [[unroll]] for (uint mm = 0u; mm < MC; mm++) acc[mm][r] += dot(w, X.v[(m0 + mm) * (K / 4u) + c * 4u + q]);
+                        }
+                    }
+                """
+        : """
+                for (uint c = lane; c < K / 8u; c += S)
+                    [[unroll]] for (uint r = 0u; r < R; r++)
+                    {
+                        uvec4 word = base + r < limit ? W.v[(base + r) * (K / 8u) + c] : uvec4(0u);
+                        vec4 a = uintBitsToFloat(uvec4(word.x << 16, word.x & 0xffff0000u, word.y << 16, word.y & 0xffff0000u));
+                        vec4 b = uintBitsToFloat(uvec4(word.z << 16, word.z & 0xffff0000u, word.w << 16, word.w & 0xffff0000u));
+                        [[unroll]] for (uint mm = 0u; mm < MC; mm++)
+                        {
+                            uint xi = (m0 + mm) * (K / 4u) + c * 2u;
+                            acc[mm][r] += dot(a, X.v[xi]) + dot(b, X.v[xi + 1u]);
+                        }
+                    }
+                """;
+        var variant = $"|{count}|{rows}|{columns}|{per}|{chunk}|{compact}|{string.Join(',', list.Select(part => part.Act))}";
+        var kernel = Compile($"gemma|linear{variant}", "gemma_linear", () => $$"""
+            layout(local_size_x = {{wide}}) in;
+            layout(push_constant) uniform Args { {{string.Concat(Enumerable.Range(0, count).Select(i => $"Floats4 x{i}; Uints4 w{i}; Floats o{i}; "))}}uint n0; uint n1; uint n2; uint n3; float cap; } p;
+            #define M {{rows}}u
+            #define MC {{chunk}}u
+            #define K {{columns}}u
+            #define R {{per}}u
+            #define S {{subgroup}}u
+
+            void main()
+            {
+                uint lane = gl_SubgroupInvocationID;
+                uint global = (gl_WorkGroupID.x * gl_NumSubgroups + gl_SubgroupID) * R;
+                uint segment = {{string.Concat(Enumerable.Range(0, count - 1).Select(i => $"global < {PartialSum(i + 1)} ? {i}u : "))}}{{count - 1}}u;
+                uint base = global - ({{GlobalAt(PartialSum)}}), limit = {{GlobalAt(i => $"p.n{i}")}};
+                Floats4 X = {{GlobalAt(i => $"p.x{i}")}};
+                Uints4 W = {{GlobalAt(i => $"p.w{i}")}};
+                Floats OUT = {{GlobalAt(i => $"p.o{i}")}};
+
+                for (uint m0 = 0u; m0 < M; m0 += MC)
+                {
+                    float acc[MC][R];
+                    [[unroll]] for (uint mm = 0u; mm < MC; mm++)
+                        [[unroll]] for (uint r = 0u; r < R; r++) acc[mm][r] = 0.0;
+
+            {{inner}}
+
+                    [[unroll]] for (uint mm = 0u; mm < MC; mm++)
+                        [[unroll]] for (uint r = 0u; r < R; r++)
+                        {
+                            float total = subgroupAdd(acc[mm][r]);
+                            if (lane == (mm * R + r) % S && base + r < limit)
+                            {
+                                {{(compact ? "total *= uintBitsToFloat(W.v[(base + r) * (K / 16u + 1u) + K / 16u].x);" : "")}}
+                                {{string.Concat(list.Select((part, i) => part.Act == Act.Softcap ? $"if (segment == {i}u) total = p.cap * tanh(clamp(total / p.cap, -15.0, 15.0)); " : ""))}}
+                                OUT.v[(m0 + mm) * limit + base + r] = total;
+                            }
+                        }
+                }
+            }
+            """);
+        var tensors = new List<KernelArg>();
+        foreach (var part in list)
+        {
+            tensors.AddRange((KernelArg[])[KernelArg.Read(part.Input), KernelArg.Read(part.Weight), part.Output]);
+        }
+
+        // The push-constant block always declares four row counts; missing ones are sent as zero.
+        for (var i = 0; i < 4; i++)
+        {
+            tensors.Add((KernelArg)(i < count ? list[i].Rows : 0));
+        }
+
+        tensors.Add((KernelArg)cap);
+        Launch(kernel, Groups(summed, per * (wide / subgroup)), 1, 1, CollectionsMarshal.AsSpan(tensors));
+    }
+
+    /// <summary>
+    /// RMS norm over slices of <paramref name="width"/>: y = (a + norm(x · pre) · w) · post, where the weight and the
+    /// addend are optional. The residual adds pass the state as both a and y.
+    /// </summary>
+    private void Normalize(Tensor source, Tensor? weight, Tensor? addend, Tensor target, int width, int slices, int rows, float pre = 1f, float post = 1f)
+    {
+        var kernel = Compile("gemma|normalize", "gemma_normalize", () => $$"""
+            layout(local_size_x = {{wide}}) in;
+            layout(push_constant) uniform Args { Floats x; Floats w; Floats a; Floats y; uint width; uint weighted; uint added; float eps; float pre; float post; } p;
+            {{reduce}}
+            void main()
+            {
+                uint base = (gl_WorkGroupID.z * gl_NumWorkGroups.y + gl_WorkGroupID.y) * p.width;
+                float energy = 0.0;
+                for (uint i = gl_LocalInvocationID.x; i < p.width; i += {{wide}}u)
+                {
+                    float value = p.x.v[base + i] * p.pre;
+                    energy += value * value;
+                }
+                float inverse = inversesqrt(block_sum(energy) / float(p.width) + p.eps);
+                for (uint i = gl_LocalInvocationID.x; i < p.width; i += {{wide}}u)
+                {
+                    float value = p.x.v[base + i] * p.pre * inverse * (p.weighted != 0u ? p.w.v[i] : 1.0);
+                    if (p.added != 0u) value += p.a.v[base + i];
+                    p.y.v[base + i] = value * p.post;
+                }
+            }
+            """);
+        Launch(kernel, 1, slices, rows, KernelArg.Read(source), KernelArg.Read(weight ?? source), KernelArg.Read(addend ?? source), target,
+            (KernelArg)width, (KernelArg)(weight is not null), (KernelArg)(addend is not null), (KernelArg)Config.Epsilon, (KernelArg)pre, (KernelArg)post);
+    }
+
+    /// <summary>
+    /// Per head: RMS norm with an optional weight, then the rotary turn when frequencies are given, written to plain rows
+    /// or, for keys and values, to the cache row of the position (the beam's tail row in a race), in 16 bits with HalfCache.
+    /// </summary>
+    private void Head(Tensor source, Tensor? weight, Tensor? frequencies, Tensor target, int heads, int width, int rows, bool cached)
+    {
+        var half = cached && Options.HalfCache;
+        var line = Max(Config.HeadDim, Config.GlobalHeadDim);
+        var place = !cached ? "base" : racing ? $"((m * {TailLength}u + position % {TailLength}u) * p.heads + head) * p.width" : "(position * p.heads + head) * p.width";
+        var store = half
+            ? "for (uint i = gl_LocalInvocationID.x; i < half_width; i += 64u) p.y.v[target / 2u + i] = packHalf2x16(vec2(line[2u * i], line[2u * i + 1u]));"
+            : "for (uint i = gl_LocalInvocationID.x; i < p.width; i += 64u) p.y.v[target + i] = line[i];";
+        var kernel = Compile($"gemma|head|{cached}|{racing}|{half}|{line}", "gemma_head", () => $$"""
+            layout(local_size_x = 64) in;
+            layout(push_constant) uniform Args { Floats x; Floats w; Floats freq; {{(half ? "Uints" : "Floats")}} y; Ints control; uint heads; uint width; float eps; uint weighted; uint rotate; } p;
+            {{reduce}}
+            shared float line[{{line}}];
+
+            void main()
+            {
+                uint head = gl_WorkGroupID.y, m = gl_WorkGroupID.z, position = {{Here}}, base = (m * p.heads + head) * p.width, half_width = p.width / 2u;
+                float energy = 0.0;
+                for (uint i = gl_LocalInvocationID.x; i < p.width; i += 64u)
+                {
+                    float value = p.x.v[base + i];
+                    energy += value * value;
+                }
+                float inverse = inversesqrt(block_sum(energy) / float(p.width) + p.eps);
+                for (uint i = gl_LocalInvocationID.x; i < p.width; i += 64u) line[i] = p.x.v[base + i] * inverse * (p.weighted != 0u ? p.w.v[i] : 1.0);
+                barrier();
+                if (p.rotate != 0u)
+                {
+                    // Rotate-half layout: element i turns with element i + width / 2.
+                    for (uint i = gl_LocalInvocationID.x; i < half_width; i += 64u)
+                    {
+                        float angle = float(position) * p.freq.v[i], c = cos(angle), s = sin(angle), a = line[i], b = line[i + half_width];
+                        line[i] = a * c - b * s;
+                        line[i + half_width] = b * c + a * s;
+                    }
+                    barrier();
+                }
+                uint target = {{place}};
+                {{store}}
+            }
+            """);
+        Launch(kernel, 1, heads, rows, KernelArg.Read(source), KernelArg.Read(weight ?? source), KernelArg.Read(frequencies ?? source), target, KernelArg.Read(control),
+            (KernelArg)heads, (KernelArg)width, (KernelArg)Config.Epsilon, (KernelArg)(weight is not null), (KernelArg)(frequencies is not null));
+    }
+
+    /// <summary>y = gelu_tanh(a) · b, where b's rows are <paramref name="stride"/> wide and read from <paramref name="offset"/>.</summary>
+    private void Gelu(Tensor gates, Tensor other, Tensor target, int width, int stride, int offset, int rows)
+    {
+        var kernel = Compile("gemma|gelu", "gemma_gelu", () => $$"""
+            layout(local_size_x = {{tile}}) in;
+            layout(push_constant) uniform Args { Floats a; Floats b; Floats y; uint width; uint stride; uint offset; uint count; } p;
+
+            void main()
+            {
+                GRID_LOOP(i, p.count)
+                {
+                    float g = p.a.v[i], inner = clamp(0.7978845608 * (g + 0.044715 * g * g * g), -15.0, 15.0);
+                    p.y.v[i] = 0.5 * g * (1.0 + tanh(inner)) * p.b.v[(i / p.width) * p.stride + p.offset + i % p.width];
+                }
+            }
+            """);
+        Launch(kernel, Groups(rows * width, tile), 1, 1, KernelArg.Read(gates), KernelArg.Read(other), target, (KernelArg)width, (KernelArg)stride, (KernelArg)offset, (KernelArg)(rows * width));
+    }
+
+    /// <summary>
+    /// Attention at scale 1 over the layer's cache: scores, softmax, split sums of the values and their merge. Sliding
+    /// layers see the last SlidingWindow positions; race rows read their own tail from the fork on.
+    /// </summary>
+    private void Attend(Layer layer, int rows)
+    {
+        var config = Config;
+        var limit = layer.Full ? max_context : Min(max_context, config.SlidingWindow);
+        var heads = config.Heads;
+        var quads = layer.Width / 4;
+        var splits = Splits(limit);
+        var span = (limit + splits - 1) / splits;
+        var half = Options.HalfCache;
+        var cache = half ? "Uints" : "Floats4";
+        var load = half
+            ? "vec4 load(Uints b, uint q) { return vec4(unpackHalf2x16(b.v[q * 2u]), unpackHalf2x16(b.v[q * 2u + 1u])); }"
+            : "vec4 load(Floats4 b, uint q) { return b.v[q]; }";
+        var apart = racing ? "at >= uint(p.control.v[1])" : "false";
+        var source = $"({apart} ? ((m * {TailLength}u + at % {TailLength}u) * p.groups + group) * p.quads : (at * p.groups + group) * p.quads)";
+        var variant = $"{racing}|{half}";
+        var scorer = Compile($"gemma|scores|{variant}", "gemma_scores", () => $$"""
+            layout(local_size_x = {{tile}}) in;
+            layout(push_constant) uniform Args { Floats4 query; {{cache}} keys; {{cache}} tail; Floats scores; Ints control; uint heads; uint quads; uint groups; uint limit; } p;
+            {{load}}
+
+            void main()
+            {
+                uint head = gl_WorkGroupID.y, m = gl_WorkGroupID.z, position = {{Here}}, group = head / (p.heads / p.groups), own = (m * p.heads + head) * p.quads;
+                GRID_LOOP(t, min(p.limit, position + 1u))
+                {
+                    uint at = position - t, source = {{source}};
+                    {{cache}} held = {{apart}} ? p.tail : p.keys;
+                    float sum = 0.0;
+                    for (uint d = 0u; d < p.quads; d++) sum += dot(p.query.v[own + d], load(held, source + d));
+                    p.scores.v[(m * p.heads + head) * p.limit + t] = sum;
+                }
+            }
+            """);
+        var weigher = Compile($"gemma|attend_weights|{racing}", "gemma_attend_weights", () => $$"""
+            layout(local_size_x = {{wide}}) in;
+            layout(push_constant) uniform Args { Floats scores; Ints control; uint heads; uint limit; } p;
+            {{reduce}}
+            void main()
+            {
+                uint head = gl_WorkGroupID.y, m = gl_WorkGroupID.z, count = min(p.limit, {{Here}} + 1u), base = (m * p.heads + head) * p.limit;
+                float peak = -1e30;
+                for (uint t = gl_LocalInvocationID.x; t < count; t += {{wide}}u) peak = max(peak, p.scores.v[base + t]);
+                peak = block_max(peak);
+                float total = 0.0;
+                for (uint t = gl_LocalInvocationID.x; t < count; t += {{wide}}u) total += exp(p.scores.v[base + t] - peak);
+                total = block_sum(total);
+                for (uint t = gl_LocalInvocationID.x; t < count; t += {{wide}}u) p.scores.v[base + t] = exp(p.scores.v[base + t] - peak) / total;
+            }
+            """);
+        var mixer = Compile($"gemma|attend_values|{variant}", "gemma_attend_values", () => $$"""
+            layout(local_size_x = {{tile}}) in;
+            layout(push_constant) uniform Args { Floats scores; {{cache}} values; {{cache}} tail; Floats4 partial; Ints control; uint heads; uint quads; uint groups; uint limit; uint span; uint splits; } p;
+            {{load}}
+
+            void main()
+            {
+                uint split = gl_WorkGroupID.y, m = gl_WorkGroupID.z, position = {{Here}}, count = min(p.limit, position + 1u);
+                GRID_LOOP(i, p.heads * p.quads)
+                {
+                    uint head = i / p.quads, quad = i % p.quads, group = head / (p.heads / p.groups), last = min(count, (split + 1u) * p.span);
+                    vec4 sum = vec4(0.0);
+                    for (uint t = split * p.span; t < last; t++)
+                    {
+                        uint at = position - t, source = {{source}};
+                        {{cache}} held = {{apart}} ? p.tail : p.values;
+                        sum += p.scores.v[(m * p.heads + head) * p.limit + t] * load(held, source + quad);
+                    }
+                    p.partial.v[((m * p.heads + head) * p.splits + split) * p.quads + quad] = sum;
+                }
+            }
+            """);
+        var merge = Compile("gemma|attend_merge", "gemma_attend_merge", () => $$"""
+            layout(local_size_x = {{tile}}) in;
+            layout(push_constant) uniform Args { Floats4 partial; Floats4 y; uint count; uint quads; uint splits; } p;
+
+            void main()
+            {
+                GRID_LOOP(i, p.count)
+                {
+                    vec4 sum = vec4(0.0);
+                    for (uint split = 0u; split < p.splits; split++) sum += p.partial.v[(i / p.quads * p.splits + split) * p.quads + i % p.quads];
+                    p.y.v[i] = sum;
+                }
+            }
+            """);
+        var slot = layer.Slot;
+        Launch(scorer, Groups(limit, tile), heads, rows, KernelArg.Read(query), KernelArg.Read(keys[slot]!), KernelArg.Read(key_tails[slot]!), scores, KernelArg.Read(control),
+            (KernelArg)heads, (KernelArg)quads, (KernelArg)layer.Groups, (KernelArg)limit);
+        Launch(weigher, 1, heads, rows, scores, KernelArg.Read(control), (KernelArg)heads, (KernelArg)limit);
+        Launch(mixer, Groups(heads * quads, tile), splits, rows, KernelArg.Read(scores), KernelArg.Read(values[slot]!), KernelArg.Read(value_tails[slot]!), partial, KernelArg.Read(control),
+            (KernelArg)heads, (KernelArg)quads, (KernelArg)layer.Groups, (KernelArg)limit, (KernelArg)span, (KernelArg)splits);
+        Launch(merge, Groups(rows * heads * quads, tile), 1, 1, KernelArg.Read(partial), attended, (KernelArg)(rows * heads * quads), (KernelArg)quads, (KernelArg)splits);
+    }
+
+    /// <summary>Copies beam 0's tail rows of positions first .. first + count - 1 into the shared cache.</summary>
+    private void Settle(Tensor tail, Tensor cache, int first, int count)
+    {
+        var words = (int)(cache.Bytes / cache.Shape[0] / 4);
+        var kernel = Compile("gemma|settle", "gemma_settle", () => $$"""
+            layout(local_size_x = {{tile}}) in;
+            layout(push_constant) uniform Args { Uints tail; Uints cache; uint first; uint count; uint width; } p;
+
+            void main()
+            {
+                GRID_LOOP(i, p.count * p.width)
+                {
+                    uint j = p.first + i / p.width;
+                    p.cache.v[j * p.width + i % p.width] = p.tail.v[(j % {{TailLength}}u) * p.width + i % p.width];
+                }
+            }
+            """);
+        kernel.Launch((uint)Groups(count * words, tile), 1, 1, KernelArg.Read(tail), cache, (KernelArg)first, (KernelArg)count, (KernelArg)words);
+    }
+
+    /// <summary>Overwrites beam i's tail rows since the fork with those of beam sources[i], through the spare.</summary>
+    private void Permute(IReadOnlyList<int> sources)
+    {
+        var beams = sources.Count;
+        var count = Position - fork;
+        if (count == 0)
+        {
+            return;
+        }
+
+        var kernel = Compile("gemma|permute", "gemma_permute", () => $$"""
+            layout(local_size_x = {{tile}}) in;
+            layout(push_constant) uniform Args { Uints x; Uints y; uint row; uint first; uint count; uint width; uint s0; uint s1; uint s2; uint s3; uint s4; uint s5; uint s6; uint s7; } p;
+
+            void main()
+            {
+                uint beam = gl_WorkGroupID.y;
+                uint from = beam == 0u ? p.s0 : beam == 1u ? p.s1 : beam == 2u ? p.s2 : beam == 3u ? p.s3 : beam == 4u ? p.s4 : beam == 5u ? p.s5 : beam == 6u ? p.s6 : p.s7;
+                GRID_LOOP(i, p.count * p.width)
+                {
+                    uint at = ((p.first + i / p.width) % {{TailLength}}u) * p.width + i % p.width;
+                    p.y.v[beam * p.row + at] = p.x.v[from * p.row + at];
+                }
+            }
+            """);
+        void Move(Tensor live)
+        {
+            var words = (int)(live.Bytes / live.Shape[0] / 4);
+            var row = TailLength * words;
+            var out_args = new List<KernelArg> { KernelArg.Read(live), spare, (KernelArg)row, (KernelArg)fork, (KernelArg)count, (KernelArg)words };
+            var back_args = new List<KernelArg> { KernelArg.Read(spare), live, (KernelArg)row, (KernelArg)fork, (KernelArg)count, (KernelArg)words };
+            for (var i = 0; i < max_sources; i++)
+            {
+                out_args.Add((KernelArg)(i < beams ? sources[i] : i));
+                back_args.Add((KernelArg)i);
+            }
+
+            kernel.Launch((uint)Groups(count * words, tile), (uint)beams, 1u, CollectionsMarshal.AsSpan(out_args));
+            kernel.Launch((uint)Groups(count * words, tile), (uint)beams, 1u, CollectionsMarshal.AsSpan(back_args));
+        }
+
+        for (var l = 0; l < keys.Length; l++)
+        {
+            if (key_tails[l] is not null)
+            {
+                Move(key_tails[l]!);
+                Move(value_tails[l]!);
+            }
+        }
+    }
+}
