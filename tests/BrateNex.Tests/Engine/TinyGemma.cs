@@ -143,7 +143,7 @@ public sealed class TinyGemma
         return path;
     }
 
-    /// <summary>The logits after every token, computed row by row on the host; <paramref name="half"/> rounds keys and values to 16 bits.</summary>
+    /// <summary>The logits after every token, computed row by row on the host; <paramref name="half"/> rounds the keys to 16 bits.</summary>
     public float[][] Logits(int[] tokens, bool half = false)
     {
         float[] W(string name) => Weights[name];
@@ -209,7 +209,7 @@ public sealed class TinyGemma
                     var k = Norm([.. raw], W(p + "attn.k_norm.weight"), d);
                     Rope(k, d, rotated, theta, t);
                     keys[l][t] = [.. k.Select(v => Round(v, half))];
-                    values[l][t] = [.. Norm(Full[l] ? raw : Times(W(p + "attn.v.weight"), h), null, d).Select(v => Round(v, half))];
+                    values[l][t] = Norm(Full[l] ? raw : Times(W(p + "attn.v.weight"), h), null, d);
                 }
             }
             var mlp = l >= Layers - Shared ? 2 * Mlp : Mlp;

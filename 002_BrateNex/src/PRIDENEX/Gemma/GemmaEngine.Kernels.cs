@@ -245,11 +245,10 @@ public sealed partial class GemmaEngine
 
     /// <summary>
     /// Per head: RMS norm with an optional weight, then the rotary turn when frequencies are given, written to plain rows
-    /// or, for keys and values, to the cache row of the position (the beam's tail row in a race), in 16 bits with HalfCache.
+    /// or, for keys and values, to the cache row of the position (the beam's tail row in a race), packed to 16 bits when half.
     /// </summary>
-    private void Head(Tensor source, Tensor? weight, Tensor? frequencies, Tensor target, int heads, int width, int rows, bool cached)
+    private void Head(Tensor source, Tensor? weight, Tensor? frequencies, Tensor target, int heads, int width, int rows, bool cached, bool half)
     {
-        var half = cached && Options.HalfCache;
         var line = Max(Config.HeadDim, Config.GlobalHeadDim);
         var place = !cached ? "base" : racing ? $"((m * {TailLength}u + position % {TailLength}u) * p.heads + head) * p.width" : "(position * p.heads + head) * p.width";
         var store = half
@@ -323,6 +322,7 @@ public sealed partial class GemmaEngine
         var quads = layer.Width / 4;
         var splits = Splits(limit);
         var span = (limit + splits - 1) / splits;
+        // Keys may be packed to 16 bits, values are always floats.
         var half = Options.HalfCache;
         var cache = half ? "Uints" : "Floats4";
         var load = half
@@ -330,8 +330,7 @@ public sealed partial class GemmaEngine
             : "vec4 load(Floats4 b, uint q) { return b.v[q]; }";
         var apart = racing ? "at >= uint(p.control.v[1])" : "false";
         var source = $"({apart} ? ((m * {TailLength}u + at % {TailLength}u) * p.groups + group) * p.quads : (at * p.groups + group) * p.quads)";
-        var variant = $"{racing}|{half}";
-        var scorer = Compile($"gemma|scores|{variant}", "gemma_scores", () => $$"""
+        var scorer = Compile($"gemma|scores|{racing}|{half}", "gemma_scores", () => $$"""
             layout(local_size_x = {{tile}}) in;
             layout(push_constant) uniform Args { Floats4 query; {{cache}} keys; {{cache}} tail; Floats scores; Ints control; uint heads; uint quads; uint groups; uint limit; } p;
             {{load}}
@@ -365,10 +364,9 @@ public sealed partial class GemmaEngine
                 for (uint t = gl_LocalInvocationID.x; t < count; t += {{wide}}u) p.scores.v[base + t] = exp(p.scores.v[base + t] - peak) / total;
             }
             """);
-        var mixer = Compile($"gemma|attend_values|{variant}", "gemma_attend_values", () => $$"""
+        var mixer = Compile($"gemma|attend_values|{racing}", "gemma_attend_values", () => $$"""
             layout(local_size_x = {{tile}}) in;
-            layout(push_constant) uniform Args { Floats scores; {{cache}} values; {{cache}} tail; Floats4 partial; Ints control; uint heads; uint quads; uint groups; uint limit; uint span; uint splits; } p;
-            {{load}}
+            layout(push_constant) uniform Args { Floats scores; Floats4 values; Floats4 tail; Floats4 partial; Ints control; uint heads; uint quads; uint groups; uint limit; uint span; uint splits; } p;
 
             void main()
             {
@@ -380,8 +378,8 @@ public sealed partial class GemmaEngine
                     for (uint t = split * p.span; t < last; t++)
                     {
                         uint at = position - t, source = {{source}};
-                        {{cache}} held = {{apart}} ? p.tail : p.values;
-                        sum += p.scores.v[(m * p.heads + head) * p.limit + t] * load(held, source + quad);
+                        Floats4 held = {{apart}} ? p.tail : p.values;
+                        sum += p.scores.v[(m * p.heads + head) * p.limit + t] * held.v[source + quad];
                     }
                     p.partial.v[((m * p.heads + head) * p.splits + split) * p.quads + quad] = sum;
                 }

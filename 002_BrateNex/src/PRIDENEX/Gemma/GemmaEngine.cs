@@ -8,7 +8,7 @@ namespace PRIDENEX.Gemma;
 /// <summary>
 /// The Gemma 4 text decoder that <see cref="GemmaConfig"/> describes, run by the core's kernels. Every attention
 /// layer that owns keys and values keeps them in a cache of <see cref="MaxContext"/> positions; the last
-/// SharedLayers layers read the cache of the last owner of their kind. Beams share the cache up to the fork and keep
+/// SharedLayers layers read the cache of the last owner of their kind; keys in 16 bits with HalfCache. Beams share the cache up to the fork and keep
 /// their own rows since then in tails of <see cref="TailLength"/> positions.
 /// </summary>
 public sealed partial class GemmaEngine : IDisposable
@@ -126,7 +126,7 @@ public sealed partial class GemmaEngine : IDisposable
             subgroup = (int)context.Capabilities.SubgroupSize;
             max_context = options.MaxContext;
             max_beams = Clamp(options.MaxBeams, 1, MaxRows);
-            var cache_type = options.HalfCache ? DType.Float16 : DType.Float32;
+            var key_type = options.HalfCache ? DType.Float16 : DType.Float32;
             // The last SharedLayers layers own no keys or values; each reads the last owner of its kind.
             var first_shared = count - config.SharedLayers;
             var loads = count * 14 + 4;
@@ -203,11 +203,11 @@ public sealed partial class GemmaEngine : IDisposable
                 if (owner)
                 {
                     var kv = groups * d;
-                    keys[l] = Own(Tensor.Zeros([max_context, kv], cache_type, context));
-                    values[l] = Own(Tensor.Zeros([max_context, kv], cache_type, context));
-                    key_tails[l] = Own(Tensor.Zeros([max_beams * TailLength, kv], cache_type, context));
-                    value_tails[l] = Own(Tensor.Zeros([max_beams * TailLength, kv], cache_type, context));
-                    cache_words = Max(cache_words, kv * DTypes.Size(cache_type) / 4);
+                    keys[l] = Own(Tensor.Zeros([max_context, kv], key_type, context));
+                    values[l] = Own(Tensor.Zeros([max_context, kv], DType.Float32, context));
+                    key_tails[l] = Own(Tensor.Zeros([max_beams * TailLength, kv], key_type, context));
+                    value_tails[l] = Own(Tensor.Zeros([max_beams * TailLength, kv], DType.Float32, context));
+                    cache_words = Max(cache_words, kv);
                 }
             }
 
@@ -466,13 +466,13 @@ public sealed partial class GemmaEngine : IDisposable
         }
 
         Project(rows, width, 0f, [.. parts]);
-        Head(query_raw, layer.QueryNorm, layer.Frequencies, query, heads, d, rows, false);
+        Head(query_raw, layer.QueryNorm, layer.Frequencies, query, heads, d, rows, false, false);
         if (layer.Key is not null)
         {
             // Races write the new rows into the beam tails, so the shared cache stays as it is until Share.
             var slot = layer.Index;
-            Head(key_raw, layer.KeyNorm, layer.Frequencies, racing ? key_tails[slot]! : keys[slot]!, layer.Groups, d, rows, true);
-            Head(layer.Value is null ? key_raw : value_raw, null, null, racing ? value_tails[slot]! : values[slot]!, layer.Groups, d, rows, true);
+            Head(key_raw, layer.KeyNorm, layer.Frequencies, racing ? key_tails[slot]! : keys[slot]!, layer.Groups, d, rows, true, Options.HalfCache);
+            Head(layer.Value is null ? key_raw : value_raw, null, null, racing ? value_tails[slot]! : values[slot]!, layer.Groups, d, rows, true, false);
         }
 
         Attend(layer, rows);
