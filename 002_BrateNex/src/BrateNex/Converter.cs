@@ -79,7 +79,7 @@ public static class Converter
             var missing = new List<string>();
             foreach (var (name, required) in weights(config))
             {
-                var original = Gemma.HuggingFaceName(name);
+                var original = PRIDENEX.Gemma.Gemma.HuggingFaceName(name);
                 if (found.TryGetValue(original, out var file)) tensors.AddRange(weight(file, original, name, format));
                 else if (required) missing.Add(original);
             }

@@ -94,7 +94,7 @@ static class Checkpoint
         }
         foreach (var shard in written.GroupBy(pair => pair.Key.StartsWith("layers.1.") ? "model-00002-of-00002" : "model-00001-of-00002"))
             SafeTensors.Save(shard.OrderBy(pair => pair.Key, StringComparer.Ordinal).Select(pair =>
-                new HTensor(Gemma.HuggingFaceName(pair.Key), "BF16", Shapes()[pair.Key], pair.Value.Length,
+                new HTensor(PRIDENEX.Gemma.Gemma.HuggingFaceName(pair.Key), "BF16", Shapes()[pair.Key], pair.Value.Length,
                     stream => stream.Write(pair.Value))), Path.Combine(folder, shard.Key + SafeTensors.Extension));
         return written;
     }
@@ -188,7 +188,7 @@ public class CommandLineTests
         Checkpoint.Write(folder["broken"], leave_out: "layers.1.mlp.up.weight");
         var refused = Main("convert", folder["broken"], folder["broken.hmodel"]);
         Assert.Equal(1, refused.Code);
-        Assert.Contains(Gemma.HuggingFaceName("layers.1.mlp.up.weight"), refused.Error);
+        Assert.Contains(PRIDENEX.Gemma.Gemma.HuggingFaceName("layers.1.mlp.up.weight"), refused.Error);
         Assert.False(File.Exists(folder["broken.hmodel"]) || File.Exists(folder["broken.hmodel.part"]));
 
         foreach (var wrong in new[] { new[] { "convert", folder["checkpoint"] }, ["convert", folder["checkpoint"], folder["x.hmodel"], "FP4"], ["verify"] })
