@@ -1,12 +1,19 @@
+using System.Net;
 using System.Reflection;
+using System.Text;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using BrateNex.Tests.Core;
+using BrateNex.Tests.Engine;
 using BrateNex.Tests.Services;
+using PRIDENEX;
+using PRIDENEX.Gemma;
+using PRIDENEX.Remote;
 
 namespace BrateNex.Tests.Window;
 
@@ -16,7 +23,14 @@ namespace BrateNex.Tests.Window;
 /// </summary>
 public static class Ui
 {
-    static readonly HeadlessUnitTestSession session = HeadlessUnitTestSession.StartNew(typeof(Ui));
+    static readonly HeadlessUnitTestSession session = start();
+
+    static HeadlessUnitTestSession start()
+    {
+        // The window searches for LAN servers when that setting is on; the search stays on this machine.
+        PRIDENEXBeacon.Broadcast = IPAddress.Loopback;
+        return HeadlessUnitTestSession.StartNew(typeof(Ui));
+    }
 
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false }).WithInterFont();
 
@@ -222,6 +236,58 @@ public class WindowJobTests
     /// <summary>The switch on the settings row that the title names.</summary>
     static PillSwitch Switch(Control page, string title)
         => Ui.Find<PillSwitch>(page, pill => pill.Parent is Grid row && row.GetVisualDescendants().OfType<TextBlock>().Any(text => text.Text == title));
+
+    [Fact]
+    public void ChatShowsTheMessageAndTheStreamedReplyStopsAndSwitchesChats() => Ui.Run(async () =>
+    {
+        using var folder = new TempFolder();
+        string[] specials = ["<|turn>", "<turn|>", "<|tool>", "<tool|>", "<|tool_call>", "<tool_call|>", "<|tool_response>", "<tool_response|>", "<|\"|>", "<|think|>", "<|channel>", "<channel|>"];
+        var tokenizer = GemmaTokenizer.FromBytes(Encoding.UTF8.GetBytes(TinyGemma.Tokenizer(specials)));
+        // The tiny random model may draw only the thought channel's marks, a line break and "▁a", and never the
+        // end of its turn: the reply runs until Stop, and soon holds both a thought and answer text.
+        int[] allowed = [tokenizer.TokenToId("<|channel>"), tokenizer.TokenToId("<channel|>"), 4 + '\n', TinyGemma.SpaceA];
+        string path = new TinyGemma(false).Write(folder["tiny.hmodel"], false, specials);
+        HModel.Open(path).Unpack(path = folder["unpacked"]);
+        File.WriteAllText(Path.Combine(path, "generation_config.json"),
+            $"{{\"eos_token_id\":[1],\"suppress_tokens\":[{string.Join(",", Enumerable.Range(1, TinyGemma.Vocabulary - 1).Except(allowed))}]}}");
+
+        var window = Ui.Open();
+        window.Setup.IsVisible = false;
+        window.Session.Workers = 1;
+        // The window loads a model only with a licence; the test loads it and hands it over as load does.
+        var model = await Gemma.LoadAsync(path, new GemmaOptions { Thinking = true, Temperature = 8, SystemPrompt = "Jsi asistent." });
+        typeof(MainWindow).GetField("gemma", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(window, model);
+        typeof(MainWindow).GetField("builtin_tools", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .SetValue(window, typeof(MainWindow).GetMethod("register_tools", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, [model]));
+
+        BrateNex.Chat first = window.Chat;
+        window.Input.Text = "Ahoj, jak se máš?";
+        await Ui.Click(window.SendIcon);
+        Assert.Equal("Ahoj, jak se máš?", first[0].Text);
+        Assert.False(window.Welcome.IsVisible);
+        HistoryItem entry = Assert.Single(window.Session.History);
+        Assert.Equal("Ahoj, jak se máš?", entry.Title);
+        var bot = Assert.IsType<BotTurn>(first[1]);
+        await Ui.Until(() => bot.Steps.OfType<ThoughtStep>().Any(step => step.Content.Length > 0) && bot.Text.Trim().Length > 0, 60);
+        await Ui.Until(() => window.Messages.GetVisualDescendants().OfType<ToggleButton>().Any(toggle => toggle.Classes.Contains("think"))
+            && window.Messages.GetVisualDescendants().OfType<MarkdownView>().Any(view => view.Text?.Length > 0));
+        Assert.True(window.StopIcon.IsVisible);
+        await Ui.Click(window.StopIcon);
+        await Ui.Until(() => window.SendIcon.IsVisible);
+        // Stopped: the thought is settled, and what was streamed so far stays in the chat and its history.
+        Assert.DoesNotContain(bot.Steps.OfType<ThoughtStep>(), step => step.IsThinking);
+        Assert.True(File.Exists(Path.Combine(Storage.Folder, "history.json")));
+        Assert.Equal(2, first.Count);
+
+        await Ui.Click(window.NewChatButton);
+        Assert.Empty(window.Chat);
+        Assert.True(window.Welcome.IsVisible);
+        await Ui.Click(Ui.Find<Border>(window.HistoryList, border => border.Classes.Contains("entry")));
+        Assert.Same(first, window.Chat);
+        await Ui.Until(() => window.Messages.GetVisualDescendants().OfType<SelectableTextBlock>().Any(text => text.Text == "Ahoj, jak se máš?"));
+        window.Close();
+        Assert.False(model.Alive);
+    });
 
     [Fact]
     public void UpdatePanelOpensForANewerRelease() => Ui.Run(async () =>
