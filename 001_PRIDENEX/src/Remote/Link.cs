@@ -133,7 +133,7 @@ public sealed class PRIDENEXLink : IDisposable {
         if (client) await stream.WriteAsync(mine, cancel);
         await stream.ReadExactlyAsync(theirs, cancel);
         // The marker is checked before the server sends anything, so a stranger gets no reply.
-        if (!theirs.AsSpan(0, 4).SequenceEqual("PRIDENEX1"u8)) throw new PRIDENEXLinkException("PRIDENEX link reached something that is not an PRIDENEX server");
+        if (!theirs.AsSpan(0, 4).SequenceEqual("PRIDENEX1"u8[..4])) throw new PRIDENEXLinkException("PRIDENEX link reached something that is not an PRIDENEX server");
         if (!client) await stream.WriteAsync(mine, cancel);
         await stream.FlushAsync(cancel);
         // The client's half comes first on either side, so both sides build the same salt.

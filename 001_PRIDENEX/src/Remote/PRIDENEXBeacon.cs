@@ -20,6 +20,12 @@ public sealed class PRIDENEXBeacon : IDisposable {
     /// <summary>The UDP port a network searches.</summary>
     public const int Port = 47811;
     static readonly byte[] question = "PRIDENEX?"u8.ToArray();
+    /// <summary>
+    /// Where the question is broadcast, from PRIDENEX_BEACON when set.  A loopback address keeps
+    /// the question on this machine: no adapter's broadcast is asked then.
+    /// </summary>
+    public static IPAddress Broadcast { get; set; } =
+        IPAddress.TryParse(Environment.GetEnvironmentVariable("PRIDENEX_BEACON"), out IPAddress? address) ? address : IPAddress.Broadcast;
     readonly UdpClient socket;
     readonly CancellationTokenSource stop = new();
 
@@ -115,7 +121,8 @@ public sealed class PRIDENEXBeacon : IDisposable {
     static List<IPAddress> Targets() {
         // Besides the general broadcast, each adapter's own broadcast reaches the network it is
         // attached to.
-        List<IPAddress> targets = [IPAddress.Broadcast, IPAddress.Loopback];
+        if (IPAddress.IsLoopback(PRIDENEXBeacon.Broadcast)) return [PRIDENEXBeacon.Broadcast];
+        List<IPAddress> targets = [PRIDENEXBeacon.Broadcast, IPAddress.Loopback];
         foreach (System.Net.NetworkInformation.NetworkInterface adapter in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()) {
             if (adapter.OperationalStatus != System.Net.NetworkInformation.OperationalStatus.Up
                 || adapter.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Loopback) continue;
