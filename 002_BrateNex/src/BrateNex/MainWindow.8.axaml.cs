@@ -18,7 +18,7 @@ namespace BrateNex;
 public partial class MainWindow
 {
     // ---------- factories ----------
-    Border Server(ServerProperties s)
+    Border Server(ServerItem s)
     {
         // Without a column index it sits in the Auto column 0.
         var status = new Border { Classes = { "status" }, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0) };
