@@ -356,7 +356,7 @@ public sealed class RemoteModel : IModel
         // Unknown tools and denials are both returned to the server as an error result rather than
         // skipped, so the model sees why nothing happened.
         var denied = tool is null ? "The requested tool is not available."
-                                  : await tool.ConfirmAsync()
+                                  : await tool.ConfirmAsync(call)
                                   ? null
                                   : "The user denied this change.";
 
