@@ -1,18 +1,19 @@
 // Stand-in for the PRIDENEX LAN inference server, which is not part of this repository. It is built on the core's own
 // server side (PRIDENEXLink.AcceptAsync, PRIDENEXBeacon) and answers the messages BrateNex's RemoteModel sends by
-// running the model it is handed (Program.cs loads the project's local Gemma model from a .hmodel file).
+// running the project's local Gemma model on the .hmodel file it is given.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using System.Threading.Channels;
 using BrateNex;
+using PRIDENEX;
 using PRIDENEX.Remote;
 
 namespace RemoteServer;
 
 /// <summary>What a client's welcome says about this server and its model.</summary>
-public sealed record ServerInfo(string Name, string Model, string Quantization, long Memory);
+sealed record ServerInfo(string Name, string Model, string Quantization, long Memory);
 
 public sealed class Server : IDisposable
 {
@@ -27,7 +28,27 @@ public sealed class Server : IDisposable
     /// <summary>The TCP port the server listens on (the beacon announces it).</summary>
     public int Port { get; }
 
-    public Server(IModel model, ServerInfo info, string token, IPEndPoint endpoint)
+    /// <summary>
+    /// Loads the project's local Gemma model from <paramref name="path"/> and starts answering on
+    /// <paramref name="endpoint"/> (port 0 takes a free one) for clients holding <paramref name="token"/>.
+    /// </summary>
+    public static async Task<Server> StartAsync(string path, string token, IPEndPoint endpoint, string? name = null, CancellationToken cancel = default)
+    {
+        var file = HModel.Open(path).Info;
+        // The window's own settings for a local model.
+        var model = await Gemma.LoadAsync(path, new GemmaOptions { Temperature = 0.6f, MaxBeams = 8 }, null, cancel);
+        try
+        {
+            return new Server(model, new ServerInfo(name ?? Environment.MachineName, file.Name, file.Quantization, (long)model.DeviceInfo.MemoryBytes), token, endpoint);
+        }
+        catch
+        {
+            model.Dispose();
+            throw;
+        }
+    }
+
+    Server(IModel model, ServerInfo info, string token, IPEndPoint endpoint)
     {
         this.model = model;
         this.info = info;
@@ -44,6 +65,7 @@ public sealed class Server : IDisposable
         stop.Cancel();
         beacon.Dispose();
         listener.Stop();
+        model.Dispose();
     }
 
     async Task accept()
@@ -158,6 +180,12 @@ public sealed class Server : IDisposable
                     model.MaxToolRounds = settings["rounds"] is null ? 8 : number(settings, "rounds");
                     await model.SetToolsAsync(tools);
                     reply = await work(request);
+                }
+                catch (OperationCanceledException) when (request.Cancel.IsCancellationRequested)
+                {
+                    // A stopped request still ends with done, which the client waits for; the tokens
+                    // the model then holds are not known here.
+                    reply = new JsonObject { ["type"] = "done", ["speed"] = model.LastTokensPerSecond, ["context"] = model.ContextLength };
                 }
                 catch (Exception e)
                 {

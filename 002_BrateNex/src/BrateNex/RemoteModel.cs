@@ -353,15 +353,15 @@ public sealed class RemoteModel : IModel
             message["arguments"] as JsonObject ?? new JsonObject());
 
         var tool = Tools.FirstOrDefault(entry => entry.Name == call.Name);
+        // The call's card carries the approval, so it is shown before the user is asked.
+        if (tool is not null)
+            request.Use?.Invoke(call);
         // Unknown tools and denials are both returned to the server as an error result rather than
         // skipped, so the model sees why nothing happened.
         var denied = tool is null ? "The requested tool is not available."
                                   : await tool.ConfirmAsync(call)
                                   ? null
                                   : "The user denied this change.";
-
-        if (denied is null)
-            request.Use?.Invoke(call);
 
         var answer = new JsonObject
         {
