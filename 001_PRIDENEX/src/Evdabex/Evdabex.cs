@@ -42,19 +42,18 @@ public sealed record RKStatus(int Position, int Context, RKMemory Memory, double
 public sealed record RKOptions
 {
 	/// <summary>
-	/// Being required, every object initializer must set this member, so the default after it is
-	/// always replaced by the caller's value.
+	/// The defaults are the Gemma model's, so new() with no initializer describes it.
 	/// </summary>
-	public required string Type { get; init; } = "gemma4";
-	public required string Input { get; init; } = "input_embeds";
+	public string Type { get; init; } = "gemma4";
+	public string Input { get; init; } = "input_embeds";
 	public string? Source { get; init; } = null;
 	/// <summary>
 	/// Record equality compares arrays by reference, so two options with equal token lists still
 	/// compare unequal unless they share one array.
 	/// </summary>
-	public required int[] Start { get; init; } = [2];
-	public required int[] Stop { get; init; } = [1, 50, 106];
-	public required int Linefeed { get; init; } = 107;
+	public int[] Start { get; init; } = [2];
+	public int[] Stop { get; init; } = [1, 50, 106];
+	public int Linefeed { get; init; } = 107;
 	/// <summary>
 	/// Context, Window and Align stay at zero unless set by the caller.
 	/// </summary>

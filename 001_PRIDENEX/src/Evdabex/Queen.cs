@@ -11,7 +11,10 @@ namespace PRIDENEX.Evdabex {
         Hello = 0, Unload = 2, Load = 6, Setup = 8, Finish = 10,
         Query = 17, Version = 21, Failure = 23, Assign = 26, Allocate = 32, Free = 34, Sync = 36,
         Open = 4096, Close = 4098, Stop = 4100, Listen = 4102, Run = 4104, Result = 4110,
-        Token = 4112, Policy = 4120, State = 4122, Input = 4126, Embed = 4134, Tie = 4150
+        Token = 4112, Policy = 4120, State = 4122, Input = 4126, Embed = 4134, Tie = 4150,
+        // An answer is numbered one above what it answers: Store acknowledges Sync, Status acknowledges
+        // Run, Choose answers State and Feed answers Input (as Supply numbers the Token and Embed answers).
+        Store = 37, Status = 4105, Choose = 4123, Feed = 4127
     }
 
     /// <summary>The questions a query message can ask.</summary>
@@ -26,9 +29,13 @@ namespace PRIDENEX.Evdabex {
     /// <summary>The three ways the next step ends.</summary>
     public enum RKEnd { Complete, Stopped, Limit }
 
-    /// <summary>The faults a device can report.</summary>
+    /// <summary>The faults a device can report: the reason an open RK1828 session stopped working.</summary>
+    /// <remarks>
+    /// Values are ordered by severity; Trip only moves to a higher value, so a removal is never
+    /// replaced by a lesser fault.
+    /// </remarks>
     public enum RKFault { None, Silent, Vanished, Released, Removed }
 
-    /// <summary>The ways an ejection can end.</summary>
+    /// <summary>The ways an ejection can end: whether an RK1828 may leave without rebooting the machine.</summary>
     public enum RKEjection { Done, Held, Refused }
 }

@@ -263,7 +263,7 @@ public sealed class RKModel : IDisposable {
             int limit = Math.Max(options.Slack, Math.Min(package.Batch, end - position));
             // With Slack 0, Window 100, peak 300, a rewind to 64 with end 0 has limit 0 and starts
             // over at 0.
-            if (options.Slack < 0 || peak > options.Window + options.Slack && peak - position > limit) position = 0;
+            if (options.Slack >= 0 && peak > options.Window + options.Slack && peak - position > limit) position = 0;
             Position = position;
             // A rewind to 0 is a fresh start, so keep stays true on the next launch.
             rewound = position > 0;

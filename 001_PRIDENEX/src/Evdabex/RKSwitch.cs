@@ -1,25 +1,5 @@
 namespace PRIDENEX.Evdabex;
 
-/// <summary>Reason an open RK1828 session stopped working.</summary>
-public enum RKFault
-{
-    /// <summary>
-    /// Values are ordered by severity; Trip only moves to a higher value, so a removal is never
-    /// replaced by a lesser fault.
-    /// </summary>
-    None,
-    Silent,
-    Removed,
-    Released,
-}
-
-/// <summary>Whether an RK1828 may leave without rebooting the machine.</summary>
-public enum RKEjection
-{
-    Ready,
-    Refused,
-}
-
 /// <summary>Safe-removal result returned to a shell.</summary>
 /// <param name="Result">Whether the device may be taken away.</param>
 /// <param name="Holder">Operating system named as blocking removal.</param>

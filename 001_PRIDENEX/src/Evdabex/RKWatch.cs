@@ -51,6 +51,24 @@ private static readonly String[] holders = new[] { "rknn3_transfer_proxy", "rkll
 [DllImport("cfgmgr32", ExactSpelling = true)]
 private static extern UInt32 CM_Unregister_Notification(IntPtr notification);
 
+/// Starts watching at once. A loader, when given, is run to boot a dormant card.
+public RKWatch(String? loader = null)
+{
+this.sync = new Lock();
+this.loader = loader;
+this.fault = "";
+this.state = new(RKPresence.Absent);
+// The handle is the context the system notification hands back to Notify.
+this.self = GCHandle.Alloc(this);
+this.timer = new Timer(this.Tick, null, Timeout.Infinite, -1);
+// The driver tells of cards arriving and leaving; the system notification (notification) needs the interface class
+// of the card's Windows driver, which this repository does not hold, so it stays unset and the watch rescans every
+// settle interval besides.
+RKDriver.Changed += this.Signal;
+RKSwitch.Changed += this.Wake;
+this.timer.Change(0, -1);
+}
+
 public void Refresh()
 {
 using (this.sync.EnterScope())
@@ -68,6 +86,7 @@ public void Dispose()
 // Notifications are cancelled before the lock is taken, so a callback in flight can still take the
 // lock.
 RKSwitch.Changed -= this.Wake;
+RKDriver.Changed -= this.Signal;
 if (this.notification != IntPtr.Zero)
 {
 CM_Unregister_Notification(this.notification);

@@ -89,7 +89,7 @@ internal static class RKWire
     }
     public static byte[] Finish() => Create(RKType.Finish, Header, idle, plain);
     public static byte[] Unload() => Create(RKType.Unload, Header, idle, plain);
-    public static byte[] Allocate(ulong size, ulong address, uint core)
+    public static byte[] Allocate(ulong size, ulong address, uint core = 0)
     {
         byte[] message = Create(RKType.Allocate, 192, idle, plain);
         Put(message, Header, size); Put(message, 136, address); Put(message, 144, 1U); Put(message, 148, core);
@@ -112,7 +112,7 @@ internal static class RKWire
     /// The length at 160 is the payload size after the 256-byte preface. A 4352-byte span therefore
     /// carries 4096 data bytes.
     /// </summary>
-    public static void Sync(Span<byte> message, ulong handle, long offset, uint checksum)
+    public static void Sync(Span<byte> message, ulong handle, long offset = 0, uint checksum = 0)
     {
         Write(message, RKType.Sync, idle, plain);
         message.Slice(Header, Header).Clear();

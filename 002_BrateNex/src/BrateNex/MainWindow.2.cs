@@ -28,7 +28,7 @@ public partial class MainWindow : Window
         NoHistory.IsVisible = Session.History.Count == 0;
 
     bool card_visible() =>
-        watch.State.Presence != RKPresence.Missing;
+        watch.State.Presence != RKPresence.Absent;
     string active_id() => Session.ActiveModel?.Id;
 
     void discover() => discover_models(Session.ActiveModel?.Id);
@@ -43,7 +43,7 @@ public partial class MainWindow : Window
 
     void check(object a, EventArgs b) => check_update();
 
-    bool license_visible() => watch.State.Presence != RKPresence.Missing;
+    bool license_visible() => watch.State.Presence != RKPresence.Absent;
 
     void models_page(object a, PointerPressedEventArgs b) =>
         open_page(ModelsPanel);

@@ -25,10 +25,10 @@ public partial class MainWindow : Window
 
     private void card_changed(RKState state)
     {
-        // Presence other than NotFound counts as attached, including Stopped, Held and Starting.
+        // Presence other than Absent counts as attached, including Stopped, Occupied and Dormant.
         // Comparing this with Session.Card.IsPresent, which show_card has not yet refreshed, is
         // what detects a plug or unplug edge.
-        bool attached = state.Presence != RKPresence.NotFound;
+        bool attached = state.Presence != RKPresence.Absent;
         bool known = Session.Card.IsPresent;
         bool boosted = gemma?.Card != null;
         // Fires once on the transition into Stopped. It compares against the previously shown
@@ -54,7 +54,7 @@ public partial class MainWindow : Window
                 ? "Akcelerátor připojen"
                 : (ejected ? "Akcelerátor můžete bezpečně vytáhnout" : "Akcelerátor odpojen"));
         }
-        else if (lost && (state.Reason == RKFault.Lost || state.Reason == RKFault.Silent))
+        else if (lost && (state.Reason == RKFault.Vanished || state.Reason == RKFault.Silent))
         {
             announce(state.Reason == RKFault.Silent
                 ? "Akcelerátor přestal odpovídat"
@@ -90,7 +90,7 @@ public partial class MainWindow : Window
         RKInfo? running = gemma?.Card ?? state.Info;
         bool boosted = gemma?.Card != null;
 
-        view.IsPresent = state.Presence != RKPresence.NotFound;
+        view.IsPresent = state.Presence != RKPresence.Absent;
         view.CanEject = view.IsPresent && !ejecting;
         view.IsActive = boosted;
 
@@ -104,14 +104,14 @@ public partial class MainWindow : Window
             ? ("Aktivní", "Model běží na akcelerátoru.")
             : state.Presence switch
             {
-                RKPresence.NotFound => ("Odpojen", "Připojte akcelerátor a HELIBOT na něj model přesune sám."),
+                RKPresence.Absent => ("Odpojen", "Připojte akcelerátor a HELIBOT na něj model přesune sám."),
                 RKPresence.Stopped => stopped(state.Reason),
-                RKPresence.Starting => state.Holder.Length > 0
+                RKPresence.Dormant => state.Holder.Length > 0
                     ? ("Spouští se", "Do akcelerátoru se nahrává firmware.")
                     : state.Fault.Length > 0
                         ? ("Firmware se nespustil", "Nahrání firmwaru selhalo. Zkuste Restartovat, případně akcelerátor odpojte a znovu připojte. (" + state.Fault + ")")
                         : ("Čeká na firmware", "Akcelerátor je připojený, ale neběží na něm firmware. Jakmile naběhne, HELIBOT ho použije sám."),
-                RKPresence.Held => ("Obsazen", "Akcelerátor používá jiná aplikace (" + state.Holder + "). Po jejím ukončení ho HELIBOT převezme sám."),
+                RKPresence.Occupied => ("Obsazen", "Akcelerátor používá jiná aplikace (" + state.Holder + "). Po jejím ukončení ho HELIBOT převezme sám."),
                 _ => card_failure != null
                     ? ("Nepodařilo se spustit", card_failure.Message)
                     : !Session.UseAccelerator
@@ -221,7 +221,7 @@ public partial class MainWindow : Window
     /// </summary>
     private static string card_lost() => RKSwitch.Fault switch
     {
-        RKFault.Lost or RKFault.Unplugged => "Akcelerátor se odpojil, odpověď se nedokončila. HELIBOT pokračuje na grafice.",
+        RKFault.Vanished or RKFault.Removed => "Akcelerátor se odpojil, odpověď se nedokončila. HELIBOT pokračuje na grafice.",
         RKFault.Released => "Akcelerátor byl uvolněn k odpojení, odpověď se nedokončila. HELIBOT pokračuje na grafice.",
         _ => "Akcelerátor přestal odpovídat, odpověď se nedokončila. Model se načte znovu.",
     };
@@ -296,10 +296,10 @@ public partial class MainWindow : Window
 
         // Any result other than Freed takes back the "safe to remove" wording. Busy names the
         // process that holds the card.
-        if (release.Result != RKEjection.Freed)
+        if (release.Result != RKEjection.Done)
         {
             ejected = false;
-            string text = release.Result == RKEjection.Busy
+            string text = release.Result == RKEjection.Held
                 ? "Akcelerátor drží " + release.Holder
                 : "Windows ho neuvolnil, ale HELIBOT ano, můžete ho vytáhnout";
             announce(text);

@@ -66,7 +66,10 @@ public partial class MainWindow : Window
         Licensing.Load();
         Session.License = new LicenseView(api);
         Session.License.Lost += license_lost;
-        Session.Library = new ModelLibrary(api, models_root, () => watch.State.Presence != RKPresence.None,
+        // The card's firmware loader ships beside the program; without it a dormant card waits for its firmware.
+        string loader = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "pcie_upgrade_tool.exe" : "pcie_upgrade_tool");
+        watch = new RKWatch(File.Exists(loader) ? loader : null);
+        Session.Library = new ModelLibrary(api, models_root, () => watch.State.Presence != RKPresence.Absent,
             () => Session.ActiveModel?.Id, in_use);
         Session.Library.Changed += () => discover_models(Session.ActiveModel?.Id);
         Session.Library.Use += id => {
@@ -78,7 +81,7 @@ public partial class MainWindow : Window
         Session.Update.Install += Close;
         updates.Tick += (_, __) => check_update();
         updates.Start();
-        Setup.Configure(api, models_root, () => watch.State.Presence != RKPresence.None);
+        Setup.Configure(api, models_root, () => watch.State.Presence != RKPresence.Absent);
         Setup.Finished += setup_finished;
         ModelManagerButton.PointerPressed += (_, __) => open_page(ModelsPanel);
         LicenseButton.PointerPressed += (_, __) => open_page(LicensePanel);
