@@ -73,14 +73,14 @@ public sealed class CardFixture : IDisposable
         return path;
     }
 
-    /// An .rknn file: the RKNX header with the graphs' JSON in its first region, the RKNX_SUB header, 64 bytes of
-    /// commands, and for a hosted model a tail after them.
-    public static byte[] Rknn(bool hosted)
+    /// An .rknn file: the RKNX header with the graphs' JSON (hidden rows of the width, weights of rows by width halves)
+    /// in its first region, the RKNX_SUB header, 64 bytes of commands, and for a hosted model a tail after them.
+    public static byte[] Rknn(bool hosted, int width = Width, int rows = Width)
     {
         byte[] json = Encoding.UTF8.GetBytes($$"""
-            {"weight": {{Width * Width * 2}}, "graphs": [
-              {"inputs": [{"name": "input_embeds", "shape": [1, 32, {{Width}}]}], "outputs": [{"name": "hidden", "shape": [1, 1, {{Width}}]}]},
-              {"inputs": [{"name": "input_embeds", "shape": [1, 1, {{Width}}]}], "outputs": [{"name": "hidden", "shape": [1, 1, {{Width}}]}]}]}
+            {"weight": {{rows * width * 2}}, "graphs": [
+              {"inputs": [{"name": "input_embeds", "shape": [1, 32, {{width}}]}], "outputs": [{"name": "hidden", "shape": [1, 1, {{width}}]}]},
+              {"inputs": [{"name": "input_embeds", "shape": [1, 1, {{width}}]}], "outputs": [{"name": "hidden", "shape": [1, 1, {{width}}]}]}]}
             """);
         int constants = 80 + json.Length + 88, commands = 64, tail = hosted ? 64 : 0;
         var file = new byte[constants + commands + tail];

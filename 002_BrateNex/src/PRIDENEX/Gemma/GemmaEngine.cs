@@ -83,6 +83,7 @@ public sealed partial class GemmaEngine : IDisposable
     private readonly int subgroup, max_context, max_beams, cache_words;
 
     private KernelGraph building = null!;
+    private Plan? unembedding;
     private bool racing;
     private int fork;
 
@@ -596,6 +597,12 @@ public sealed partial class GemmaEngine : IDisposable
     /// </summary>
     public Sample Choose(ReadOnlySpan<float> scores, SampleSettings settings)
     {
+        // A card that leaves the head to the host hands over its last hidden row (CardRows); the head scores it first.
+        if (scores.Length == Config.HiddenSize && scores.Length != Config.VocabSize)
+        {
+            scores = Unembed(scores);
+        }
+
         var row = scores[..Min(scores.Length, Config.VocabSize)].ToArray();
         foreach (var banned in Config.SuppressTokens.Append(settings.Ban))
         {
@@ -625,6 +632,24 @@ public sealed partial class GemmaEngine : IDisposable
         var uniform = settings.Temperature > 0 ? new Random(settings.Seed).NextSingle() : 0f;
         // Without a draft the residual draw is the draw itself.
         return new Sample(token, (float)log_probability, 0f, token, uniform, (float)(log_total - weighted / total), (float)Exp(log_probability), (float)(1 / total));
+    }
+
+    /// <summary>The scores of a final hidden row computed elsewhere: the unembedding alone, recorded once.</summary>
+    private ReadOnlySpan<float> Unembed(ReadOnlySpan<float> row)
+    {
+        if (unembedding is null)
+        {
+            var plan = new Plan(building = new KernelGraph(context));
+            plan.State = building.Input(hidden.Narrow(0, 0, 1));
+            Project(1, Config.HiddenSize, Config.Softcap, new Part(unembed, hidden.Narrow(0, 0, 1), logits, Config.VocabSize, Config.Softcap > 0 ? Act.Softcap : Act.None));
+            plan.Logits = building.Output(logits.Narrow(0, 0, 1));
+            building = null!;
+            unembedding = plan;
+        }
+
+        row.CopyTo(unembedding.State.As<float>());
+        unembedding.Graph.Run();
+        return unembedding.Logits!.As<float>()[..Config.VocabSize];
     }
 
     /// <summary>
@@ -715,6 +740,7 @@ public sealed partial class GemmaEngine : IDisposable
         }
 
         plans.Clear();
+        unembedding?.Graph.Dispose();
         foreach (var tensor in owned)
         {
             tensor.Dispose();
