@@ -9,7 +9,7 @@ public class StorageTests
         var session = new Session { Workers = 3, Review = 6, UserName = "Jana", Style = "stručně", ToolWord = true, AgentMode = true, ServerAddress = "127.0.0.1:5090", ModelId = "tiny" };
         session.McpServers.Add(new McpServer { Name = "Soubory", Url = "http://127.0.0.1:5070/mcp", User = "jana", Password = "heslo", Enabled = true });
         Storage.SaveSettings(session);
-        var chat = new Chat { Tokens = 42 };
+        var chat = new BrateNex.Chat { Tokens = 42 };
         chat.Add(new UserTurn { Text = "Ahoj" });
         chat.Add(BotTurn.Restored("Dobrý den", [ThoughtStep.Restored("pozdravit"), AnswerStep.Restored("Dobrý den"),
             ChecklistStep.Restored([new GemmaPlanStep("Pozdravit", "hotovo"), new GemmaPlanStep("Zeptat se", null)])], "12,5 tok/s"));

@@ -8,7 +8,7 @@ public class McpTests
 {
     private static async Task<(WebApplication server, string url)> start(params string[] login)
     {
-        var server = McpServer.Standin.Create(["--urls", "http://127.0.0.1:0", .. login]);
+        var server = global::McpServer.Standin.Create(["--urls", "http://127.0.0.1:0", .. login]);
         await server.StartAsync();
         return (server, server.Urls.Single() + "/mcp");
     }
