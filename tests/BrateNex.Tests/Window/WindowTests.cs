@@ -175,6 +175,39 @@ public class WindowJobTests
     });
 
     [Fact]
+    public void WizardOffersAModelOnDiskOnceAndWithoutTheServiceOnlyThoseOnDisk() => Ui.Run(async () =>
+    {
+        await using var stand = new Stand();
+        byte[] bytes = Stand.Model(Path.Combine(stand.Models, "wizard-own.hmodel"), new() { Name = "Vlastní", RamGb = 0.5 });
+        string local = Path.Combine(Directory.CreateDirectory(AppInfo.Models).FullName, "wizard-own.hmodel");
+        File.WriteAllBytes(local, bytes);
+        try
+        {
+            var window = Ui.Open();
+            SetupState state = window.Setup.State;
+            window.Setup.Configure(new HeliBotApi(stand.Endpoint), AppInfo.Models, () => false);
+            await (Task)Ui.Call(window.Setup, "enter", SetupPage.Hardware)!;
+            // The catalogue's model is the one on disk: offered once, already downloaded, so no download follows.
+            ModelChoice own = Assert.Single(state.Choices, choice => choice.Name == "Vlastní");
+            Assert.Equal("staženo", own.Size);
+            await (Task)Ui.Call(window.Setup, "enter", SetupPage.Model)!;
+            Assert.True(own.IsSelected);
+            Assert.Equal("Pokračovat", state.PrimaryText);
+
+            window.Setup.Configure(new HeliBotApi($"http://127.0.0.1:{Stand.ClosedPort()}/"), AppInfo.Models, () => false);
+            await (Task)Ui.Call(window.Setup, "enter", SetupPage.Hardware)!;
+            Assert.True(state.HasCatalogMessage);
+            Assert.Contains("Zobrazuji jen modely, které už máte v počítači.", state.CatalogMessage);
+            Assert.Equal("Vlastní", Assert.Single(state.Choices).Name);
+            window.Close();
+        }
+        finally
+        {
+            File.Delete(local);
+        }
+    });
+
+    [Fact]
     public void MenuOpensThePagesWhichCloseAndSettingsAreKept() => Ui.Run(async () =>
     {
         var window = Ui.Open();
