@@ -23,7 +23,7 @@ public sealed record LicenseInfo(string Code, string Customer, int Seats, DateTi
 /// </summary>
 public static class Licensing
 {
-    private static readonly string file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "HELIBOT", "license.token");
+    private static readonly string file = Path.Combine(Storage.Folder, "license.token");
     private static readonly string key = typeof(Licensing).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
         .FirstOrDefault(item => item.Key == "LicenseKey")?.Value ?? "";
 
