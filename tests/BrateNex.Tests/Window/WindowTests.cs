@@ -38,8 +38,11 @@ public static class Ui
     public static void Run(Func<Task> test)
     {
         using var profile = new TempFolder();
+        // The folder is given back afterwards, so the other tests' user data stays where they put it.
+        string? before = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", profile.Path);
-        session.Dispatch(async () => { await test(); return true; }, CancellationToken.None).GetAwaiter().GetResult();
+        try { session.Dispatch(async () => { await test(); return true; }, CancellationToken.None).GetAwaiter().GetResult(); }
+        finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", before); }
     }
 
     /// <summary>Lets the dispatcher and the work it waits on run until the condition holds.</summary>
