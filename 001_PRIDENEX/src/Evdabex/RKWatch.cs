@@ -58,7 +58,7 @@ this.sync = new Lock();
 this.loader = loader;
 this.fault = "";
 this.state = new(RKPresence.Absent);
-// The handle is the context the system notification hands back to Notify.
+// Held so Dispose can free it; the system notification that would hand it to Notify is not registered.
 this.self = GCHandle.Alloc(this);
 this.timer = new Timer(this.Tick, null, Timeout.Infinite, -1);
 // The driver tells of cards arriving and leaving; the system notification (notification) needs the interface class

@@ -294,7 +294,7 @@ public partial class MainWindow : Window
             show_card(watch.State);
         }
 
-        // Any result other than Freed takes back the "safe to remove" wording. Busy names the
+        // Any result other than Done takes back the "safe to remove" wording. Held names the
         // process that holds the card.
         if (release.Result != RKEjection.Done)
         {
