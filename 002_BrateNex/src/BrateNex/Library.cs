@@ -142,12 +142,13 @@ public sealed class ModelLibrary : Observable
             : value.ToString(value < 10 ? "0.#" : "0", czech) + " GB";
     }
 
-    public async Task RefreshAsync()
+    /// <param name="message">What a download or delete just said; it stays shown across the refresh that follows.</param>
+    public async Task RefreshAsync(string message = "")
     {
         // Refresh is skipped while any row is downloading, because rebuilding the rows would drop
         // the row that fetch is still updating.
         if (Loading || Installed.Concat(Available).Any(model => model.IsDownloading)) return;
-        Loading = true; Message = "";
+        Loading = true; Message = message;
         try
         {
             bool connected = card();
@@ -249,7 +250,7 @@ public sealed class ModelLibrary : Observable
         if (model.Accelerated && model.AcceleratorFile is { } accelerated && model.AcceleratorUrl.Length > 0)
             files.Add((accelerated, model.AcceleratorUrl, model.AcceleratorSize));
         // After a successful download, the refresh moves the row from Available to Installed.
-        if (await fetch(model, files)) { await RefreshAsync(); Changed?.Invoke(); }
+        if (await fetch(model, files)) { await RefreshAsync(Message); Changed?.Invoke(); }
     }
 
     public void Cancel(LibraryModel model) { if (model.IsDownloading) download?.Cancel(); }
@@ -295,7 +296,7 @@ public sealed class ModelLibrary : Observable
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException)
         { Message = model.Name + " se nepodařilo smazat: " + error.Message; }
-        await RefreshAsync(); Changed?.Invoke();
+        await RefreshAsync(Message); Changed?.Invoke();
     }
 
     /// <summary>

@@ -65,13 +65,13 @@ public partial class MainWindow : Window
         Storage.LoadSettings(Session);
         foreach (HistoryItem item in Storage.LoadHistory())
             Session.History.Add(item);
+        // The card's firmware loader ships beside the program; without it a dormant card waits for its firmware.
+        string loader = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "pcie_upgrade_tool.exe" : "pcie_upgrade_tool");
+        watch = new RKWatch(File.Exists(loader) ? loader : null);
         discover_models(Session.ModelId);
         Licensing.Load();
         Session.License = new LicenseView(api);
         Session.License.Lost += license_lost;
-        // The card's firmware loader ships beside the program; without it a dormant card waits for its firmware.
-        string loader = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "pcie_upgrade_tool.exe" : "pcie_upgrade_tool");
-        watch = new RKWatch(File.Exists(loader) ? loader : null);
         Session.Library = new ModelLibrary(api, models_root, () => watch.State.Presence != RKPresence.Absent,
             () => Session.ActiveModel?.Id, in_use);
         Session.Library.Changed += () => discover_models(Session.ActiveModel?.Id);

@@ -85,12 +85,14 @@ public class ServiceJobTests
         Assert.False(File.Exists(local["small.hmodel"]));
 
         await library.DownloadAsync(row);
+        Assert.Equal("Malý je stažený a připravený.", library.Message);
         LibraryModel installed = library.Installed.Single(item => item.Id == "small");
         Assert.True(installed.AcceleratorInstalled);
         Assert.Equal(small, File.ReadAllBytes(local["small.hmodel"]));
         Assert.Equal(card, File.ReadAllBytes(local["small.hamodel"]));
 
         await library.DeleteAsync(installed);
+        Assert.StartsWith("Malý je smazaný, uvolnilo se", library.Message);
         Assert.False(File.Exists(local["small.hmodel"]) || File.Exists(local["small.hamodel"]));
         Assert.DoesNotContain(library.Installed, item => item.Id == "small");
     }

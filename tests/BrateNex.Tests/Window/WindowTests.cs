@@ -213,22 +213,33 @@ public class WindowJobTests
     [Fact]
     public void MenuOpensThePagesWhichCloseAndSettingsAreKept() => Ui.Run(async () =>
     {
-        var window = Ui.Open();
+        // A model beside its card build opens as one row.
+        string models = Directory.CreateDirectory(AppInfo.Models).FullName;
+        Stand.Model(Path.Combine(models, "window-x.hmodel"), new() { Name = "Okno" });
+        Stand.Model(Path.Combine(models, "window-x.hamodel"), new() { Source = "window-x" });
+        MainWindow window;
+        try { window = Ui.Open(); }
+        finally { File.Delete(Path.Combine(models, "window-x.hmodel")); File.Delete(Path.Combine(models, "window-x.hamodel")); }
+        Assert.NotNull(Assert.Single(window.Session.Models, model => model.Name == "Okno").Card);
+        Assert.DoesNotContain("+", AppInfo.Version);
         // The wizard covers the window until a licence is there.
         window.Setup.IsVisible = false;
         await Ui.Click(Ui.Find<Button>(window.SettingsButton, _ => true));
         Assert.True(window.MenuPanel.Classes.Contains("open"));
         (Control item, Control page, string title)[] pages =
         [
-            (window.ModelManagerButton, window.ModelsPanel, "Modely"), (window.LicenseButton, window.LicensePanel, "Licence"),
             (window.AcceleratorItem, window.AcceleratorPage, "Accelerator"), (window.AboutItem, window.AboutPage, "O aplikaci"),
+            (window.ModelManagerButton, window.ModelsPanel, "Modely"), (window.LicenseButton, window.LicensePanel, "Licence"),
             (window.SettingsItem, window.SettingsPage, "Nastavení"),
         ];
         for (int at = 0; at < pages.Length; at++)
         {
-            if (!window.MenuPanel.Classes.Contains("open"))
+            // The model manager and the licence have buttons of their own, outside the menu.
+            bool item = window.MenuPanel.IsVisualAncestorOf(pages[at].item);
+            if (item && !window.MenuPanel.Classes.Contains("open"))
                 await Ui.Click(window.SettingsButton);
             await Ui.Click(pages[at].item);
+            Assert.False(window.MenuPanel.Classes.Contains("open"));
             Assert.True(window.PagePanel.IsVisible && pages[at].page.IsVisible);
             Assert.Equal(pages[at].title, window.PageTitle.Text);
             Assert.Single(new Control[] { window.SettingsPage, window.ModelsPanel, window.LicensePanel, window.AcceleratorPage, window.AboutPage },
