@@ -61,7 +61,9 @@ public static class Converter
     {
         string[] formats = [.. options.Where(option => !option.Contains('='))];
         var format = WeightFormat.BF16;
-        if (formats.Length > 1 || formats.Length == 1 && !Enum.TryParse(formats[0], true, out format)) return wrong();
+        // Only a format's name counts: Enum.TryParse alone would take a number for one too.
+        if (formats.Length > 1 || formats.Length == 1 && !(Enum.GetNames<WeightFormat>().Contains(formats[0], StringComparer.OrdinalIgnoreCase)
+            && Enum.TryParse(formats[0], true, out format))) return wrong();
         if (!Directory.Exists(folder)) throw new PRIDENEXException($"{folder} není složka s checkpointem");
         var source = HModel.Open(folder);
         // The config and tokenizer are read as the engine reads them, so a checkpoint it could not load is refused here.
@@ -137,7 +139,7 @@ public static class Converter
             model = HModel.Open(source);
         }
         Console.WriteLine($"{model.Path} ({(model.Kind == HModelKind.Accelerator ? "pro akcelerátor" : "pro grafiku")}, {(model.Packed ? "zabalený" : "rozbalený")})");
-        Console.WriteLine(model.Info.ToJson().ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+        Console.WriteLine(model.Info.ToJson().ToJsonString(new JsonSerializerOptions { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
         foreach (var section in model.Sections)
             Console.WriteLine(section.Kind == HSectionKind.Tensors
                 ? $"  {section.Name}: {section.Tensors.Count} tenzorů, {section.Length} B"

@@ -84,7 +84,10 @@ public sealed class GemmaTool(string name, string description)
         if (Confirm is null)
             return true;
         describe(call);
-        call.Approval = Confirm(call.Arguments);
+        // A path outside the user's folder is not asked about: the handler refuses it with the same error, which
+        // goes back to the model as the call's result, and nothing is written.
+        try { call.Approval = Confirm(call.Arguments); }
+        catch (UnauthorizedAccessException) { return true; }
         call.IsAwaitingApproval = true;
         try
         {

@@ -106,7 +106,7 @@ static class Checkpoint
 [Collection(nameof(UserData))]
 public class CommandLineTests
 {
-    /// <summary>What Program.Main does before it would start the window (Program.cs joins with the App class).</summary>
+    /// <summary>The program's own start with these arguments, and what it wrote.</summary>
     static (int Code, string Out, string Error) Main(params string[] args)
     {
         TextWriter output = Console.Out, error = Console.Error;
@@ -115,9 +115,7 @@ public class CommandLineTests
         Console.SetError(e);
         try
         {
-            int code = args.Length > 0 && Converter.Commands.Contains(args[0]) ? Converter.Run(args)
-                : args.Length > 0 && args[0] == "--cleanup" ? Uninstall.Run(args)
-                : throw new InvalidOperationException("these arguments start the window");
+            int code = Program.Main(args);
             return (code, o.ToString(), e.ToString());
         }
         finally
@@ -133,10 +131,10 @@ public class CommandLineTests
         using var folder = new TempFolder();
         var source = Checkpoint.Write(folder["checkpoint"]);
 
-        Assert.Equal(0, Main("convert", folder["checkpoint"], folder["tiny.hmodel"], "name=Tiny").Code);
+        Assert.Equal(0, Main("convert", folder["checkpoint"], folder["tiny.hmodel"], "name=Malý").Code);
         var model = HModel.Open(folder["tiny.hmodel"]);
         Assert.True(model.Verify());
-        Assert.Equal(("Tiny", "BF16"), (model.Info.Name, model.Info.Quantization));
+        Assert.Equal(("Malý", "BF16"), (model.Info.Name, model.Info.Quantization));
         Assert.Equal(2, GemmaConfig.Load(model).Layers);
         Assert.Equal([1, 8], GemmaConfig.Load(model).StopTokens);
         Assert.Equal(6, GemmaTokenizer.FromBytes(model.Read("tokenizer.json")).TokenToId("▁a"));
@@ -167,6 +165,9 @@ public class CommandLineTests
         var info = Main("info", folder["tiny.hmodel"], "version=2");
         Assert.Equal(0, info.Code);
         Assert.Contains("\"version\": \"2\"", info.Out);
+        Assert.Contains("\"name\": \"Malý\"", info.Out);
+        // A key the description doesn't have fails the command (exit 1), as the README says.
+        Assert.Equal(1, Main("info", folder["tiny.hmodel"], "colour=red").Code);
         Assert.Equal("2", HModel.Open(folder["tiny.hmodel"]).Info.Version);
         Assert.Contains($"model: {Checkpoint.Shapes().Count} tenzorů", Main("info", folder["tiny.hmodel"]).Out);
 
@@ -191,7 +192,8 @@ public class CommandLineTests
         Assert.Contains(PRIDENEX.Gemma.Gemma.HuggingFaceName("layers.1.mlp.up.weight"), refused.Error);
         Assert.False(File.Exists(folder["broken.hmodel"]) || File.Exists(folder["broken.hmodel.part"]));
 
-        foreach (var wrong in new[] { new[] { "convert", folder["checkpoint"] }, ["convert", folder["checkpoint"], folder["x.hmodel"], "FP4"], ["verify"] })
+        foreach (var wrong in new[] { new[] { "convert", folder["checkpoint"] }, ["convert", folder["checkpoint"], folder["x.hmodel"], "FP4"],
+                     ["convert", folder["checkpoint"], folder["x.hmodel"], "7"], ["verify"] })
         {
             var run = Main(wrong);
             Assert.Equal(2, run.Code);

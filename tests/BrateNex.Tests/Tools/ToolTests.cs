@@ -121,6 +121,12 @@ public class ToolTests : IDisposable
         Assert.True(await answer);
         tool.Execute(approved);
         Assert.Equal("new", File.ReadAllText(folder["a.txt"]));
+
+        // A path outside the user's folder is refused without a question, as the result the model reads.
+        var outside = new GemmaToolCall("write_file", new() { ["path"] = "../outside-home.txt", ["content"] = "new" });
+        Assert.True(await tool.ConfirmAsync(outside));
+        Assert.StartsWith("Error: ../outside-home.txt is outside the user's folder", tool.Execute(outside));
+        Assert.False(File.Exists(folder["../outside-home.txt"]));
     }
 
     [Fact]
