@@ -53,7 +53,10 @@ internal sealed class RKClient : IDisposable
         {
             int left = timeout - (int)Stopwatch.GetElapsedTime(start).TotalMilliseconds;
             if (left <= 0 || !Poll(left, null, out ReadOnlySpan<byte> reply))
+            {
+                lost = true;
                 throw new RKException("RK1828 does not respond");
+            }
             // Messages of another sequence belong to an earlier run and are passed over.
             if (RKWire.Sequence(reply) != expected) continue;
             int status = RKWire.Status(reply);
@@ -65,13 +68,17 @@ internal sealed class RKClient : IDisposable
     public void Send(Span<byte> message)
     {
         RKWire.Stamp(message, context, sequence++);
-        link.Send(message);
+        try { link.Send(message); }
+        catch (RKException) { lost = true; throw; }
     }
 
     /// Waits for any message from the runtime; a failure report throws.
     public bool Poll(int timeout, RKPace? pace, out ReadOnlySpan<byte> message)
     {
-        if (!link.Receive(timeout, out message, pace)) return false;
+        bool received;
+        try { received = link.Receive(timeout, out message, pace); }
+        catch (RKException) { lost = true; throw; }
+        if (!received) return false;
         if (!RKWire.Valid(message)) throw new RKException("RK1828 sent a malformed message");
         if (RKWire.Type(message) == RKType.Failure) throw new RKException(RKWire.Failure(message));
         return true;

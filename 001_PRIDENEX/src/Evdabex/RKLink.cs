@@ -367,8 +367,11 @@ public sealed partial class RKLink : IDisposable
                     Settle();
                 }
 
-                // Detach first - the firmware must stop filling this ring.
+                // Detach first - the firmware must stop filling this ring. The task id is given back only once
+                // the firmware has taken the detach: the next link clears this page, and a detach still being
+                // served would then take the next link's connect with it.
                 Post(2, []);
+                Await(bus + 0x40C, 0, "RK1828 does not accept messages");
                 driver.ReleaseId(task);
                 Write8(bus, 0);
             }

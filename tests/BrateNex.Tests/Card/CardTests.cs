@@ -248,6 +248,8 @@ public class CardTests(CardFixture fixture)
         {
             Card.Vanish();
             Assert.Equal("RK1828 was disconnected", Assert.Throws<RKException>(() => model.Generate([2, 3], 5, _ => true)).Message);
+            // A dead model: the window shows its lost-card text and loads the model again.
+            Assert.False(model.Alive);
         }
         // The banner's fault: the card stays in its slot, stopped with its link lost; only a replug clears that.
         Until(() => watch.State is { Presence: RKPresence.Stopped, Reason: RKFault.Vanished }, "a vanished card");
