@@ -9,15 +9,15 @@ public struct Compiler;
 public struct CompileOptions;
 public struct CompilationResult;
 
-public enum TargetEnv { Vulkan = 0, OpenGL = 1, OpenGLCompat = 2 }
+public enum TargetEnv { Vulkan = 0 }
 
-public enum EnvVersion : uint { Vulkan10 = 1u << 22, Vulkan11 = 1u << 22 | 1u << 12, Vulkan12 = 1u << 22 | 2u << 12, Vulkan13 = 1u << 22 | 3u << 12 }
+public enum EnvVersion : uint { Vulkan12 = 1u << 22 | 2u << 12, Vulkan13 = 1u << 22 | 3u << 12 }
 
-public enum OptimizationLevel { Zero = 0, Size = 1, Performance = 2 }
+public enum OptimizationLevel { Zero = 0, Performance = 2 }
 
-public enum ShaderKind { VertexShader = 0, FragmentShader = 1, ComputeShader = 2 }
+public enum ShaderKind { ComputeShader = 2 }
 
-public enum CompilationStatus { Success = 0, InvalidStage = 1, CompilationError = 2, InternalError = 3, NullResultObject = 4, InvalidAssembly = 5, ValidationError = 6, TransformationError = 7, ConfigurationError = 8 }
+public enum CompilationStatus { Success = 0 }
 
 public sealed unsafe class Shaderc
 {

@@ -13,7 +13,7 @@ public enum OlDefaultFolders
     olFolderDeletedItems = 3, olFolderOutbox = 4, olFolderSentMail = 5, olFolderInbox = 6, olFolderDrafts = 16, olFolderJunk = 23
 }
 
-public enum OlImportance { olImportanceLow = 0, olImportanceNormal = 1, olImportanceHigh = 2 }
+public enum OlImportance { olImportanceHigh = 2 }
 
 public enum OlAttachmentType { olByValue = 1, olOLE = 6 }
 

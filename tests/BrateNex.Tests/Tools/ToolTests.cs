@@ -54,7 +54,13 @@ public class ToolTests : IDisposable
     }
 
     [Fact]
-    public void CalculatorEvaluatesTheModelsExpression() => Assert.Equal("395", Calculator.Evaluate("(17 * 23) + 4"));
+    public async Task CalculatorEvaluatesTheModelsExpression()
+    {
+        // The built-in tools as the window registers them; register_tools hands them back and leaves Tools empty.
+        var model = Model(target => target.Tools.AddRange(((List<(GemmaTool tool, Func<Session, bool> enabled)>)typeof(MainWindow)
+            .GetMethod("register_tools", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, [target])!).Select(entry => entry.tool)));
+        Assert.Equal("395", await Call(model, "calculate", new() { ["expression"] = "(17 * 23) + 4" }));
+    }
 
     [Fact]
     public void CalculatorGrammarAndErrors()

@@ -1,4 +1,3 @@
-using System.Net;
 using System.Reflection;
 using System.Text;
 using Avalonia;
@@ -13,7 +12,6 @@ using BrateNex.Tests.Engine;
 using BrateNex.Tests.Services;
 using PRIDENEX;
 using PRIDENEX.Gemma;
-using PRIDENEX.Remote;
 
 namespace BrateNex.Tests.Window;
 
@@ -23,14 +21,7 @@ namespace BrateNex.Tests.Window;
 /// </summary>
 public static class Ui
 {
-    static readonly HeadlessUnitTestSession session = start();
-
-    static HeadlessUnitTestSession start()
-    {
-        // The window searches for LAN servers when that setting is on; the search stays on this machine.
-        PRIDENEXBeacon.Broadcast = IPAddress.Loopback;
-        return HeadlessUnitTestSession.StartNew(typeof(Ui));
-    }
+    static readonly HeadlessUnitTestSession session = HeadlessUnitTestSession.StartNew(typeof(Ui));
 
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false }).WithInterFont();
 

@@ -98,8 +98,6 @@ public sealed partial class GemmaEngine : IDisposable
     /// <summary>Rows read since the beams last agreed; zero with a single beam.</summary>
     public int Divergence => Beams <= 1 ? 0 : Position - fork;
 
-    public double LastRunMilliseconds { get; private set; }
-
     public static GemmaEngine Open(NeuralContext context, string path, EngineOptions? options = null, Action<double>? progress = null) => Open(context, HModel.Open(path), options, progress);
 
     public static GemmaEngine Open(NeuralContext context, HModel model, EngineOptions? options = null, Action<double>? progress = null)
@@ -541,7 +539,6 @@ public sealed partial class GemmaEngine : IDisposable
             throw new PRIDENEXException("Gemma engine: select a single beam before reading");
         }
 
-        var timer = Stopwatch.StartNew();
         var total = tokens.Length;
         Plan last = null!;
         while (!tokens.IsEmpty)
@@ -557,7 +554,6 @@ public sealed partial class GemmaEngine : IDisposable
             reading?.Invoke(total - tokens.Length, total);
         }
 
-        LastRunMilliseconds = timer.Elapsed.TotalMilliseconds;
         return last.Logits!.As<float>()[..Config.VocabSize].ToArray();
     }
 
@@ -576,7 +572,6 @@ public sealed partial class GemmaEngine : IDisposable
             throw new PRIDENEXException($"Gemma engine: the beams diverged for more than {TailLength} tokens");
         }
 
-        var timer = Stopwatch.StartNew();
         var plan = Run(tokens, tokens.Length, race);
         var vocabulary = Config.VocabSize;
         var rows = plan.Logits!.As<float>();
@@ -586,7 +581,6 @@ public sealed partial class GemmaEngine : IDisposable
             drawn[b] = Choose(rows.Slice(b * vocabulary, vocabulary), settings with { Seed = settings.Seed + b * beam_stride });
         }
 
-        LastRunMilliseconds = timer.Elapsed.TotalMilliseconds;
         return drawn;
     }
 
