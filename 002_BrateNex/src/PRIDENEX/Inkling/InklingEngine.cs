@@ -156,7 +156,6 @@ public sealed partial class InklingEngine : IDisposable
     private const int stat_width = 8;
     private const int ring = 16;
     private const int max_sources = 8;
-    private const int accumulators = 16;
 
     private const long resident_reserve = 1L << 30;
     private const long grow_reserve = 512L << 20;
@@ -341,8 +340,6 @@ public sealed partial class InklingEngine : IDisposable
 
     private static Tensor Kind(Tensor tensor, int kind) => tensor.Narrow(0, kind, 1);
 
-    internal static string PartialSum(int index) => index == 0 ? "0u" : string.Join(" + ", Enumerable.Range(0, index).Select(i => $"p.n{i}"));
-
     private Kernel Compile(string key, string name, Func<string> source) => context.Kernel(key, profile ? key.Replace('|', '_') : name, source, (uint)subgroup);
 
     private void Launch(Kernel kernel, int x, int y, int z, params ReadOnlySpan<KernelArg> args)
@@ -352,129 +349,13 @@ public sealed partial class InklingEngine : IDisposable
     }
 
     private void Project(int rows, int columns, float cap, params ReadOnlySpan<Part> parts)
-    {
-        var list = parts.ToArray();
-        var count = list.Length;
-        var summed = list.Sum(part => part.Rows);
-        // Larger fused outputs give each subgroup more rows, but only when every part divides
-        // evenly; otherwise a row group would straddle two parts.
-        var per = summed >= 8192 ? 4 : summed >= 2048 ? 2 : 1;
-        if (list.Any(part => part.Rows % per != 0))
-        {
-            per = 1;
-        }
-
-        // Tokens are accumulated in chunks so the accumulators stay within 16 per lane. For
-        // example, with per = 2, eight rows give a chunk of 8, and a row count of 6 reduces the
-        // chunk to 6.
-        var chunk = Min(rows, accumulators / per);
-        while (rows % chunk != 0)
-        {
-            chunk--;
-        }
-
-        // INT8 matrices carry one scale word after each row, which changes the row stride, so
-        // fused parts must all be INT8 or all BF16.
-        var compact = list[0].Weight.DType == DType.Int8;
-        if (list.Any(part => (part.Weight.DType == DType.Int8) != compact))
-        {
-            throw new PRIDENEXException("Inkling engine: fused matrices must share their format");
-        }
-
-        // Builds a chain of conditionals that selects the value for the part the current row
-        // belongs to.
-        string GlobalAt(Func<int, string> value) => string.Concat(Enumerable.Range(0, count - 1).Select(i => $"segment == {i}u ? {value(i)} : ")) + value(count - 1);
-
-        var inner = compact
-        ? """
-                for (uint c = lane; c < K / 16u; c += S)
-                    [[unroll]] for (uint r = 0u; r < R; r++)
-                    {
-                        uvec4 word = base + r < limit ? W.v[(base + r) * (K / 16u + 1u) + c] : uvec4(0u);
-                        [[unroll]] for (uint q = 0u; q < 4u; q++)
-                        {
-                            vec4 w = vec4((ivec4(word[q]) << ivec4(24, 16, 8, 0)) >> 24);
-                            [[unroll]] for (uint mm = 0u; mm < MC; mm++) acc[mm][r] += dot(w, X.v[(m0 + mm) * (K / 4u) + c * 4u + q]);
-                        }
-                    }
-                """
-        : """
-                for (uint c = lane; c < K / 8u; c += S)
-                    [[unroll]] for (uint r = 0u; r < R; r++)
-                    {
-                        uvec4 word = base + r < limit ? W.v[(base + r) * (K / 8u) + c] : uvec4(0u);
-                        vec4 a = uintBitsToFloat(uvec4(word.x << 16, word.x & 0xffff0000u, word.y << 16, word.y & 0xffff0000u));
-                        vec4 b = uintBitsToFloat(uvec4(word.z << 16, word.z & 0xffff0000u, word.w << 16, word.w & 0xffff0000u));
-                        [[unroll]] for (uint mm = 0u; mm < MC; mm++)
-                        {
-                            uint xi = (m0 + mm) * (K / 4u) + c * 2u;
-                            acc[mm][r] += dot(a, X.v[xi]) + dot(b, X.v[xi + 1u]);
-                        }
-                    }
-                """;
-        var variant = $"|{rows}|{columns}|{per}|{chunk}|{compact}|{string.Join(',', list.Select(part => part.Act))}" + (profile ? $"|{summed}" : "");
-        var kernel = Compile($"inkling|linear{variant}", "inkling_linear", () => $$"""
-            layout(local_size_x = {{wide}}) in;
-            layout(push_constant) uniform Args { {{string.Concat(Enumerable.Range(0, count).Select(i => $"Floats4 x{i}; Uints4 w{i}; Floats o{i}; "))}}uint n0; uint n1; uint n2; uint n3; float cap; } p;
-            #define M {{rows}}u
-            #define MC {{chunk}}u
-            #define K {{columns}}u
-            #define R {{per}}u
-            #define S {{subgroup}}u
-
-            void main()
+        => FusedLinear.Project("Inkling", subgroup, Compile, (kernel, groups, args) => Launch(kernel, groups, 1, 1, args), rows, columns, cap,
+            [.. parts.ToArray().Select(part => new FusedLinear.Part(part.Weight, part.Input, part.Output, part.Rows, part.Act.ToString(), part.Act switch
             {
-                uint lane = gl_SubgroupInvocationID;
-                uint global = (gl_WorkGroupID.x * gl_NumSubgroups + gl_SubgroupID) * R;
-                uint segment = {{string.Concat(Enumerable.Range(0, count - 1).Select(i => $"global < {PartialSum(i + 1)} ? {i}u : "))}}{{count - 1}}u;
-                uint base = global - ({{GlobalAt(PartialSum)}}), limit = {{GlobalAt(i => $"p.n{i}")}};
-                Floats4 X = {{GlobalAt(i => $"p.x{i}")}};
-                Uints4 W = {{GlobalAt(i => $"p.w{i}")}};
-                Floats OUT = {{GlobalAt(i => $"p.o{i}")}};
-
-                for (uint m0 = 0u; m0 < M; m0 += MC)
-                {
-                    float acc[MC][R];
-                    [[unroll]] for (uint mm = 0u; mm < MC; mm++)
-                        [[unroll]] for (uint r = 0u; r < R; r++) acc[mm][r] = 0.0;
-
-            {{inner}}
-
-                    [[unroll]] for (uint mm = 0u; mm < MC; mm++)
-                        [[unroll]] for (uint r = 0u; r < R; r++)
-                        {
-                            float total = subgroupAdd(acc[mm][r]);
-                            if (lane == (mm * R + r) % S && base + r < limit)
-                            {
-                                {{(compact ? "total *= uintBitsToFloat(W.v[(base + r) * (K / 16u + 1u) + K / 16u].x);" : "")}}
-                                {{string.Concat(list.Select((part, i) => part.Act switch
-                                {
-                                    Act.Sigmoid => $"if (segment == {i}u) total = 1.0 / (1.0 + exp(-total)); ",
-                                    Act.Softcap => $"if (segment == {i}u) total = p.cap * tanh(total / p.cap); ",
-                                    _ => ""
-                                }))}}
-                                OUT.v[(m0 + mm) * limit + base + r] = total;
-                            }
-                        }
-                }
-            }
-            """);
-        var tensors = new List<KernelArg>();
-        foreach (var part in list)
-        {
-            tensors.AddRange((KernelArg[])[KernelArg.Read(part.Input), KernelArg.Read(part.Weight), part.Output]);
-        }
-
-        // The push-constant block always declares four row counts, so at most four parts can be
-        // fused and missing ones are sent as zero.
-        for (var i = 0; i < 4; i++)
-        {
-            tensors.Add((KernelArg)(i < count ? list[i].Rows : 0));
-        }
-
-        tensors.Add((KernelArg)cap);
-        Launch(kernel, Groups(summed, per * (wide / subgroup)), 1, 1, CollectionsMarshal.AsSpan(tensors));
-    }
+                Act.Sigmoid => "total = 1.0 / (1.0 + exp(-total));",
+                Act.Softcap => "total = p.cap * tanh(total / p.cap);",
+                _ => ""
+            }))], profile);
 
     private void Copy(Tensor source, Tensor target, int count)
     {
