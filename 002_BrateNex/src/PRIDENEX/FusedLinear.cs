@@ -4,7 +4,7 @@ namespace PRIDENEX;
 
 /// <summary>
 /// The fused linear kernel of the Gemma and Inkling engines: up to four matrices over the same input rows in one
-/// launch, each subgroup summing whole output rows.
+/// launch, each subgroup summing whole output rows; and the packing of bfloat16 matrices into the INT8 rows it reads.
 /// </summary>
 internal static class FusedLinear
 {
@@ -140,5 +140,56 @@ internal static class FusedLinear
         tensors.Add((KernelArg)cap);
         var group = per * (wide / subgroup);
         launch(kernel, (summed + group - 1) / group, [.. tensors]);
+    }
+
+    /// <summary>Bfloat16 rows to the INT8 rows that <see cref="Project"/> reads.</summary>
+    /// <param name="reduce">The engine's GLSL reductions, block_max among them.</param>
+    internal static Tensor Squeeze(string engine, NeuralContext context, string reduce, Func<string, string, Func<string>, Kernel> compile,
+        Tensor source)
+    {
+        var rows = source.Shape[0];
+        var columns = source.Shape[1];
+        // Rows are spread over y and z, at most 1024 in y, so a large matrix stays within dispatch
+        // limits.
+        var per = Min(rows, 1024);
+        if (source.DType != DType.BFloat16 || columns % 16 != 0)
+        {
+            throw new PRIDENEXException($"{engine} engine: a {source.DType} matrix with {columns} columns cannot be packed to INT8");
+        }
+
+        // Each packed row holds the int8 codes followed by 16 extra bytes, whose first four store
+        // the float scale. For example, 4096 columns give rows of 4112 bytes.
+        var target = Tensor.Empty([rows, columns + 16], DType.Int8, context);
+        var kernel = compile($"{engine.ToLowerInvariant()}|squeeze", $"{engine.ToLowerInvariant()}_squeeze", () => $$"""
+            layout(local_size_x = {{wide}}) in;
+            layout(push_constant) uniform Args { Uints source; Uints target; uint rows; uint columns; uint span; } p;
+            {{reduce}}
+            void main()
+            {
+                uint row = gl_WorkGroupID.z * p.span + gl_WorkGroupID.y, pairs = p.columns / 2u, words = p.columns / 4u;
+                bool live = row < p.rows;
+                float peak = 0.0;
+                if (live)
+                    for (uint i = gl_LocalInvocationID.x; i < pairs; i += {{wide}}u)
+                    {
+                        uint pair = p.source.v[row * pairs + i];
+                        peak = max(peak, max(abs(uintBitsToFloat(pair << 16)), abs(uintBitsToFloat(pair & 0xffff0000u))));
+                    }
+                peak = block_max(peak);
+                float scale = peak > 0.0 ? peak / 127.0 : 1.0;
+                if (live)
+                {
+                    for (uint i = gl_LocalInvocationID.x; i < words; i += {{wide}}u)
+                    {
+                        uint low = p.source.v[row * pairs + i * 2u], high = p.source.v[row * pairs + i * 2u + 1u];
+                        ivec4 q = ivec4(clamp(round(uintBitsToFloat(uvec4(low << 16, low & 0xffff0000u, high << 16, high & 0xffff0000u)) / scale), -127.0, 127.0));
+                        p.target.v[row * (words + 4u) + i] = uint(q.x & 255) | (uint(q.y & 255) << 8) | (uint(q.z & 255) << 16) | (uint(q.w & 255) << 24);
+                    }
+                    if (gl_LocalInvocationID.x == 0u) p.target.v[row * (words + 4u) + words] = floatBitsToUint(scale);
+                }
+            }
+            """);
+        kernel.Launch(1, (uint)per, (uint)((rows + per - 1) / per), KernelArg.Read(source), target, (KernelArg)rows, (KernelArg)columns, (KernelArg)per);
+        return target;
     }
 }
