@@ -42,7 +42,13 @@ public sealed class ServerFixture : IDisposable
     }
 }
 
+/// The stop test counts the chunks that arrive before the server ends, so the server runs apart from the busy
+/// engine tests, which would slow its reading of the stop while its model goes on writing.
+[CollectionDefinition("remote", DisableParallelization = true)]
+public class RemoteCollection;
+
 /// <summary>The app's RemoteModel against the server stand-in, as the window joins them. The tests begin behind the licence check.</summary>
+[Collection("remote")]
 public class RemoteTests(ServerFixture fixture) : IClassFixture<ServerFixture>
 {
     static readonly GemmaMessage[] chat = [new(GemmaRole.User, "Ahoj"), new(GemmaRole.Assistant, "Dobrý den"), new(GemmaRole.User, "Kolik je 2+3?")];
