@@ -47,11 +47,12 @@ public sealed class DeviceBuffer: IDisposable
     }
 
     /// <summary>
-    /// Releases through the finalizer-specific path when Dispose was never called.
+    /// Releases through the finalizer-specific path when Dispose was never called. A constructor
+    /// whose allocation threw left no block, and there is nothing to release.
     /// </summary>
     ~DeviceBuffer()
     {
-        if (disposed)
+        if (disposed || Block is null)
         {
             return;
         }

@@ -50,6 +50,7 @@ public sealed class NeuralContext: IDisposable
         }
         catch
         {
+            Stream?.Dispose();
             context.Dispose();
             throw;
         }

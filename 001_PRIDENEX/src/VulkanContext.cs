@@ -94,7 +94,8 @@ internal sealed unsafe partial class VulkanContext : IDisposable
 		}
 		catch
 		{
-			// Every earlier step must be given back
+			// Every earlier step must be given back, the device's children before the device
+			if (PipelineLayout.Handle != 0) Api.DestroyPipelineLayout(Device, PipelineLayout, null);
 			if (Device.Handle != 0) Api.DestroyDevice(Device, null);
 			// The instance always exists by this point, since its creation sits outside the try.
 			Api.DestroyInstance(Instance, null);

@@ -58,6 +58,10 @@ public class DeviceTests(DeviceFixture fixture, Xunit.Abstractions.ITestOutputHe
         Assert.All(MemoryMarshal.Cast<byte, float>(zeros.ToBytes()).ToArray(), v => Assert.Equal(0f, v));
         using var view = source.Narrow(0, 1, 1);
         Assert.Equal(values[3..], MemoryMarshal.Cast<byte, float>(view.ToBytes()).ToArray());
+        // A buffer larger than the device refuses with an error, and the buffer it left half built finalizes quietly.
+        Assert.Throws<PRIDENEXException>(() => Device.AllocateBuffer(1L << 50));
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
     }
 
     private const string sum_rows = """
