@@ -51,9 +51,12 @@ public sealed class PRIDENEXLink : IDisposable {
         incoming = new(receive, PRIDENEXLink.nonce_size);
     }
 
-    /// <summary>The master key for a typed secret.</summary>
+    /// <summary>
+    /// The master key for a typed secret. The secret is stretched with PBKDF2, so a recorded
+    /// handshake does not let an eavesdropper try weak secrets at the speed of a single hash.
+    /// </summary>
     public static string Token(string secret)
-        => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(secret)));
+        => Convert.ToHexString(Rfc2898DeriveBytes.Pbkdf2(secret, "PRIDENEX link secret"u8, 600_000, HashAlgorithmName.SHA256, 32));
 
     /// <summary>A fresh master key, for a client that arrived without one.</summary>
     public static string Fresh()
