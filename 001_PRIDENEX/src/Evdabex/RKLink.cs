@@ -187,6 +187,9 @@ public sealed partial class RKLink : IDisposable
             }
             catch
             {
+                // A handshake that timed out marked the session broken, yet its detach is still
+                // posted; Close skips it anyway once the card is gone.
+                broken = false;
                 Close(false);
                 throw;
             }
