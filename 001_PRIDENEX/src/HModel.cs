@@ -74,8 +74,8 @@ namespace PRIDENEX
             // A packed model is identified by its file name without the extension, a folder by its
             // full name.
             Id = packed ? System.IO.Path.GetFileNameWithoutExtension(path) : System.IO.Path.GetFileName(path);
-            // Section names are unique in both packed and unpacked models, so ToDictionary cannot
-            // meet a duplicate key.
+            // Section names are unique in both packed and unpacked models (both readers refuse a
+            // repeated name), so ToDictionary cannot meet a duplicate key.
             lookup = sections.ToDictionary(section => section.Name, StringComparer.Ordinal);
         }
 
@@ -157,9 +157,12 @@ namespace PRIDENEX
             foreach (var candidate in candidates)
                 if (Exists(candidate))
                 {
-                    var model = Open(candidate);
+                    HModel model;
+                    try { model = Open(candidate); }
+                    catch (PRIDENEXException) { continue; }
                     // Only a graphics model with a tensors section named model counts as an
-                    // origin; anything else is skipped and the next candidate tried.
+                    // origin; anything else, a damaged file too, is skipped and the next
+                    // candidate tried.
                     if (model is not null
                         && model.Kind == HModelKind.Model
                         && model.Find(Weights) is { Kind: HSectionKind.Tensors })
@@ -439,6 +442,9 @@ namespace PRIDENEX
                         Length = length
                     });
             }
+            // A plain file and a safetensors file of the same base name would be one section twice.
+            if (sections.GroupBy(section => section.Name, StringComparer.Ordinal).FirstOrDefault(same => same.Count() > 1) is { } twice)
+                throw new PRIDENEXException($"HModel: {folder} holds two sections named '{twice.Key}'");
             // An unpacked folder has no magic bytes, so it counts as an accelerator model only if
             // it holds a .rknn blob.
             var kind = sections.Any(section => section.Kind == HSectionKind.Blob
