@@ -124,8 +124,9 @@ public static partial class Vault
         if (!File.Exists(path)) return "";
         using var reader = new BinaryReader(File.OpenRead(path));
         if (!reader.ReadBytes(log_magic.Length).AsSpan().SequenceEqual(log_magic))
-            // A file from before logging has no frames.
-            return File.ReadAllText(path);
+            // A file from before logging has no frames; it is read as ReadText reads it, opened
+            // when Write sealed it.
+            return ReadText(path) ?? "";
         var text = new StringBuilder();
         while (reader.BaseStream.Position < reader.BaseStream.Length)
         {

@@ -249,4 +249,13 @@ public class VaultTests
         foreach (int length in new[] { stored.Length - 1, 30, 20, 8 })
             Assert.ThrowsAny<CryptographicException>(() => Vault.Open(stored[..length]));
     }
+
+    [Fact]
+    public void LogReadsAndKeepsTextSealedBeforeIt()
+    {
+        using var folder = new TempFolder();
+        string path = folder["meeting.txt"];
+        Vault.WriteText(path, "Úvod. ");
+        Assert.Equal("Úvod. ", Vault.ReadLog(path));
+    }
 }
