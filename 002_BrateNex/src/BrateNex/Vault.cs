@@ -99,9 +99,10 @@ public static partial class Vault
         var sealedFrame = Seal(Encoding.UTF8.GetBytes(text));
         using var scope = gate.EnterScope();
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        // Earlier content that is not in log form is read and then deleted, so the rewritten file
-        // opens with the header and that content is sealed into the first frame.
-        var legacy = File.Exists(path) && !logged(path) ? File.ReadAllText(path) : null;
+        // Earlier content that is not in log form is read (opened when Write sealed it) and then
+        // deleted, so the rewritten file opens with the header and that content is sealed into the
+        // first frame.
+        var legacy = File.Exists(path) && !logged(path) ? ReadText(path) : null;
         if (legacy != null) File.Delete(path);
         using var stream = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.Read);
         using var writer = new BinaryWriter(stream);

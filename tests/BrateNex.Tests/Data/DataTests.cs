@@ -257,5 +257,7 @@ public class VaultTests
         string path = folder["meeting.txt"];
         Vault.WriteText(path, "Úvod. ");
         Assert.Equal("Úvod. ", Vault.ReadLog(path));
+        Vault.Append(path, "Závěr.");
+        Assert.Equal("Úvod. Závěr.", Vault.ReadLog(path));
     }
 }
