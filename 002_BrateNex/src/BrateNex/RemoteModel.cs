@@ -328,8 +328,13 @@ public sealed class RemoteModel : IModel
 
             case "call":
                 // Fire-and-forget so the receive loop keeps reading while the user is asked for
-                // approval.
-                _ = call(request, message);
+                // approval. A call that throws sends no result, so the request fails with its error
+                // and the server, which would wait for that result, is told to stop.
+                _ = call(request, message).ContinueWith(failed =>
+                {
+                    request.Done.TrySetException(new PRIDENEXException(failed.Exception!.InnerException!.Message));
+                    _ = cancel(request.Id);
+                }, TaskContinuationOptions.OnlyOnFaulted);
                 break;
 
             case "error":

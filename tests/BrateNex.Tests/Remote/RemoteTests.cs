@@ -133,5 +133,11 @@ public class RemoteTests(ServerFixture fixture) : IClassFixture<ServerFixture>
         Assert.Equal(1, runs);
         Assert.Equal(["ping", "ping"], cards.Select(card => card.Name));
         Assert.Equal(("Ping", "pong 1"), (cards[0].Title, cards[0].Summary));
+
+        // An approval that cannot be made fails the reply with its error, and the server, no longer waiting, answers on.
+        await remote.SetToolsAsync([new GemmaTool("ping", "Answers pong.") { Confirm = _ => throw new IOException("Disk není dostupný.") }.Handle(_ => "pong")]);
+        var failed = await Assert.ThrowsAsync<PRIDENEXException>(() => remote.GenerateAsync(chat, null, _ => { }, temperature: 0, max_tokens: 8).WaitAsync(patience));
+        Assert.Equal("Disk není dostupný.", failed.Message);
+        await remote.WarmAsync().WaitAsync(patience);
     }
 }
