@@ -189,15 +189,16 @@ public sealed class RemoteModel : IModel
 
     async Task<JsonObject> exchange(JsonObject message, Request request)
     {
-        if (!Alive)
-            throw new PRIDENEXException(lost);
-
         // Only one request is in flight at a time, guarded by gate, so dispatch matches incoming
-        // messages against this single slot.
+        // messages against this single slot. Alive is read after the request is stored, so a receive
+        // loop that ends in between still fails it.
         active = request;
 
         try
         {
+            if (!Alive)
+                throw new PRIDENEXException(lost);
+
             var configuration = describe();
             var text = configuration.ToJsonString();
 
