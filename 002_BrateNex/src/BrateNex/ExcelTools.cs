@@ -263,7 +263,7 @@ namespace BrateNex
                     {
                         return Path.GetFileName(absolute) + " is open in another program, ask the user to close it first.";
                     }
-                    string report = fill(book, Path.GetFileName(absolute), arguments, rows, columns, start, created);
+                    string report = fill(book, Path.GetFileName(absolute), arguments, rows, columns, start, created, active_sheet: live);
                     if (live)
                     {
                         return report + ", " + live_note;

@@ -152,7 +152,10 @@ public class Sheets
         var name = "List" + (sheets.Count + 1);
         var position = After is Worksheet after ? after.sheet.Position + 1 : Before is Worksheet before ? before.sheet.Position : 1;
         workbook.Saved = false;
-        return new Worksheet(workbook, sheets.Add(name, position));
+        // As in Excel, the added sheet becomes the active one.
+        var added = sheets.Add(name, position);
+        added.SetTabActive();
+        return new Worksheet(workbook, added);
     }
 }
 

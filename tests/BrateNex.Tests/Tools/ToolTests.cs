@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Text;
 using System.Text.Json.Nodes;
 using BrateNex.Tests.Core;
+using Excel = Microsoft.Office.Interop.Excel;
 using Word = Microsoft.Office.Interop.Word;
 
 namespace BrateNex.Tests.Tools;
@@ -187,6 +188,18 @@ public class ToolTests : IDisposable
         Assert.Contains("Workbook report.xlsx, sheets: List1 (A1:B4), Sklad (C1:C2).", read);
         Assert.Contains("  4 | Total | 19.5", read);
         Assert.Contains("  2 | 3", await Call(model, "read_excel", new() { ["path"] = "documents/report.xlsx", ["sheet"] = "sklad", ["range"] = "C1:C2" }));
+
+        // The user opens it in Excel, on Sklad, the sheet added last: a write without a sheet goes to that active sheet.
+        var excel = new Excel.Application { Visible = true };
+        try
+        {
+            excel.Workbooks.Open(FileTools.Resolve("documents/report.xlsx"));
+            Assert.StartsWith("Wrote 1 rows and 1 columns into report.xlsx, sheet Sklad, cells C3:C3", await Call(model, "write_excel", new() { ["path"] = "documents/report.xlsx", ["values"] = "4", ["cell"] = "C3" }));
+        }
+        finally
+        {
+            excel.Quit();
+        }
     }
 
     [Fact]
