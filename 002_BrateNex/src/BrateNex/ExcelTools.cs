@@ -128,7 +128,7 @@ namespace BrateNex
                 return Path.GetFileName(absolute) + " is not an Excel workbook.";
             }
 
-            return with_workbook(absolute, read_only: true, create: false, (book, _) => read_book(book, Path.GetFileName(absolute), arguments, active_sheet: false));
+            return with_workbook(absolute, read_only: true, create: false, (book, live) => read_book(book, Path.GetFileName(absolute), arguments, active_sheet: live));
         }
 
         private static string read_book(Excel.Workbook book, string name, JsonObject arguments, bool active_sheet)
