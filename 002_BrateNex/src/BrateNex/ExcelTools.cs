@@ -517,7 +517,8 @@ namespace BrateNex
             {
                 unchecked((int)0x800A07D7) => "#DIV/0!",     // XlCVError codes
                 unchecked((int)0x800A07FA) => "#N/A",
-                unchecked((int)0x800A07ED) or unchecked((int)0x800A07FB) => "#NAME?",
+                unchecked((int)0x800A07ED) => "#NAME?",
+                unchecked((int)0x800A07FB) => "#GETTING_DATA",
                 unchecked((int)0x800A07E7) => "#REF!",
                 unchecked((int)0x800A07DF) => "#VALUE!",
                 _ => "#ERROR"
