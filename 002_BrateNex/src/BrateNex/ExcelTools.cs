@@ -459,10 +459,12 @@ namespace BrateNex
             // A literal backslash-n from the model counts as a line break, the same as a real one.
             foreach (string raw in values.Replace("\\n", "\n").Replace("\r\n", "\n").Split('\n'))
             {
-                string line = raw.Trim();
-                // Blank lines are skipped, and so are markdown separator rows made only of |, -, :
-                // and spaces.
-                if (line.Length == 0 || line.Trim('|', '-', ':', ' ').Length == 0)
+                // Only spaces are trimmed: a leading tab is the empty first cell of a row pasted
+                // from a spreadsheet, and keeps the row's cells in their columns.
+                string line = raw.Trim(' ');
+                // Blank lines are skipped, and so are markdown separator rows made only of |, -, :,
+                // spaces and tabs.
+                if (line.Length == 0 || line.Trim('|', '-', ':', ' ', '\t').Length == 0)
                 {
                     continue;
                 }
