@@ -133,10 +133,10 @@ public static class OfficeApps
             new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
             return false;
         }
-        catch (IOException)
+        catch (IOException error) when (error is not FileNotFoundException and not DirectoryNotFoundException)
         {
             // Only an IOException counts as locked, since a sharing violation is reported that
-            // way.
+            // way; a missing file or folder, though also an IOException, is not locked.
             return true;
         }
         catch

@@ -182,6 +182,7 @@ public class ToolTests : IDisposable
         var wrote = await Call(model, "write_excel", new() { ["path"] = "documents/report.xlsx", ["values"] = "Name | Price\\nApple | 12,5\\nPear | 7\\nTotal | =SUM(B2:B3)" });
         Assert.Equal("Wrote 4 rows and 2 columns into report.xlsx, sheet List1, cells A1:B4.", wrote);
         Assert.True(File.Exists(folder["documents/report.xlsx"]));
+        Assert.False(OfficeApps.Locked(folder["documents/missing.xlsx"]));
         // The workbook now exists, so it is opened, changed and saved.
         await Call(model, "write_excel", new() { ["path"] = "documents/report.xlsx", ["values"] = "Stock\n3", ["cell"] = "c1", ["sheet"] = "Sklad" });
         var read = await Call(model, "read_excel", new() { ["path"] = "documents/report.xlsx" });
