@@ -128,7 +128,7 @@ namespace BrateNex
                 return Path.GetFileName(absolute) + " is not an Excel workbook.";
             }
 
-            return with_workbook(absolute, read_only: true, create: false, (book, _) => read_book(book, Path.GetFileName(absolute), arguments, active_sheet: false));
+            return with_workbook(absolute, read_only: true, create: false, (book, live) => read_book(book, Path.GetFileName(absolute), arguments, active_sheet: live));
         }
 
         private static string read_book(Excel.Workbook book, string name, JsonObject arguments, bool active_sheet)
@@ -263,7 +263,7 @@ namespace BrateNex
                     {
                         return Path.GetFileName(absolute) + " is open in another program, ask the user to close it first.";
                     }
-                    string report = fill(book, Path.GetFileName(absolute), arguments, rows, columns, start, created);
+                    string report = fill(book, Path.GetFileName(absolute), arguments, rows, columns, start, created, active_sheet: live);
                     if (live)
                     {
                         return report + ", " + live_note;
@@ -459,10 +459,12 @@ namespace BrateNex
             // A literal backslash-n from the model counts as a line break, the same as a real one.
             foreach (string raw in values.Replace("\\n", "\n").Replace("\r\n", "\n").Split('\n'))
             {
-                string line = raw.Trim();
-                // Blank lines are skipped, and so are markdown separator rows made only of |, -, :
-                // and spaces.
-                if (line.Length == 0 || line.Trim('|', '-', ':', ' ').Length == 0)
+                // Only spaces are trimmed: a leading tab is the empty first cell of a row pasted
+                // from a spreadsheet, and keeps the row's cells in their columns.
+                string line = raw.Trim(' ');
+                // Blank lines are skipped, and so are markdown separator rows made only of |, -, :,
+                // spaces and tabs.
+                if (line.Length == 0 || line.Trim('|', '-', ':', ' ', '\t').Length == 0)
                 {
                     continue;
                 }
@@ -517,7 +519,8 @@ namespace BrateNex
             {
                 unchecked((int)0x800A07D7) => "#DIV/0!",     // XlCVError codes
                 unchecked((int)0x800A07FA) => "#N/A",
-                unchecked((int)0x800A07ED) or unchecked((int)0x800A07FB) => "#NAME?",
+                unchecked((int)0x800A07ED) => "#NAME?",
+                unchecked((int)0x800A07FB) => "#GETTING_DATA",
                 unchecked((int)0x800A07E7) => "#REF!",
                 unchecked((int)0x800A07DF) => "#VALUE!",
                 _ => "#ERROR"

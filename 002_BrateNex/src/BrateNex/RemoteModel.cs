@@ -189,15 +189,16 @@ public sealed class RemoteModel : IModel
 
     async Task<JsonObject> exchange(JsonObject message, Request request)
     {
-        if (!Alive)
-            throw new PRIDENEXException(lost);
-
         // Only one request is in flight at a time, guarded by gate, so dispatch matches incoming
-        // messages against this single slot.
+        // messages against this single slot. Alive is read after the request is stored, so a receive
+        // loop that ends in between still fails it.
         active = request;
 
         try
         {
+            if (!Alive)
+                throw new PRIDENEXException(lost);
+
             var configuration = describe();
             var text = configuration.ToJsonString();
 
@@ -328,8 +329,13 @@ public sealed class RemoteModel : IModel
 
             case "call":
                 // Fire-and-forget so the receive loop keeps reading while the user is asked for
-                // approval.
-                _ = call(request, message);
+                // approval. A call that throws sends no result, so the request fails with its error
+                // and the server, which would wait for that result, is told to stop.
+                _ = call(request, message).ContinueWith(failed =>
+                {
+                    request.Done.TrySetException(new PRIDENEXException(failed.Exception!.InnerException!.Message));
+                    _ = cancel(request.Id);
+                }, TaskContinuationOptions.OnlyOnFaulted);
                 break;
 
             case "error":
