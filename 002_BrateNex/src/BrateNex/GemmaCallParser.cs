@@ -90,6 +90,9 @@ internal static class GemmaCallParser
           index++;
           break;
         }
+        // A brace also ends the list, as in output cut off with mismatched marks; a scalar would
+        // stop at it without moving on. It is left to close the object around the list.
+        if (text[index] == '}') break;
         if (text[index] == ',')
         {
           index++;

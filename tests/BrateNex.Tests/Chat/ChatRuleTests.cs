@@ -31,6 +31,10 @@ public class ChatRuleTests
         Assert.Empty(GemmaCallParser.Parse("call:f[1,2]")!.Arguments);
         // An unterminated string takes the rest of the text.
         Assert.Equal("open end", GemmaCallParser.Parse($"call:f{{a:{q}open end")!.Arguments["a"]!.GetValue<string>());
+        // A list closed by a brace, as cut-off output may be, ends there (run apart, so a parse that never ends fails the test).
+        var mismatched = Task.Run(() => GemmaCallParser.Parse("call:f{tags:[1,2}"));
+        Assert.True(mismatched.Wait(TimeSpan.FromSeconds(5)));
+        Assert.Equal("[1,2]", mismatched.Result!.Arguments["tags"]!.ToJsonString());
     }
 
     // Token ids: 0 and 1 are the quote and the terminator, 2 a special token with no text.
