@@ -213,6 +213,11 @@ public sealed class BotTurn : Turn
     {
         close(collapse: true);
         IsReading = false;
+        // Text written after the first checklist goes into a fresh answer segment below it. The
+        // segment is dropped here on the caller's thread, where Write reads it, and not in show,
+        // which runs later and would drop a segment opened in the meantime.
+        if (checklist is null)
+            answer = null;
         void show()
         {
             if (checklist is null)
@@ -222,8 +227,6 @@ public sealed class BotTurn : Turn
                 checklist = Steps.OfType<ChecklistStep>().FirstOrDefault() ?? new ChecklistStep();
                 if (!Steps.Contains(checklist))
                     Steps.Add(checklist);
-                // Text written after the checklist goes into a fresh answer segment below it.
-                answer = null;
             }
             checklist.Apply(steps);
         }

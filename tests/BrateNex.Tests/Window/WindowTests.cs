@@ -328,6 +328,19 @@ public class WindowJobTests
     });
 
     [Fact]
+    public void ReplyTypesOutWholeAndTextAfterThePlanGoesBelowIt() => Ui.Run(async () =>
+    {
+        // The model streams on its own thread, so the window runs these steps only after all three calls.
+        var bot = new BotTurn();
+        var model = new Thread(() => bot.Write("Ahoj 😀").Plan([new("Spočítat", null)]).Write("Hotovo"));
+        model.Start();
+        model.Join();
+        Dispatcher.UIThread.RunJobs();
+        Assert.IsType<ChecklistStep>(bot.Steps[1]);
+        Assert.Equal(["Ahoj 😀", "Hotovo"], bot.Steps.OfType<AnswerStep>().Select(step => step.Content));
+    });
+
+    [Fact]
     public void UpdatePanelOpensForANewerRelease() => Ui.Run(async () =>
     {
         await using var stand = new Stand();
