@@ -129,8 +129,10 @@ public sealed class Typewriter(Action<string> show, TimeSpan? tick = null)
                 {
                     erasing = false;
                     // Insertions retain a minimum pace so correction is visible in quick replies too.
-                    int count = old.Length + Math.Max(1, (replacement.Length - old.Length) / type_divisor);
-                    piece = replacement[..safe_cut(replacement, Math.Min(count, replacement.Length))];
+                    int count = Math.Min(replacement.Length, old.Length + Math.Max(1, (replacement.Length - old.Length) / type_divisor));
+                    // A cut inside a surrogate pair moves past it: moving back, as safe_cut does,
+                    // may give the piece typed so far, and typing would never end.
+                    piece = replacement[..(safe_cut(replacement, count) < count ? count + 1 : count)];
                 }
                 // The piece replaces the span the change currently occupies, and the later changes
                 // shift by the change in length so their positions stay valid.

@@ -338,6 +338,8 @@ public class WindowJobTests
         Dispatcher.UIThread.RunJobs();
         Assert.IsType<ChecklistStep>(bot.Steps[1]);
         Assert.Equal(["Ahoj 😀", "Hotovo"], bot.Steps.OfType<AnswerStep>().Select(step => step.Content));
+        // An emoji right after the typed text is typed whole, and the typing ends.
+        await Ui.Until(() => ((AnswerStep)bot.Steps[0]).Shown == "Ahoj 😀", 5);
     });
 
     [Fact]
