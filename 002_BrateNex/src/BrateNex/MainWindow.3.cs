@@ -111,20 +111,22 @@ namespace BrateNex
                                 // line 0
                                 status,
                                 // line 1
-                                new StackPanel
+                                // A dock panel and not a horizontal stack: a stack measures its
+                                // children at unlimited width, so neither text would ever trim.
+                                new DockPanel
                                 {
                                     [Grid.ColumnProperty] = 1,
-                                    Orientation = Avalonia.Layout.Orientation.Horizontal,
-                                    Spacing = 10,
+                                    HorizontalSpacing = 10,
                                     Margin = new Thickness(0, 0, 16, 0),
                                     VerticalAlignment = VerticalAlignment.Center,
                                     Children =
                                     {
                                         new TextBlock
                                         {
-                                            // The title and description share one horizontal
-                                            // panel, so both trim against the width of column 1
-                                            // together.
+                                            // The title and description share one docked
+                                            // row, so both trim against the width of column 1
+                                            // together: the title takes what it needs, and the
+                                            // description, the last child, fills what is left.
                                             Classes = { "setting" },
                                             [!TextBlock.TextProperty] = new Binding("Title"),
                                             TextTrimming = TextTrimming.CharacterEllipsis,

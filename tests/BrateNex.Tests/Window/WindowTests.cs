@@ -259,6 +259,12 @@ public class WindowJobTests
         names[1].Text = "Druhý";
         await Ui.Click(Ui.Find<TextBlock>(window.SettingsPage, text => text.Text == "Odebrat" && text.DataContext == window.Session.McpServers[0]));
         Assert.Equal("Druhý", Assert.Single(window.Session.McpServers).Name);
+        // A long status, such as an error the server sent, trims on the card, clear of the remove link.
+        window.Session.McpServers[0].Status = "Nepřipojeno · The JSON value could not be converted to System.String. Path: $.result.tools[0].name | LineNumber: 0 | BytePositionInLine: 52.";
+        window.UpdateLayout();
+        TextBlock status = Ui.Find<TextBlock>(window.SettingsPage, text => text.Text == window.Session.McpServers[0].Status);
+        TextBlock link = Ui.Find<TextBlock>(window.SettingsPage, text => text.Text == "Odebrat");
+        Assert.True(status.TranslatePoint(new Point(status.Bounds.Width, 0), link)!.Value.X <= 0);
         await Ui.Click(window.ServerManualTab);
         await Ui.Click(Switch(window.SettingsPage, "PRIDENEX Server"));
         Assert.True(window.Session.ServerManualOn);
