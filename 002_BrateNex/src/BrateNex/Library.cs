@@ -46,7 +46,9 @@ public sealed class LibraryModel : Observable
             // The equality guard keeps a repeated assignment from raising AcceleratedChanged,
             // which would otherwise start a second fetch or delete for the same tick.
             if (accelerated == value) return;
-            Set(ref accelerated, value);
+            // SizeText is raised here too, since a model not yet installed changes no state that
+            // would raise it.
+            Set(ref accelerated, value); Raise(nameof(SizeText));
             AcceleratedChanged?.Invoke(this);
         }
     }
