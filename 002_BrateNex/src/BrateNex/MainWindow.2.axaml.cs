@@ -258,9 +258,10 @@ namespace BrateNex
 			{
 				server.Status = "Připojuji…";
 
+				McpClient? client = null;
 				try
 				{
-					var client = await McpClient.ConnectAsync(server.Url, server.User, server.Password);
+					client = await McpClient.ConnectAsync(server.Url, server.User, server.Password);
 					var tools = await client.ListToolsAsync();
 
 					if (version != server.Version)
@@ -277,6 +278,9 @@ namespace BrateNex
 				}
 				catch (Exception e)
 				{
+					// A client that connected but whose tools could not be listed was never stored,
+					// so its connection is closed here.
+					if (server.Client != client) client?.Dispose();
 					// A failure from an outdated attempt must not overwrite the status of the
 					// newer one.
 					if (version != server.Version) return;
