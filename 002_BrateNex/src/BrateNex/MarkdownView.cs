@@ -297,7 +297,7 @@ public sealed partial class MarkdownView : StackPanel
 
                 blocks.Add(new Block(
                     Kind.Heading,
-                    heading.Groups[2].Value.TrimEnd('#', ' '),
+                    heading.Groups[2].Value.TrimEnd(),
                     heading.Groups[1].Length));
 
                 continue;
@@ -973,7 +973,8 @@ public sealed partial class MarkdownView : StackPanel
         return string.Concat(content.Select(c => to[from.IndexOf(c)]));
     }
 
-    [GeneratedRegex(@"^(#{1,6})\s+(.*)$")]
+    // A closing run of '#' counts only after a space, so "## Jazyk C#" keeps its last hash.
+    [GeneratedRegex(@"^(#{1,6})\s+(.*?)(?:(?<=\s)#+)?$")]
     private static partial Regex heading_pattern();
 
     /// <summary>
