@@ -259,6 +259,12 @@ public class WindowJobTests
         names[1].Text = "Druhý";
         await Ui.Click(Ui.Find<TextBlock>(window.SettingsPage, text => text.Text == "Odebrat" && text.DataContext == window.Session.McpServers[0]));
         Assert.Equal("Druhý", Assert.Single(window.Session.McpServers).Name);
+        // A long status, such as an error the server sent, trims on the card, clear of the remove link.
+        window.Session.McpServers[0].Status = "Nepřipojeno · The JSON value could not be converted to System.String. Path: $.result.tools[0].name | LineNumber: 0 | BytePositionInLine: 52.";
+        window.UpdateLayout();
+        TextBlock status = Ui.Find<TextBlock>(window.SettingsPage, text => text.Text == window.Session.McpServers[0].Status);
+        TextBlock link = Ui.Find<TextBlock>(window.SettingsPage, text => text.Text == "Odebrat");
+        Assert.True(status.TranslatePoint(new Point(status.Bounds.Width, 0), link)!.Value.X <= 0);
         await Ui.Click(window.ServerManualTab);
         await Ui.Click(Switch(window.SettingsPage, "PRIDENEX Server"));
         Assert.True(window.Session.ServerManualOn);
@@ -325,6 +331,21 @@ public class WindowJobTests
         await Ui.Until(() => window.Messages.GetVisualDescendants().OfType<SelectableTextBlock>().Any(text => text.Text == "Ahoj, jak se máš?"));
         window.Close();
         Assert.False(model.Alive);
+    });
+
+    [Fact]
+    public void ReplyTypesOutWholeAndTextAfterThePlanGoesBelowIt() => Ui.Run(async () =>
+    {
+        // The model streams on its own thread, so the window runs these steps only after all three calls.
+        var bot = new BotTurn();
+        var model = new Thread(() => bot.Write("Ahoj 😀").Plan([new("Spočítat", null)]).Write("Hotovo"));
+        model.Start();
+        model.Join();
+        Dispatcher.UIThread.RunJobs();
+        Assert.IsType<ChecklistStep>(bot.Steps[1]);
+        Assert.Equal(["Ahoj 😀", "Hotovo"], bot.Steps.OfType<AnswerStep>().Select(step => step.Content));
+        // An emoji right after the typed text is typed whole, and the typing ends.
+        await Ui.Until(() => ((AnswerStep)bot.Steps[0]).Shown == "Ahoj 😀", 5);
     });
 
     [Fact]
