@@ -48,7 +48,8 @@ public sealed class LibraryModel : Observable
             if (accelerated == value) return;
             // SizeText is raised here too, since a model not yet installed changes no state that
             // would raise it.
-            Set(ref accelerated, value); Raise(nameof(SizeText));
+            Set(ref accelerated, value);
+            Raise(nameof(SizeText));
             AcceleratedChanged?.Invoke(this);
         }
     }

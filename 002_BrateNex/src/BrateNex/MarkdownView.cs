@@ -974,7 +974,7 @@ public sealed partial class MarkdownView : StackPanel
     }
 
     // A closing run of '#' counts only after a space, so "## Jazyk C#" keeps its last hash.
-    [GeneratedRegex(@"^(#{1,6})\s+(.*?)(?:(?<=\s)#+)?$")]
+    [GeneratedRegex(@"^(#{1,6})\s+(.*?)(?:(?<=\s)#+)?\s*$")]
     private static partial Regex heading_pattern();
 
     /// <summary>
