@@ -50,7 +50,7 @@ public sealed class HModelWriter {
         foreach (HTensor tensor in tensors) {
             if (!names.Add(tensor.Name) || tensor.Bytes < 0 || tensor.Shape.Length > byte.MaxValue)
                 throw new PRIDENEXException($"HModel: tensor '{tensor.Name}' in '{name}' is invalid or repeated");
-            offset = Align(offset, 64);
+            offset = Align(offset, HModel.TensorAlignment);
             list.Add((tensor, offset));
             offset += tensor.Bytes;
         }
@@ -70,18 +70,18 @@ public sealed class HModelWriter {
         if (HModel.KindOf(path) != kind)
             throw new PRIDENEXException($"HModel: {(kind == HModelKind.Accelerator ? "an accelerator" : "a graphics")} model must be saved with the {HModel.ExtensionOf(kind)} extension");
         long[] offsets = new long[sections.Count];
-        byte[][] hashes = [.. sections.Select(_ => new byte[32])];
+        byte[][] hashes = [.. sections.Select(_ => new byte[HModel.HashSize])];
         // The index is built once with zeroed offsets and hashes only to learn its size; every
         // entry is fixed-width, so the real index has the same length. Example: a 1,000-byte index
         // gives 64 + 1000 = 1064, aligned up to 4096.
-        long cursor = Align(64 + index(offsets, hashes).Length, 4096);
+        long cursor = Align(HModel.HeaderSize + index(offsets, hashes).Length, HModel.Alignment);
         long end = cursor;
         // Each section starts on a 4096-byte boundary. End is the last section's unpadded end, so
         // the file carries no trailing padding after it.
         for (int i = 0; i < sections.Count; i++) {
             offsets[i] = cursor;
             end = cursor + sections[i].Length;
-            cursor = Align(end, 4096);
+            cursor = Align(end, HModel.Alignment);
         }
         string destination = path + ".part";
         // Max(1, ...) keeps the progress fraction defined when every section is empty, which
@@ -128,9 +128,9 @@ public sealed class HModelWriter {
                 file.Position = 0;
                 using BinaryWriter header = new(file, Encoding.UTF8, leaveOpen: true);
                 header.Write(HModel.Magic(kind));
-                header.Write((ushort) 1);
-                header.Write((ushort) 0);
-                header.Write(4096);
+                header.Write(HModel.Major);
+                header.Write(HModel.Minor);
+                header.Write(HModel.Alignment);
                 header.Write((long) index.Length);
                 header.Write(end);
                 header.Write(SHA256.HashData(index));
