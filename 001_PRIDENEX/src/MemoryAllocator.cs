@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Silk.NET.Vulkan;
-using A = Silk.NET.Vulkan.Vk;
 using Buffer = Silk.NET.Vulkan.Buffer;
 
 /// <summary>A physical GPU memory segment which backs multiple buffer blocks.</summary>
@@ -275,7 +274,7 @@ internal sealed class MemoryAllocator
 
     private unsafe MemorySegment CreateSegment(ulong size, bool small)
     {
-        A api = context.Api;
+        Vk api = context.Api;
         Buffer buffer = CreateBuffer(size, out MemoryRequirements requirements);
         MemoryAllocateFlagsInfo flags_info = new()
         {

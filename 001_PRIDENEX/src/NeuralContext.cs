@@ -43,7 +43,7 @@ public sealed class NeuralContext: IDisposable
         {
             // With no budget set, 80% of the device memory is used. The division comes first, so
             // 10 GB gives 8 GB.
-            ulong budget = setup.MemoryBudget > 0 ? setup.MemoryBudget : (ulong)(context.Info.MemoryBytes / 10 * 8);
+            ulong budget = setup.MemoryBudget > 0 ? setup.MemoryBudget : context.Info.MemoryBytes / 10 * 8;
             // The budget is never below 256 MiB.
             Stream = new CommandStream(context, Math.Max(budget, 256UL << 20));
             Kernels = new KernelCache(this, context, setup.KernelCache);
@@ -169,10 +169,9 @@ void main()
         // One group covers 256 elements, and the count is clamped to 1..65535 groups. GRID_LOOP
         // has to step over any elements past the clamp.
         uint gx = Math.Clamp((count + 255) / 256, 1u, 65535u);
-        int othery = 1, otherz = 1;
-        kernel.Launch(gx, (uint)othery, (uint)otherz, [
+        kernel.Launch(gx, 1, 1, [
             KernelArg.Read(source), KernelArg.Write(target), KernelArg.Read(row_scale ?? source),
-            (KernelArg)count, (KernelArg)(uint)Math.Max(1, source.Rank > 0 ? source.Shape[^1] : 1)]);
+            count, (uint)Math.Max(1, source.Rank > 0 ? source.Shape[^1] : 1)]);
     } // Convert
 
     /// <inheritdoc />
