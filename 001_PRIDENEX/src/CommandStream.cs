@@ -93,11 +93,11 @@ sealed unsafe class CommandStream : IDisposable
             Size = 4096,
             Usage = BufferUsageFlags.TransferSrcBit | BufferUsageFlags.TransferDstBit
         };
-        Silk.NET.Vulkan.Buffer probeHandle;
-        Check(vk.CreateBuffer(context.Device, &probe, null, &probeHandle), "vkCreateBuffer");
+        Silk.NET.Vulkan.Buffer probe_buffer;
+        Check(vk.CreateBuffer(context.Device, &probe, null, &probe_buffer), "vkCreateBuffer");
         MemoryRequirements reqs;
-        vk.GetBufferMemoryRequirements(context.Device, probeHandle, out reqs);
-        vk.DestroyBuffer(context.Device, probeHandle, null);
+        vk.GetBufferMemoryRequirements(context.Device, probe_buffer, out reqs);
+        vk.DestroyBuffer(context.Device, probe_buffer, null);
 
         staging_type = context.MemoryType(
             reqs.MemoryTypeBits,
@@ -151,19 +151,19 @@ sealed unsafe class CommandStream : IDisposable
     /// </summary>
     public ulong Limit()
     {
-        (ulong local, ulong shared) = context.DeviceMemoryUsage();
-        if (local == 0)
+        (ulong usage, ulong heap_budget) = context.DeviceMemoryUsage();
+        if (usage == 0)
         {
             return budget;
         }
 
         // Worked example: the device reports 6 GiB in use and this allocator holds 2 GiB, so other
-        // processes hold 4 GiB. With 16 GiB in the second value and 384 MiB of headroom, cap is 16
+        // processes hold 4 GiB. With a 16 GiB heap budget and 384 MiB of headroom, cap is 16
         // - 4 - 0.375 = 11.625 GiB. The result is then the smaller of that and budget.
-        ulong other = local > allocator.ReservedBytes ? local - allocator.ReservedBytes : 0;
+        ulong other = usage > allocator.ReservedBytes ? usage - allocator.ReservedBytes : 0;
         // Subtracting only when the result stays positive keeps the unsigned arithmetic from
         // wrapping; a heap already past other usage plus headroom yields a cap of 0.
-        ulong cap = shared > other + headroom ? shared - other - headroom : 0;
+        ulong cap = heap_budget > other + headroom ? heap_budget - other - headroom : 0;
         return Math.Min(budget, cap);
     }
 
