@@ -34,7 +34,7 @@ internal sealed unsafe partial class VulkanContext : IDisposable
 	/// </summary>
 	private const uint instance_api = 1u << 22 | 3u << 12, api_12 = 1u << 22 | 2u << 12, api_13 = 1u << 22 | 3u << 12;
 	/// <summary>
-	/// Not read anywhere in this file.
+	/// The subgroup size the kernels are tuned for; CreateDevice locks a device to it where it can.
 	/// </summary>
 	private const uint preferred_subgroup = 32;
 	private readonly string? pipeline_cache_path;
