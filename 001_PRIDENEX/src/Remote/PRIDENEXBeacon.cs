@@ -100,7 +100,7 @@ public sealed class PRIDENEXBeacon : IDisposable {
                     // An answer that could not be delivered comes back as a reset; keep listening.
                     continue;
                 }
-                // Only the exact four byte question gets an answer, and anything else is dropped.
+                // Only the exact question gets an answer, and anything else is dropped.
                 if (!message.Buffer.AsSpan().SequenceEqual(PRIDENEXBeacon.question)) continue;
                 JsonObject answer = new() {
                     ["pridenex"] = 1, ["name"] = name, ["port"] = port, ["model"] = model()

@@ -30,10 +30,9 @@ public sealed class PRIDENEXLink : IDisposable {
     public const int Port = 47810;
     /// <summary>
     /// The second argument to the AesGcm constructor is the tag length in bytes, so both keys seal
-    /// and check sixteen byte tags, the same as tag_size. Frames above 64 MiB are refused before a
-    /// buffer is allocated.
+    /// and check sixteen byte tags. Frames above 64 MiB are refused before a buffer is allocated.
     /// </summary>
-    const int nonce_size = 16, tag_size = 16, limit = 64 * 1024 * 1024;
+    const int tag_size = 16, limit = 64 * 1024 * 1024;
     readonly Stream stream;
     readonly AesGcm outgoing, incoming;          // one key for this side to write with, the other for reading
     readonly SemaphoreSlim writing = new(1, 1);  // one message is sealed and written at a time, so nonces never cross
@@ -47,8 +46,8 @@ public sealed class PRIDENEXLink : IDisposable {
 
     PRIDENEXLink(Stream stream, byte[] send, byte[] receive) {
         this.stream = stream;
-        outgoing = new(send, PRIDENEXLink.nonce_size);
-        incoming = new(receive, PRIDENEXLink.nonce_size);
+        outgoing = new(send, PRIDENEXLink.tag_size);
+        incoming = new(receive, PRIDENEXLink.tag_size);
     }
 
     /// <summary>
@@ -129,7 +128,7 @@ public sealed class PRIDENEXLink : IDisposable {
     static async Task<PRIDENEXLink> Open(Stream stream, string token, bool client, CancellationToken cancel) {
         // This requires uppercase hex, which Token and Fresh always produce.
         if (!PRIDENEXLink.Valid(token)) throw new PRIDENEXLinkException("PRIDENEX link token must be 64 uppercase hexadecimal characters");
-        // Each hello is 20 bytes: the four byte "PRIDENEX1" marker and sixteen random bytes.
+        // Each hello is 20 bytes: the first four bytes of the "PRIDENEX1" marker and sixteen random bytes.
         byte[] mine = new byte[20], theirs = new byte[20];
         "PRIDENEX1"u8.CopyTo(mine);
         RandomNumberGenerator.Fill(mine.AsSpan(4));
