@@ -301,12 +301,12 @@ public sealed class RKModel : IDisposable {
         long started = Volatile.Read(in since);
         // A run in progress counts up to now, so busy time rises while Pump is still working.
         if (started != 0) total += now - started;
-        double delta = sampled_at == 0
+        double load = sampled_at == 0
             ? 0.0
             : Math.Clamp((total - sampled) / (double)Math.Max(1, now - sampled_at), 0.0, 1.0);
         sampled = total;
         sampled_at = now;
-        return new(Position, Context, Memory, delta, latency, turnaround, Interlocked.Read(in steps), Alive);
+        return new(Position, Context, Memory, load, latency, turnaround, Interlocked.Read(in steps), Alive);
     }
 
     /// Makes the running generation stop, can be called from another thread.
@@ -387,7 +387,7 @@ public sealed class RKModel : IDisposable {
 
     private void Choose(int token) {
         RKWire.Pick(choice, token);
-        package.Embed([token], choice.AsSpan(144));
+        package.Embed([token], choice.AsSpan(RKWire.Chosen));
     }
 
     private int Pump(ReadOnlySpan<int> prompt, Func<int, bool>? accept, Func<int, bool>? reading, Span<byte> opening) {
@@ -423,10 +423,10 @@ public sealed class RKModel : IDisposable {
                     if (RKWire.Status(message) != 0) throw new RKException($"RK1828 refused to run the model with status {RKWire.Status(message)}");
                     break;
                 case RKType.Input: {
-                    ReadOnlySpan<int> tokens = RKWire.Input(message, out int index, out int count);
+                    ReadOnlySpan<int> tokens = RKWire.Input(message, out int index, out int position);
                     int size = package.Feed(index);
                     runs[index]++;
-                    package.Fill(index, count, tokens, feeds[index].AsSpan(132, size));
+                    package.Fill(index, position, tokens, feeds[index].AsSpan(RKWire.Inputs, size));
                     client.Send(feeds[index]);
                     pace = paces[index];
                     //without a prompt this is the time to the first request of the run
@@ -443,7 +443,7 @@ public sealed class RKModel : IDisposable {
                     if (bytes != values.Length * package.Row || bytes > supply.Length - ending)
                         throw new RKException("RK1828 sent a malformed message");
                     Span<byte> reply = RKWire.Supply(supply, RKType.Token, session, (int)bytes);
-                    package.Embed(values, reply[136..]);
+                    package.Embed(values, reply[RKWire.Vectors..]);
                     client.Send(reply);
                     // Only sample 0 carries generated tokens to the caller, the others are
                     // embedded without being delivered.
@@ -458,7 +458,7 @@ public sealed class RKModel : IDisposable {
                     int shape = Math.Min(package.Batch, count);
                     ReadOnlySpan<int> tokens = prompt.Slice((int)offset, shape);
                     Span<byte> reply = RKWire.Supply(supply, RKType.Embed, session, tokens.Length * package.Row);
-                    package.Embed(tokens, reply[136..]);
+                    package.Embed(tokens, reply[RKWire.Vectors..]);
                     client.Send(reply);
                     // Reading receives the prompt offset the card asked for, so a caller sees
                     // prompt progress.

@@ -115,7 +115,7 @@ internal sealed class RKPackage : IDisposable
         // file order.
         if (commands != this.commands || weights != this.weights.Length)
             throw new RKException(mismatch);
-        byte[] messages = new byte[256 + low];
+        byte[] messages = new byte[RKWire.Preface + low];
         long command = constants, weight = 0;
         foreach (RKCore core in cores)
         {
@@ -209,10 +209,10 @@ internal sealed class RKPackage : IDisposable
         if (section != null && section.Kind == HSectionKind.Tensors)
         {
             RKTable table = Open(section);
-            foreach ((string input2, SafeTensors.Entry entry) in section.Tensors
+            foreach ((string name, SafeTensors.Entry entry) in section.Tensors
                         .Where(pair => names.Contains(pair.Key)).OrderBy(pair => pair.Value.Begin))
             {
-                int i = Array.IndexOf(names, input2), axis = -1;
+                int i = Array.IndexOf(names, name), axis = -1;
                 int[] shape = shapes[0].Inputs[i].Shape;
                 if (shape.Length != entry.Shape.Length || entry.Begin < 0 || entry.End > table.Length)
                     throw new RKException(mismatch);
