@@ -251,7 +251,7 @@ public sealed partial class RKLink : IDisposable
             bool eased = false;
             // The rest counts against the timeout, so the rest can never outlast the wait it
             // precedes.
-            if (pace is not null && pace.Rest > 0 && timer.Wait(Math.Min(pace.Rest, (double)timeout)))
+            if (pace is not null && pace.Rest > 0 && timer.Wait(Math.Min(pace.Rest, timeout)))
                 eased = true;
 
             while (true)

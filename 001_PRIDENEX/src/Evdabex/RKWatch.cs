@@ -146,7 +146,7 @@ private void Survey()
 {
 RKState result;
 Boolean changed;
-Boolean passing = false;
+Boolean boot = false;
 using (this.sync.EnterScope())
 {
 if (this.disposed) { return; }
@@ -164,13 +164,13 @@ else if (result.Presence == RKPresence.Dormant && result.Holder.Length == 0)
 Boolean held = Environment.TickCount64 < this.quiet;
 // At most tries boot attempts are made; the count resets only when the device turns absent or
 // ready, or on Refresh.
-passing = this.loader != null && this.attempts < tries && !held;
+boot = this.loader != null && this.attempts < tries && !held;
 // While a boot is pending or inside the grace window the dormant device is shown as held by the
 // boot tool, so the last boot fault is shown only once boots are used up or no loader is set.
-result = (held || passing) ? result with { Holder = "pcie_upgrade_tool" } : result with { Fault = this.fault };
+result = (held || boot) ? result with { Holder = "pcie_upgrade_tool" } : result with { Fault = this.fault };
 }
 
-if (passing)
+if (boot)
 {
 this.attempts++;
 this.booting = true;
@@ -183,7 +183,7 @@ changed = result != this.state;
 this.state = result;
 }
 
-if (passing)
+if (boot)
 {
 // The boot tool runs outside the lock so scans and notifications are not blocked while it works.
 Task.Run(this.Boot);
