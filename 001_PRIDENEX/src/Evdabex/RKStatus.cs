@@ -4,7 +4,7 @@ namespace PRIDENEX.Evdabex;
 /// </summary>
 /// <param name="Total">Bytes allocated for context</param>
 /// <param name="Free">Bytes available on device</param>
-/// <param name="Spare">Bytes reserved for OS</param>
+/// <param name="Spare">Fewest bytes free on any one memory node</param>
 public sealed record RKMemory(long Total, long Free, long Spare)
 {
 	/// <summary>
@@ -19,9 +19,9 @@ public sealed record RKMemory(long Total, long Free, long Spare)
 /// <param name="Position">Absolute token position in the session</param>
 /// <param name="Context">Context window size in tokens</param>
 /// <param name="Memory">Context window metadata</param>
-/// <param name="Load">Prompt processing time in milliseconds</param>
-/// <param name="Latency">Time to first token in milliseconds</param>
-/// <param name="Turnaround">Average time between tokens in milliseconds</param>
+/// <param name="Load">Share of the time since the last status the card spent running, 0 to 1</param>
+/// <param name="Latency">Average time of one step in milliseconds</param>
+/// <param name="Turnaround">Average time from a run's start to the card's first input request in milliseconds</param>
 /// <param name="Steps">Total number of inference steps since session initialization</param>
 /// <param name="Alive">True if the runtime context is healthy</param>
 public sealed record RKStatus(int Position, int Context, RKMemory Memory, double Load, double Latency, double Turnaround, long Steps, bool Alive);
@@ -31,7 +31,7 @@ public sealed record RKStatus(int Position, int Context, RKMemory Memory, double
 /// </summary>
 /// <param name="Type">Model type</param>
 /// <param name="Input">Model input name</param>
-/// <param name="Source">Path to the RKLLM file</param>
+/// <param name="Source">Path of the model whose weights give the embeddings and head; null takes them from this model file</param>
 /// <param name="Start">Start tokens</param>
 /// <param name="Stop">Stop tokens</param>
 /// <param name="Linefeed">Newline token ID</param>
