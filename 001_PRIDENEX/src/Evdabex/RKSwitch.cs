@@ -2,7 +2,7 @@ namespace PRIDENEX.Evdabex;
 
 /// <summary>Safe-removal result returned to a shell.</summary>
 /// <param name="Result">Whether the device may be taken away.</param>
-/// <param name="Holder">Operating system named as blocking removal.</param>
+/// <param name="Holder">The program named as blocking removal.</param>
 public sealed record RKRelease(RKEjection Result, string Holder = "");
 /// <summary>Remembers chip faults and turns an open chip off during ejection.</summary>
 public static class RKSwitch
