@@ -27,7 +27,7 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Joins the code-built templates to the view. The chat's turns and steps find theirs by type on
-    /// the message list, so the tool, writing, plan and answer cards inside a reply (Build_6) find them
+    /// the message list, so the tool, writing, plan and answer cards inside a reply (BuildReply) find them
     /// there too. The closure builders read static resources through Avalonia's root provider, which
     /// reaches the application's resources as a compiled view's provider does.
     /// </summary>
@@ -38,7 +38,7 @@ public partial class MainWindow : Window
         HistoryList.ItemTemplate = EntryTemplate;
         ModelList.ItemTemplate = ModelTemplate;
         Messages.ItemsPanel = MessagePanelTemplate;
-        Messages.DataTemplates.Add(new FuncDataTemplate<BotTurn>((_, _) => (Control)XamlClosure_2.Build_6(provider)));
+        Messages.DataTemplates.Add(new FuncDataTemplate<BotTurn>((_, _) => (Control)ReplyBuilders.BuildReply(provider)));
         Messages.DataTemplates.Add(new FuncDataTemplate<UserTurn>((turn, _) => MessageTemplate.Build(turn)));
         Messages.DataTemplates.Add(new FuncDataTemplate<GemmaToolCall>((_, _) => BuildToolCard()));
         Messages.DataTemplates.Add(new FuncDataTemplate<WritingStep>((_, _) => BuildToolRunningCard()));

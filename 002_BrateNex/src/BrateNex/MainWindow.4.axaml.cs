@@ -20,14 +20,14 @@ namespace BrateNex;
 
 public partial class MainWindow : Window
 {
-    private partial class XamlClosure_2
+    private partial class ReplyBuilders
     {
         /// <summary>
         /// Builds the message-level panel: a reading indicator, the step list and a summary line,
         /// stacked top to bottom in that order. Every binding resolves against the control's data
         /// context.
         /// </summary>
-        public static object Build_6(IServiceProvider provider)
+        public static object BuildReply(IServiceProvider provider)
         {
             StackPanel panel = new StackPanel
             {
@@ -85,11 +85,11 @@ public partial class MainWindow : Window
             ItemsControl itemsControl = new ItemsControl();
             panel.Children.Add(itemsControl);
             itemsControl.Bind(ItemsControl.ItemsSourceProperty, new Binding("Steps"));
-            itemsControl.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)Build_7(provider));
+            itemsControl.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildStepsPanel(provider));
             // Each step type gets its own template, matched by the item's runtime type. The tool,
             // writing, plan and answer cards are the window's own builders, found by type on the
             // message list (join_templates).
-            itemsControl.DataTemplates.Add(new FuncDataTemplate<ThoughtStep>((_, _) => (Control)Build_8(provider)));
+            itemsControl.DataTemplates.Add(new FuncDataTemplate<ThoughtStep>((_, _) => (Control)BuildThought(provider)));
 
             TextBlock summary = new TextBlock();
             panel.Children.Add(summary);
@@ -108,7 +108,7 @@ public partial class MainWindow : Window
             return panel;
         }
 
-        public static object Build_7(IServiceProvider provider)
+        public static object BuildStepsPanel(IServiceProvider provider)
         {
             StackPanel panel = new StackPanel();
             // Set at Template priority, so a style or a local value on the items panel can

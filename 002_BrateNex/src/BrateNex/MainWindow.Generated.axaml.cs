@@ -13,13 +13,13 @@ namespace BrateNex
 {
     public partial class MainWindow : Window
     {
-        private partial class XamlClosure_2
+        private partial class ReplyBuilders
         {
             /// <summary>
             /// Builds the reasoning section for one reply; every binding resolves against the
             /// inherited DataContext, which must expose IsOpen, IsThinking and Text.
             /// </summary>
-            public static object Build_8(IServiceProvider serviceProvider)
+            public static object BuildThought(IServiceProvider serviceProvider)
             {
                 var root = new StackPanel();
                 root.Spacing = 4;
