@@ -44,8 +44,8 @@ public partial class MainWindow : Window
         Messages.DataTemplates.Add(new FuncDataTemplate<WritingStep>((_, _) => BuildToolRunningCard()));
         Messages.DataTemplates.Add(new FuncDataTemplate<ChecklistStep>((_, _) => BuildPlanCard()));
         Messages.DataTemplates.Add(new FuncDataTemplate<AnswerStep>((_, _) => MarkdownBlock()));
-        DataTemplates.Add(new FuncDataTemplate<McpServer>((_, _) => build_settings()));
-        DataTemplates.Add(new FuncDataTemplate<ServerItem>((item, _) => Server(item)));
+        DataTemplates.Add(new FuncDataTemplate<McpServer>((_, _) => build_mcp_server_card()));
+        DataTemplates.Add(new FuncDataTemplate<ServerItem>((item, _) => BuildServerRow(item)));
     }
 
     /// <summary>

@@ -13,7 +13,7 @@ namespace BrateNex
         /// shows nothing until its DataContext is set to an entry that exposes Connected, Title,
         /// Status, Enabled, Name, Url, User and Password.
         /// </summary>
-        private Border build_settings()
+        private Border build_mcp_server_card()
         {
             Border border = new();
             border.Classes.Add("card");

@@ -17,7 +17,7 @@ namespace BrateNex;
 public partial class MainWindow
 {
     // ---------- factories ----------
-    Border Server(ServerItem s)
+    Border BuildServerRow(ServerItem item)
     {
         // Without a column index it sits in the Auto column 0.
         var status = new Border { Classes = { "status" }, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0) };
