@@ -270,7 +270,7 @@ public partial class MainWindow : Window
         if (e.PropertyName == nameof(Session.AgentMode) && gemma != null)
         {
             // Outside agent mode tool rounds are capped at 8.
-            gemma.MaxToolRounds = Session.AgentMode ? agent_tool_rounds : 8;
+            gemma.MaxToolRounds = Session.AgentMode ? agent_tool_rounds : tool_rounds;
             gemma.Agent = Session.AgentMode;
             apply_prompt(true);
         }

@@ -745,7 +745,7 @@ public partial class MainWindow : Window
                 MaxBeams = 8,
                 HalfCache = !Session.PreciseMemory,
                 SystemPrompt = system_prompt(),
-                MaxToolRounds = Session.AgentMode ? agent_tool_rounds : 8,
+                MaxToolRounds = Session.AgentMode ? agent_tool_rounds : tool_rounds,
                 Agent = Session.AgentMode,
                 Verify = Session.AgentVerify,
             };
