@@ -24,7 +24,7 @@ public partial class MainWindow : Window
     static readonly string api_endpoint = AppInfo.ApiEndpoint;
     static readonly string[] stored_settings = { nameof(Session.Workers), nameof(Session.Review), nameof(Session.Thinking), nameof(Session.PreciseMemory), nameof(Session.Survivors), nameof(Session.ActiveModel), nameof(Session.UserName), nameof(Session.Style), nameof(Session.ToolWeb), nameof(Session.ToolFiles), nameof(Session.ToolOutlook), nameof(Session.ToolBasic), nameof(Session.ToolExcel), nameof(Session.ToolWord), nameof(Session.AgentMode), nameof(Session.UseAccelerator), nameof(Session.AgentVerify), nameof(Session.ServerEnabled), nameof(Session.ServerAddress), nameof(Session.ServerToken), nameof(Session.ServerManual) };
 
-    void history_changed(object a, NotifyCollectionChangedEventArgs b) =>
+    void history_changed(object sender, NotifyCollectionChangedEventArgs e) =>
         NoHistory.IsVisible = Session.History.Count == 0;
 
     bool card_visible() =>
@@ -41,54 +41,54 @@ public partial class MainWindow : Window
 
     void quit() => Close();
 
-    void check(object a, EventArgs b) => check_update();
+    void check(object sender, EventArgs e) => check_update();
 
     bool license_visible() => watch.State.Presence != RKPresence.Absent;
 
-    void models_page(object a, PointerPressedEventArgs b) =>
+    void models_page(object sender, PointerPressedEventArgs e) =>
         open_page(ModelsPanel);
 
-    void license_page(object a, PointerPressedEventArgs b) =>
+    void license_page(object sender, PointerPressedEventArgs e) =>
         open_page(LicensePanel);
 
     void card_event(RKState state) =>
         Dispatcher.UIThread.Post(() => card_changed(state));
 
-    void measure_event(object a, EventArgs b) => measure();
+    void measure_event(object sender, EventArgs e) => measure();
 
-    void restart_press(object a, PointerPressedEventArgs b) => restart_card();
+    void restart_press(object sender, PointerPressedEventArgs e) => restart_card();
 
-    void eject_press(object a, PointerPressedEventArgs b) => eject_card();
+    void eject_press(object sender, PointerPressedEventArgs e) => eject_card();
 
-    void server_out(object a, FocusChangedEventArgs b) => find_server();
+    void server_out(object sender, FocusChangedEventArgs e) => find_server();
 
-    void server_in(object a, FocusChangedEventArgs b) => find_server();
+    void server_in(object sender, FocusChangedEventArgs e) => find_server();
 
-    void server_refresh(object a, PointerPressedEventArgs b) => find_server();
+    void server_refresh(object sender, PointerPressedEventArgs e) => find_server();
 
-    void auto_press(object a, PointerPressedEventArgs b) =>
+    void auto_press(object sender, PointerPressedEventArgs e) =>
         Session.ServerManual = false;
 
-    void manual_press(object a, PointerPressedEventArgs b) =>
+    void manual_press(object sender, PointerPressedEventArgs e) =>
         Session.ServerManual = true;
 
-    void new_press(object a, PointerPressedEventArgs b) => new_chat();
+    void new_press(object sender, PointerPressedEventArgs e) => new_chat();
 
-    void menu_press(object a, PointerPressedEventArgs b) =>
+    void menu_press(object sender, PointerPressedEventArgs e) =>
         set_menu(!MenuPanel.Classes.Contains("open"));
 
-    void page_close(object a, PointerPressedEventArgs b) => close_page();
+    void page_close(object sender, PointerPressedEventArgs e) => close_page();
 
-    void style_leave(object a, FocusChangedEventArgs b) =>
+    void style_leave(object sender, FocusChangedEventArgs e) =>
         apply_prompt(false);
 
-    void name_leave(object a, FocusChangedEventArgs b) =>
+    void name_leave(object sender, FocusChangedEventArgs e) =>
         apply_prompt(false);
 
-    void add_press(object a, PointerPressedEventArgs b) =>
+    void add_press(object sender, PointerPressedEventArgs e) =>
         Session.McpServers.Add(new McpServer());
 
-    void mcp_items(object a, NotifyCollectionChangedEventArgs e)
+    void mcp_items(object sender, NotifyCollectionChangedEventArgs e)
     {
         // New servers are watched so edits to them reach server_changed.
         foreach (McpServer server in e.NewItems ?? Array.Empty<McpServer>())
@@ -111,20 +111,20 @@ public partial class MainWindow : Window
             _ = sync_tools();
     }
 
-    void page_key(object a, KeyEventArgs e)
+    void page_key(object sender, KeyEventArgs e)
     {
         if (e.Key != Key.Escape || !PagePanel.Classes.Contains("open")) return;
         e.Handled = true;
         close_page();
     }
 
-    void history_select(object a, SelectionChangedEventArgs b)
+    void history_select(object sender, SelectionChangedEventArgs e)
     {
         if (HistoryList.SelectedItem is HistoryItem item && item.Chat != Chat)
             show(item.Chat);
     }
 
-    void scroll_resize(object a, ScrollChangedEventArgs e)
+    void scroll_resize(object sender, ScrollChangedEventArgs e)
     {
         // The Tail spacer is padding added below the content, so it is subtracted to get the real
         // content height; content_extent holds the last value seen.
@@ -163,7 +163,7 @@ public partial class MainWindow : Window
     /// One animation step towards the bottom of the real content, with the Tail spacer left out of
     /// the target.
     /// </summary>
-    void glide_step_tick(object a, EventArgs b)
+    void glide_step_tick(object sender, EventArgs e)
     {
         double scale = RenderScaling;
         // Size of one device pixel in layout units, e.g. 0.5 at scale 2.
@@ -196,13 +196,13 @@ public partial class MainWindow : Window
             old);
     }
 
-    void wheel_scroll(object a, PointerWheelEventArgs e)
+    void wheel_scroll(object sender, PointerWheelEventArgs e)
     {
         // A positive Delta.Y is scrolling up; the glide stops so the reader can look back.
         if (e.Delta.Y > 0) glide.Stop();
     }
 
-    void input_key(object a, KeyEventArgs e)
+    void input_key(object sender, KeyEventArgs e)
     {
         // Enter with any modifier is left to the text box, so Shift+Enter and the like do not
         // send.
@@ -213,13 +213,13 @@ public partial class MainWindow : Window
         }
     }
 
-    void tune_press(object a, PointerPressedEventArgs b) =>
+    void tune_press(object sender, PointerPressedEventArgs e) =>
         set_tune(!TunePanel.Classes.Contains("open"));
 
-    void model_press(object a, PointerPressedEventArgs b) =>
+    void model_press(object sender, PointerPressedEventArgs e) =>
         set_models(!ModelPanel.Classes.Contains("open"));
 
-    void outside(object a, PointerPressedEventArgs e)
+    void outside(object sender, PointerPressedEventArgs e)
     {
         if (e.Source is not Visual visual) return;
         // A press outside a panel and its opening button closes that panel; the page also stays
@@ -230,19 +230,19 @@ public partial class MainWindow : Window
             !within(visual, MenuPanel) && !within(visual, SettingsButton)) close_page();
     }
 
-    void tune_key(object a, KeyEventArgs b) => set_tune(false);
+    void tune_key(object sender, KeyEventArgs e) => set_tune(false);
 
-    void tune_leave(object a, FocusChangedEventArgs b) => set_tune(false);
+    void tune_leave(object sender, FocusChangedEventArgs e) => set_tune(false);
 
-    void tune_opened(object a, EventArgs b) => set_tune(false);
+    void tune_opened(object sender, EventArgs e) => set_tune(false);
 
-    void send_press(object a, PointerPressedEventArgs b)
+    void send_press(object sender, PointerPressedEventArgs e)
     {
         // The same button sends, or cancels the running reply while busy.
         if (busy) cancel?.Cancel(); else send();
     }
 
-    void property_changed(object a, System.ComponentModel.PropertyChangedEventArgs e)
+    void property_changed(object sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
         // A reload applies only to a native model that has no card attached.
         if (e.PropertyName == nameof(Session.PreciseMemory) &&
@@ -280,7 +280,7 @@ public partial class MainWindow : Window
             Storage.SaveSettings(Session);
     }
 
-    async void opened(object a, EventArgs b)
+    async void opened(object sender, EventArgs e)
     {
         tint_title_bar(Colors.White, Color.Parse("#252525"));
         // MCP servers start connecting before server discovery and the model load, and load runs
@@ -292,7 +292,7 @@ public partial class MainWindow : Window
         if (gemma == null && !loading) await load();
     }
 
-    void close_event(object a, EventArgs b)
+    void close_event(object sender, EventArgs e)
     {
         updates.Stop();
         cancel?.Cancel();
@@ -304,5 +304,5 @@ public partial class MainWindow : Window
         // The model is disposed only when no reply, naming or warm-up may still be using it.
         if (!busy && !naming && warming.IsCompleted) gemma?.Dispose();
     }
-    void syncpagevisible() => PagePanel.IsVisible = PagePanel.Classes.Contains("open");
+    void sync_page_visible() => PagePanel.IsVisible = PagePanel.Classes.Contains("open");
 }
