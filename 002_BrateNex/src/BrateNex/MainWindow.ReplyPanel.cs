@@ -65,7 +65,7 @@ public partial class MainWindow : Window
             text.FontSize = 12;
             // The brush colour is packed as ARGB, so the top byte sets the opacity for this dimmed
             // label.
-            text.Foreground = new ImmutableSolidColorBrush(2485462309u);
+            text.Foreground = new ImmutableSolidColorBrush(0x94252525);
 
             TextBlock preview = new TextBlock();
             readingPanel.Children.Add(preview);
@@ -80,7 +80,7 @@ public partial class MainWindow : Window
             });
             preview.FontFamily = new FontFamily("Cascadia Mono, Consolas, Courier New");
             preview.FontSize = 11;
-            preview.Foreground = new ImmutableSolidColorBrush(1076176165u);
+            preview.Foreground = new ImmutableSolidColorBrush(0x40252525);
 
             ItemsControl itemsControl = new ItemsControl();
             panel.Children.Add(itemsControl);
@@ -103,7 +103,7 @@ public partial class MainWindow : Window
             });
             ApplyPoppins(summary, provider);
             summary.FontSize = 10.5;
-            summary.Foreground = new ImmutableSolidColorBrush(1495606565u);
+            summary.Foreground = new ImmutableSolidColorBrush(0x59252525);
 
             return panel;
         }

@@ -46,7 +46,7 @@ namespace BrateNex
                 chevron.BindClass("open", new Binding("IsOpen"), null);
                 chevron.Width = 7;
                 chevron.Height = 7;
-                chevron.Foreground = new ImmutableSolidColorBrush(4289134626u);
+                chevron.Foreground = new ImmutableSolidColorBrush(0xFFA70022);
                 chevron.Data = Geometry.Parse("M8,5 L16,12 L8,19 Z");
 
                 var thinkingLabel = new TextBlock();
@@ -58,7 +58,7 @@ namespace BrateNex
                 thinkingLabel.Bind(Visual.IsVisibleProperty, new Binding("IsThinking"));
                 thinkingLabel.SetValue(TextBlock.FontFamilyProperty, ProvideStaticResource(serviceProvider, "Poppins"));
                 thinkingLabel.FontSize = 12;
-                thinkingLabel.Foreground = new ImmutableSolidColorBrush(4289134626u);
+                thinkingLabel.Foreground = new ImmutableSolidColorBrush(0xFFA70022);
 
                 var doneLabel = new TextBlock();
                 header.Children.Add(doneLabel);
@@ -66,7 +66,7 @@ namespace BrateNex
                 doneLabel.Bind(Visual.IsVisibleProperty, new Binding("!IsThinking"));
                 doneLabel.SetValue(TextBlock.FontFamilyProperty, ProvideStaticResource(serviceProvider, "Poppins"));
                 doneLabel.FontSize = 12;
-                doneLabel.Foreground = new ImmutableSolidColorBrush(2485462309u);
+                doneLabel.Foreground = new ImmutableSolidColorBrush(0x94252525);
 
                 var body = new Border();
                 root.Children.Add(body);
@@ -76,7 +76,7 @@ namespace BrateNex
                 body.Margin = new Thickness(3, 0, 0, 0);
                 body.Padding = new Thickness(10, 2, 0, 2);
                 body.BorderThickness = new Thickness(2, 0, 0, 0);
-                body.BorderBrush = new ImmutableSolidColorBrush(685902614u);
+                body.BorderBrush = new ImmutableSolidColorBrush(0x28E20B16);
 
                 var markdown = new MarkdownView();
                 body.Child = markdown;
@@ -87,7 +87,7 @@ namespace BrateNex
                 // text the markdown view renders.
                 TextElement.SetFontSize(markdown, 12.5);
                 TextElement.SetFontStyle(markdown, FontStyle.Italic);
-                TextElement.SetForeground(markdown, new ImmutableSolidColorBrush(2351244581u));
+                TextElement.SetForeground(markdown, new ImmutableSolidColorBrush(0x8C252525));
                 markdown.Bind(MarkdownView.TextProperty, new Binding("Text"));
 
                 return root;
