@@ -33,8 +33,8 @@ public partial class MainWindow : Window
         bool boosted = gemma?.Card != null;
         // Fires once on the transition into Stopped. It compares against the previously shown
         // presence, so a repeated Stopped state does not announce again.
-        bool lost = state.Presence == RKPresence.Stopped && shown != RKPresence.Stopped;
-        shown = state.Presence;
+        bool lost = state.Presence == RKPresence.Stopped && shown_presence != RKPresence.Stopped;
+        shown_presence = state.Presence;
         // A card load failure only applies while the card stays Ready and known. Any other state
         // clears it so the next Ready can try the card again.
         if (state.Presence != RKPresence.Ready || !known)

@@ -36,7 +36,7 @@ public partial class MainWindow : Window
     bool busy;
     bool loading, naming, reload_pending;
     bool card_blocked, ejecting, ejected;
-    RKPresence shown;
+    RKPresence shown_presence;
     readonly RKWatch watch;
     // The card and server figures are measured every second; updates are looked for every six hours.
     readonly DispatcherTimer pulse = new() { Interval = TimeSpan.FromSeconds(1) };
