@@ -20,14 +20,14 @@ namespace BrateNex;
 
 public partial class MainWindow : Window
 {
-    private partial class XamlClosure_2
+    private partial class ReplyBuilders
     {
         /// <summary>
         /// Builds the message-level panel: a reading indicator, the step list and a summary line,
         /// stacked top to bottom in that order. Every binding resolves against the control's data
         /// context.
         /// </summary>
-        public static object Build_6(IServiceProvider provider)
+        public static object BuildReply(IServiceProvider provider)
         {
             StackPanel panel = new StackPanel
             {
@@ -65,7 +65,7 @@ public partial class MainWindow : Window
             text.FontSize = 12;
             // The brush colour is packed as ARGB, so the top byte sets the opacity for this dimmed
             // label.
-            text.Foreground = new ImmutableSolidColorBrush(2485462309u);
+            text.Foreground = new ImmutableSolidColorBrush(0x94252525);
 
             TextBlock preview = new TextBlock();
             readingPanel.Children.Add(preview);
@@ -80,16 +80,16 @@ public partial class MainWindow : Window
             });
             preview.FontFamily = new FontFamily("Cascadia Mono, Consolas, Courier New");
             preview.FontSize = 11;
-            preview.Foreground = new ImmutableSolidColorBrush(1076176165u);
+            preview.Foreground = new ImmutableSolidColorBrush(0x40252525);
 
             ItemsControl itemsControl = new ItemsControl();
             panel.Children.Add(itemsControl);
             itemsControl.Bind(ItemsControl.ItemsSourceProperty, new Binding("Steps"));
-            itemsControl.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)Build_7(provider));
+            itemsControl.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)BuildStepsPanel(provider));
             // Each step type gets its own template, matched by the item's runtime type. The tool,
             // writing, plan and answer cards are the window's own builders, found by type on the
             // message list (join_templates).
-            itemsControl.DataTemplates.Add(new FuncDataTemplate<ThoughtStep>((_, _) => (Control)Build_8(provider)));
+            itemsControl.DataTemplates.Add(new FuncDataTemplate<ThoughtStep>((_, _) => (Control)BuildThought(provider)));
 
             TextBlock summary = new TextBlock();
             panel.Children.Add(summary);
@@ -103,12 +103,12 @@ public partial class MainWindow : Window
             });
             ApplyPoppins(summary, provider);
             summary.FontSize = 10.5;
-            summary.Foreground = new ImmutableSolidColorBrush(1495606565u);
+            summary.Foreground = new ImmutableSolidColorBrush(0x59252525);
 
             return panel;
         }
 
-        public static object Build_7(IServiceProvider provider)
+        public static object BuildStepsPanel(IServiceProvider provider)
         {
             StackPanel panel = new StackPanel();
             // Set at Template priority, so a style or a local value on the items panel can
