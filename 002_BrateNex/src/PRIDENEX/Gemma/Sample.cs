@@ -1,5 +1,3 @@
-using System.Net.Http.Json;
-using static System.Text.Json.JsonSerializer;
 namespace PRIDENEX.Gemma;
 /// <summary>
 /// Positional record struct: equality compares all eight fields, so two samples differing only in
