@@ -461,7 +461,7 @@ public sealed partial class InklingEngine : IDisposable
 
     private void Shape(Tensor source, Tensor? scale, Tensor target, int count, int width, float threshold, bool unit, bool stretch, bool cached, int rows)
     {
-        // Race builds use a different cache index, one ring of width wide per beam, and a shared
+        // Race builds use a different cache index, one tail of TailLength rows per beam, and a shared
         // position instead of one advanced by row.
         var shape = Compile(racing ? "inkling|shape|race" : "inkling|shape", "inkling_shape", () => $$"""
             layout(local_size_x = 1) in;
@@ -478,7 +478,7 @@ public sealed partial class InklingEngine : IDisposable
                 }
                 float factor = p.unit != 0u ? inversesqrt(energy / float(p.quads * 4u) + 1e-6) : min(p.threshold / (sqrt(energy) + 1e-6), 1.0);
                 if (p.growth > 0.0) factor *= 1.0 + p.growth * log(max(float(position + 1u) / p.origin, 1.0));
-                uint target = p.cached != 0u ? ({{(racing ? $"(m * {wide}u + position % {wide}u)" : "position")}} * p.count + vector) * p.quads : base;
+                uint target = p.cached != 0u ? ({{(racing ? $"(m * {TailLength}u + position % {TailLength}u)" : "position")}} * p.count + vector) * p.quads : base;
                 for (uint i = 0u; i < p.quads; i++) p.y.v[target + i] = (p.scaled != 0u ? p.x.v[base + i] * p.scale.v[vector * p.quads + i] : p.x.v[base + i]) * factor;
             }
             """);
@@ -536,7 +536,7 @@ public sealed partial class InklingEngine : IDisposable
                 uint head = gl_WorkGroupID.y, m = gl_WorkGroupID.z, position = uint(p.control.v[0]){{(racing ? "" : " + m")}}, group = head / (p.heads / p.groups), quads = p.width / 4u;
                 GRID_LOOP(t, min(p.limit, position + 1u))
                 {
-                    {{(racing ? $"bool apart = position - t >= uint(p.control.v[1]); Floats4 held = apart ? p.tail : p.keys; uint source = ((apart ? m * {wide}u + (position - t) % {wide}u : position - t) * p.groups + group) * quads, own = (m * p.heads + head) * quads;" : "uint source = ((position - t) * p.groups + group) * quads, own = (m * p.heads + head) * quads;")}}
+                    {{(racing ? $"bool apart = position - t >= uint(p.control.v[1]); Floats4 held = apart ? p.tail : p.keys; uint source = ((apart ? m * {TailLength}u + (position - t) % {TailLength}u : position - t) * p.groups + group) * quads, own = (m * p.heads + head) * quads;" : "uint source = ((position - t) * p.groups + group) * quads, own = (m * p.heads + head) * quads;")}}
                     float sum = 0.0;
                     for (uint d = 0u; d < quads; d++) sum += dot(p.query.v[own + d], {{(racing ? "held" : "p.keys")}}.v[source + d]);
                     sum *= p.sharpness;
@@ -573,7 +573,7 @@ public sealed partial class InklingEngine : IDisposable
                 {
                     uint head = i / quads, quad = i % quads, group = head / (p.heads / p.groups), last = min(count, (split + 1u) * p.span);
                     vec4 sum = vec4(0.0);
-                    for (uint t = split * p.span; t < last; t++) sum += p.scores.v[(m * p.heads + head) * p.limit + t] * {{(racing ? $"(position - t >= uint(p.control.v[1]) ? p.tail.v[((m * {wide}u + (position - t) % {wide}u) * p.groups + group) * quads + quad] : p.values.v[((position - t) * p.groups + group) * quads + quad])" : "p.values.v[((position - t) * p.groups + group) * quads + quad]")}};
+                    for (uint t = split * p.span; t < last; t++) sum += p.scores.v[(m * p.heads + head) * p.limit + t] * {{(racing ? $"(position - t >= uint(p.control.v[1]) ? p.tail.v[((m * {TailLength}u + (position - t) % {TailLength}u) * p.groups + group) * quads + quad] : p.values.v[((position - t) * p.groups + group) * quads + quad])" : "p.values.v[((position - t) * p.groups + group) * quads + quad]")}};
                     p.partial.v[((m * p.heads + head) * p.splits + split) * quads + quad] = sum;
                 }
             }
@@ -1229,8 +1229,8 @@ public sealed partial class InklingEngine : IDisposable
             """);
         for (var l = 0; l < keys.Length; l++)
         {
-            settle.Launch((uint)Groups(count * kv, tile), 1, 1, KernelArg.Read(key_tails[l]), keys[l], (KernelArg)fork, (KernelArg)count, (KernelArg)wide, (KernelArg)kv);
-            settle.Launch((uint)Groups(count * kv, tile), 1, 1, KernelArg.Read(value_tails[l]), values[l], (KernelArg)fork, (KernelArg)count, (KernelArg)wide, (KernelArg)kv);
+            settle.Launch((uint)Groups(count * kv, tile), 1, 1, KernelArg.Read(key_tails[l]), keys[l], (KernelArg)fork, (KernelArg)count, (KernelArg)TailLength, (KernelArg)kv);
+            settle.Launch((uint)Groups(count * kv, tile), 1, 1, KernelArg.Read(value_tails[l]), values[l], (KernelArg)fork, (KernelArg)count, (KernelArg)TailLength, (KernelArg)kv);
         }
 
         // Moving the fork forward turns the shared positions into cache reads in later races.
@@ -1306,8 +1306,8 @@ public sealed partial class InklingEngine : IDisposable
             Move(rings[l], ring_stride, 0, 1, 1, ring_stride);
             // Only the tail positions since the fork are copied, starting at the fork's ring index
             // and wrapping within the ring.
-            Move(key_tails[l], TailLength * kv, fork % wide, count, wide, kv);
-            Move(value_tails[l], TailLength * kv, fork % wide, count, wide, kv);
+            Move(key_tails[l], TailLength * kv, fork % TailLength, count, TailLength, kv);
+            Move(value_tails[l], TailLength * kv, fork % TailLength, count, TailLength, kv);
         }
     }
 
