@@ -504,7 +504,7 @@ namespace BrateNex
             // followed by a digit, so "0123" stays text, while "0.5" and "0" still become numbers.
             return double.TryParse(number, NumberStyles.Float, CultureInfo.InvariantCulture, out double result) &&
                 !(cell.Length > 1 && cell[0] == '0' && char.IsDigit(cell[1]))   // a ZIP code or code starting with zero stays text
-                ? (object)result : cell;
+                ? result : cell;
         }
 
         private static string format(object? value) => value switch

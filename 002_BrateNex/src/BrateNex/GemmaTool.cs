@@ -136,8 +136,7 @@ public sealed class GemmaTool(string name, string description)
     {
         call.Title = DisplayName;
         // The detail names what the call works on: its text arguments, in order.
-        var detail = string.Join(" · ", call.Arguments.Select(entry => entry.Value?.ToString() ?? "").Where(text => text.Length > 0 && text.Length <= 80));
-        call.Detail = detail;
+        call.Detail = string.Join(" · ", call.Arguments.Select(entry => entry.Value?.ToString() ?? "").Where(text => text.Length > 0 && text.Length <= 80));
     }
 }
 

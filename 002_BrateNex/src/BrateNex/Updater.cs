@@ -112,8 +112,7 @@ public static class Updater {
 
         /// <summary>What the relauncher runs: wait for this program to have closed — its files cannot be replaced while they are loaded — install, and report the exit code for the message at the next start.</summary>
         private static string script(string msiexec, string options, string version, string exe, int process) {
-                const string nl = "\n";
-                return string.Join(nl, [
+                return string.Join("\n", [
                         "$ErrorActionPreference = 'SilentlyContinue'",
                         $"Wait-Process -Id {process} -Timeout 120",
                         $"$installer = Start-Process -FilePath {quote(msiexec)} -ArgumentList {quote(options)} -Wait -PassThru",

@@ -186,7 +186,7 @@ public sealed record GemmaConfig
 
       stops.AddRange( eos.ValueKind == JsonValueKind.Array
         ? eos.EnumerateArray().Select( e => e.GetInt32() )
-        : (IEnumerable<int>)[eos.GetInt32()] );
+        : [eos.GetInt32()] );
 
       if( genRoot.TryGetProperty( "suppress_tokens", out var ban ) && ban.ValueKind == JsonValueKind.Array )
       {

@@ -298,8 +298,7 @@ public sealed partial class InklingEngine : IDisposable
 
     private void Launch(Kernel kernel, int x, int y, int z, params ReadOnlySpan<KernelArg> args)
     {
-        var graphs = building.Graphs;
-        graphs[^1].Launch(kernel, (uint)x, (uint)y, (uint)z, args);
+        building.Graphs[^1].Launch(kernel, (uint)x, (uint)y, (uint)z, args);
     }
 
     private void Project(int rows, int columns, float cap, params ReadOnlySpan<Part> parts)

@@ -74,7 +74,7 @@ public sealed class InklingTokenizer
 		// Only the first Split stage's pattern is used; any other split stages are ignored.
 		JsonElement pretokenizers = document.RootElement.GetProperty("pre_tokenizer").GetProperty("pretokenizers"), stage = pretokenizers.EnumerateArray().FirstOrDefault(stage => stage.GetProperty("type").GetString() == "Split");
 		if (stage.ValueKind != JsonValueKind.Object || !pretokenizers.EnumerateArray().Any(stage => stage.GetProperty("type").GetString() == "ByteLevel")) throw new PRIDENEXException($"Tokenizer: {path} is not a byte level tokenizer with a split pattern");
-		Dictionary<string, int> vocabulary = new((int)model.GetProperty("vocab").EnumerateObject().Count(), StringComparer.Ordinal);
+		Dictionary<string, int> vocabulary = new(model.GetProperty("vocab").EnumerateObject().Count(), StringComparer.Ordinal);
 		foreach (JsonProperty entry in model.GetProperty("vocab").EnumerateObject()) vocabulary[entry.Name] = entry.Value.GetInt32();
 		List<(string Left, string Right)> merge_list = [.. model.GetProperty("merges").EnumerateArray().Select(m =>
 		{
