@@ -69,10 +69,10 @@ internal sealed class CardRows : GemmaRows {
 		var distinct = at.Distinct().ToList();
 		// The look-ahead budget shrinks with each Step since the last Select, and there is none
 		// while all beams agree.
-		var age = distinct.Count > 1 ? review - since - 1 : 0;
+		var budget = distinct.Count > 1 ? review - since - 1 : 0;
 		/// Nodes that follow the last node reached go first, so they can be fed as a single row.
 		foreach (var node in distinct.Where(node => node.State.Length == 0).OrderBy(node => node.Parent != spot ? 1 : 0).ToList())
-			reach(node, settings, age);
+			reach(node, settings, budget);
 		since++;
 		var drawn = new Sample[at.Length];
 		for (var i = 0 ; i < at.Length ; i++) {

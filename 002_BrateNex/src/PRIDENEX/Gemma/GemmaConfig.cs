@@ -134,17 +134,17 @@ public sealed record GemmaConfig
 
     // Non-numeric values such as null fall back the same as a missing key, and GetInt32 throws
     // when a number does not fit in an int.
-    static int geti( JsonElement object_, string name, int fallback )
+    static int number( JsonElement element, string name, int fallback )
     {
-      return object_.TryGetProperty( name, out var node ) && node.ValueKind == JsonValueKind.Number ? node.GetInt32() : fallback;
+      return element.TryGetProperty( name, out var node ) && node.ValueKind == JsonValueKind.Number ? node.GetInt32() : fallback;
     }
 
     // Any layer type other than full_attention, including a null entry, counts as sliding.
     bool[] full = [.. text.GetProperty( "layer_types" ).EnumerateArray().Select( t => t.GetString() == "full_attention" )];
     // Zero marks the value as unset, so GlobalHeadDim and GlobalKVHeads later fall back to the
     // sliding-layer values.
-    var globalDim = geti( text, "global_head_dim", 0 );
-    var globalKV = geti( text, "num_global_key_value_heads", 0 );
+    var globalDim = number( text, "global_head_dim", 0 );
+    var globalKV = number( text, "num_global_key_value_heads", 0 );
 
     // Per-layer overrides of global layers set the global head shapes.
     if( text.TryGetProperty( "per_layer_config", out var perLayer ) && perLayer.ValueKind == JsonValueKind.Object )
@@ -206,8 +206,8 @@ public sealed record GemmaConfig
       HeadDim = text.GetProperty( "head_dim" ).GetInt32(),
       GlobalHeadDim = globalDim > 0 ? globalDim : text.GetProperty( "head_dim" ).GetInt32(),
       GlobalKVHeads = globalKV > 0 ? globalKV : text.GetProperty( "num_key_value_heads" ).GetInt32(),
-      LayerInputSize = geti( text, "hidden_size_per_layer_input", 0 ),
-      SharedLayers = geti( text, "num_kv_shared_layers", 0 ),
+      LayerInputSize = number( text, "hidden_size_per_layer_input", 0 ),
+      SharedLayers = number( text, "num_kv_shared_layers", 0 ),
       KeyIsValue = text.TryGetProperty( "attention_k_eq_v", out var keq ) && keq.ValueKind == JsonValueKind.True,
       DoubleWide = text.TryGetProperty( "use_double_wide_mlp", out var dw ) && dw.ValueKind == JsonValueKind.True,
       SlidingWindow = text.GetProperty( "sliding_window" ).GetInt32(),

@@ -109,7 +109,7 @@ public sealed class GemmaTokenizer {
 			if (vocabulary.TryGetValue(rune.ToString(), out var direct))
 				ids.Add(direct);
 			else
-				for (int i = rune.EncodeToUtf8(bytes), j = 0 ; j < i ; j++) ids.Add(byte_tokens[bytes[j]] is var flower && flower >= 0 ? flower : vocabulary["<unk>"]);
+				for (int i = rune.EncodeToUtf8(bytes), j = 0 ; j < i ; j++) ids.Add(byte_tokens[bytes[j]] is var byte_token && byte_token >= 0 ? byte_token : vocabulary["<unk>"]);
 		}
 		var count = ids.Count;
 		var tokens = ids.ToArray();
