@@ -130,13 +130,13 @@ public sealed class RemoteModel : IModel
                                          Action<string>? think, Action<string> write,
                                          Action<GemmaToolCall>? use = null,
                                          CancellationToken cancel = default,
-                                         int? beams = null, int? consolidate_interval = null, int? survivors = null, float? length_penalty = null,
+                                         int? workers = null, int? review = null, int? survivors = null, float? length_penalty = null,
                                          bool? speculative = null, int? draft_tokens = null,
                                          float? temperature = null, int? top_k = null, float? top_p = null, float? min_p = null, float? repetition_penalty = null,
                                          int? max_tokens = null,
-                                         Action<string>? set_think = null, Action<string>? set_write = null,
-                                         Action<IReadOnlyList<GemmaPlanStep>>? set_plan = null,
-                                         Action<int, int>? set_writing = null)
+                                         Action<string>? bot = null, Action<string>? final = null,
+                                         Action<IReadOnlyList<GemmaPlanStep>>? plan = null,
+                                         Action<int, int>? progress = null)
     {
         await gate.WaitAsync(cancel);
         try
@@ -145,11 +145,11 @@ public sealed class RemoteModel : IModel
             {
                 Think = think,
                 Write = write,
-                SetThink = set_think,
-                SetWrite = set_write,
+                SetThink = bot,
+                SetWrite = final,
                 Use = use,
-                Plan = set_plan,
-                Writing = set_writing
+                Plan = plan,
+                Writing = progress
             };
 
             var work = new JsonObject
@@ -160,8 +160,8 @@ public sealed class RemoteModel : IModel
                     ["role"] = entry.Role == GemmaRole.Model ? "model" : "user",
                     ["text"] = entry.Text
                 })]),
-                ["workers"] = beams ?? 1,
-                ["review"] = consolidate_interval ?? 1,
+                ["workers"] = workers ?? 1,
+                ["review"] = review ?? 1,
                 ["survivors"] = survivors ?? 1,
                 ["max_tokens"] = max_tokens ?? 4096
             };
