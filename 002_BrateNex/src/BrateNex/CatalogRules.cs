@@ -20,55 +20,55 @@ public static class Hardware
 
 	public static HardwareInfo Detect(string models, bool accelerator)
 	{
-		var Name = "";
-		var Type = default(DeviceType);
-		var Memory = 0.0;
+		var name = "";
+		var type = default(DeviceType);
+		var memory = 0.0;
 
 		try
 		{
 			// Prefers a discrete GPU, then an integrated one, then a virtual one, then the largest
 			// memory within a type. Every device the core lists is a Vulkan device the engine runs
 			// on, a CPU one (such as lavapipe) included, so that one comes last rather than never.
-			var Device = PRIDENEX.NeuralContext.Devices()
-				.OrderBy(Value => Value.Type switch
+			var device = PRIDENEX.NeuralContext.Devices()
+				.OrderBy(candidate => candidate.Type switch
 				{
 					DeviceType.DiscreteGPU => 0,
 					DeviceType.IntegratedGPU => 1,
 					DeviceType.VirtualGPU => 2,
 					_ => 3
 				})
-				.ThenByDescending(Value => Value.MemoryBytes)
+				.ThenByDescending(candidate => candidate.MemoryBytes)
 				.FirstOrDefault();
 
-			if (Device is not null)
+			if (device is not null)
 			{
-				Name = Device.Name;
-				Type = Device.Type;
-				Memory = Device.MemoryBytes / 1_073_741_824.0;
+				name = device.Name;
+				type = device.Type;
+				memory = device.MemoryBytes / 1_073_741_824.0;
 			}
 		}
 		catch (Exception)
 		{
 		}
 
-		var Info = GC.GetGCMemoryInfo();
-		var Ram = Info.TotalAvailableMemoryBytes / 1_073_741_824.0;
-		var Disk = 0.0;
-		var Drive = "";
+		var info = GC.GetGCMemoryInfo();
+		var ram = info.TotalAvailableMemoryBytes / 1_073_741_824.0;
+		var disk = 0.0;
+		var drive_name = "";
 
 		try
 		{
 			// The free space measured belongs to the drive holding the models path, resolved to
 			// its root.
-			var Value = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(models)) ?? models);
-			Disk = Value.AvailableFreeSpace / 1_073_741_824.0;
-			Drive = Value.Name.TrimEnd('\\', '/');
+			var drive = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(models)) ?? models);
+			disk = drive.AvailableFreeSpace / 1_073_741_824.0;
+			drive_name = drive.Name.TrimEnd('\\', '/');
 		}
-		catch (Exception Value) when (Value is IOException || Value is ArgumentException || Value is UnauthorizedAccessException)
+		catch (Exception error) when (error is IOException || error is ArgumentException || error is UnauthorizedAccessException)
 		{
 		}
 
-		return new(Name, Type, Memory, Ram, processor(), Environment.ProcessorCount, Disk, Drive, accelerator);
+		return new(name, type, memory, ram, processor(), Environment.ProcessorCount, disk, drive_name, accelerator);
 	}
 
 	public static bool Fits(CatalogModel model, HardwareInfo hardware)
@@ -89,22 +89,22 @@ public static class Hardware
 	{
 		var present = installed.ToList();
 		// Highest Order wins, with RamGb breaking ties, so Order outranks model size.
-		var Model = catalog
-			.Where(Value => !Value.Accelerator && Fits(Value, hardware) && Room(Value, hardware, present))
-			.OrderByDescending(Value => Value.Order)
-			.ThenByDescending(Value => Value.RamGb)
+		var model = catalog
+			.Where(candidate => !candidate.Accelerator && Fits(candidate, hardware) && Room(candidate, hardware, present))
+			.OrderByDescending(candidate => candidate.Order)
+			.ThenByDescending(candidate => candidate.RamGb)
 			.FirstOrDefault();
 
 		// Fallback ignores hardware and disk entirely, returning the smallest non-accelerator
 		// model, or null for an empty catalog.
-		return Model ?? catalog.Where(Value => !Value.Accelerator).OrderBy(Value => Value.RamGb).FirstOrDefault();
+		return model ?? catalog.Where(candidate => !candidate.Accelerator).OrderBy(candidate => candidate.RamGb).FirstOrDefault();
 	}
 
 	public static CatalogModel? Companion(IEnumerable<CatalogModel> catalog, CatalogModel model)
 	{
 		return catalog
-			.Where(Value => Value.Accelerator && string.Equals(Value.Source, model.Id, StringComparison.OrdinalIgnoreCase))
-			.OrderByDescending(Value => Value.Order)
+			.Where(candidate => candidate.Accelerator && string.Equals(candidate.Source, model.Id, StringComparison.OrdinalIgnoreCase))
+			.OrderByDescending(candidate => candidate.Order)
 			.FirstOrDefault();
 	}
 
@@ -114,15 +114,15 @@ public static class Hardware
 		{
 			if (OperatingSystem.IsWindows())
 			{
-				using var Base = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
-				using var Key = Base.OpenSubKey(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0");
-				var Value = Key?.GetValue("ProcessorNameString") as string;
+				using var hive = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
+				using var key = hive.OpenSubKey(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0");
+				var value = key?.GetValue("ProcessorNameString") as string;
 
-				if (Value is not null && Value.Trim().Length > 0)
-					return string.Join(' ', Value.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+				if (value is not null && value.Trim().Length > 0)
+					return string.Join(' ', value.Split(' ', StringSplitOptions.RemoveEmptyEntries));
 			}
 		}
-		catch (Exception Value) when (Value is IOException || Value is UnauthorizedAccessException || Value is System.Security.SecurityException)
+		catch (Exception error) when (error is IOException || error is UnauthorizedAccessException || error is System.Security.SecurityException)
 		{
 		}
 
